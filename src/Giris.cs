@@ -1,0 +1,19 @@
+using System;
+using System.Runtime.CompilerServices;
+using CY.Veri;
+using CY.Arayuz;
+using CY.Belge;
+
+namespace CevreTerminPro;
+
+public static class Giris
+{
+    /// <summary>
+    /// WPF needs a single-threaded apartment on the UI thread.
+    /// </summary>
+    [STAThread]
+    public static int Main(string[] args)
+    {
+        return Baslat.Calistir(new CevreTerminProSektoru(), args);
+    }
+}
