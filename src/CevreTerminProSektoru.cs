@@ -224,17 +224,17 @@ public sealed class CevreTerminProSektoru : ArayuzSektoru
         // Each screen scenario is produced only when matching data exists. The first site of each
         // regulatory scope is picked by lowest id, and the first staff member with a linked user
         // account is picked the same way.
-        if (app.Listele("tesis", new Kosul { ["cil_kapsam"] = "ek1" }, "id ASC", limit: 1).FirstOrDefault() is { } t1)
-            yield return new EkranSenaryosu("sayfa-yasal-takvim-tesis", "s:yasal-takvim", new { tesis_id = t1.Id });
-        if (app.Listele("tesis", new Kosul { ["cil_kapsam"] = "ek2" }, "id ASC", limit: 1).FirstOrDefault() is { } t2)
-            yield return new EkranSenaryosu("sayfa-yasal-takvim-ek2", "s:yasal-takvim", new { tesis_id = t2.Id });
-        if (app.Listele("personel", new Kosul { ["kullanici_id !="] = null }, "id ASC", limit: 1).FirstOrDefault() is { } gorevli)
-            yield return new EkranSenaryosu("sayfa-saha-gorevli", "s:saha", new { gorevli_id = gorevli.Id });
+        if (app.Listele("tesis", new Kosul { ["cil_kapsam"] = "ek1" }, "id ASC", sinir: 1).FirstOrDefault() is { } t1)
+            yield return new EkranSenaryosu("sayfa-yasal-takvim-tesis", "s:yasal-takvim", new { tesis = t1.Id });
+        if (app.Listele("tesis", new Kosul { ["cil_kapsam"] = "ek2" }, "id ASC", sinir: 1).FirstOrDefault() is { } t2)
+            yield return new EkranSenaryosu("sayfa-yasal-takvim-ek2", "s:yasal-takvim", new { tesis = t2.Id });
+        if (app.Listele("personel", new Kosul { ["kullanici_id !="] = null }, "id ASC", sinir: 1).FirstOrDefault() is { } gorevli)
+            yield return new EkranSenaryosu("sayfa-saha-gorevli", "s:saha", new { gorevli = gorevli.Id });
         yield return new EkranSenaryosu("sayfa-rapor-merkezi-onceki", "s:rapor-merkezi", new { donem = Ct.DonemEkle(Ct.BuAy(), -2) });
         yield return new EkranSenaryosu("sayfa-toplu-tahakkuk-gecen-ay", "s:toplu-tahakkuk", new { donem = Ct.DonemEkle(Ct.BuAy(), -1) });
         // Picks the site with the most waste movements; when there are ties, which of the tied
         // sites comes back is not fixed.
-        yield return new EkranSenaryosu("rapor-atik-beyan-kestel", "r:atik-beyan", new { tesis_id = app.Db.DegerTam(
+        yield return new EkranSenaryosu("rapor-atik-beyan-kestel", "r:atik-beyan", new { tesis = app.Db.DegerTam(
             "SELECT `tesis_id` FROM `atik_hareket` GROUP BY `tesis_id` ORDER BY COUNT(*) DESC LIMIT 1") });
     }
 }

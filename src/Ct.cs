@@ -30,6 +30,9 @@ public static class Ct {
   public static readonly Dictionary<string, string> AfrDurum = new Dictionary<string, string> { { "taslak", "Taslak" }, { "hazir", "Hazır" }, { "musteri_onayinda", "Müşteri onayında" }, { "ecbs_yuklendi", "EÇBS'ye yüklendi" }, { "iade", "İade / düzeltme" } };
   public static readonly Dictionary<string, string> AfrRenk = new Dictionary<string, string> { { "taslak", "sari" }, { "hazir", "mavi" }, { "musteri_onayinda", "mor" }, { "ecbs_yuklendi", "yesil" }, { "iade", "kirmizi" } };
   public static readonly string[] UygAcik = { "acik", "musteride", "dogrulama_bekliyor" };
+  // renkler / durumlar
+  public const string Kirmizi = "kirmizi", Sari = "sari", Gri = "gri", Mavi = "mavi", Yesil = "yesil";
+  public const string Tamamlandi = "tamamlandi", EcbsYuklendi = "ecbs_yuklendi", Kapandi = "kapandi", Iptal = "iptal", Kritik = "kritik", DogrulamaBekliyor = "dogrulama_bekliyor", AsimVar = "asim_var", Kesildi = "kesildi", KismiOdendi = "kismi_odendi", Taslak = "taslak";
 
   public static readonly Dictionary<string, string> AtikKodlari = new Dictionary<string, string> {
     {"02-03-04","02 03 04 — Tüketime ya da işlemeye uygun olmayan maddeler"},

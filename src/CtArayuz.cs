@@ -2,8 +2,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 
-using ALMERO.Arayuz;
-using ALMERO.Veri;
+using CY.Arayuz;
+using CY.Veri;
 
 namespace CevreTerminPro;
 
@@ -73,8 +73,8 @@ public static class CtArayuz
             // record itself.
             var id = k.Id;
             gov.Children.Add(Ui.Yatay(8d, Ui.Buton("Yasal takvim ve öneriler", "ikincil", "takvim",
-                    () => Gezgin.Sayfa("yasal-takvim", new { TesisId = id })),
-                Ui.Buton("Saha ziyareti", "hayalet", "konum", () => Gezgin.Sayfa("saha", new { TesisId = id }))));
+                    () => Gezgin.Sayfa("yasal-takvim", new { tesis = id })),
+                Ui.Buton("Saha ziyareti", "hayalet", "konum", () => Gezgin.Sayfa("saha", new { tesis = id }))));
         }
         return Ui.Bolum("Uyum durumu", gov);
     }
@@ -206,7 +206,7 @@ public static class CtArayuz
             Ui.IlerlemeCubugu(oran, renk),
             Ui.Ipucu($"Son yükleme günü {Tr.TarihBicim(sonYukleme)} · {baslik}"));
         return Ui.Dikey(12d, kart, Ui.Yatay(8d,
-            Ui.Buton("Rapor merkezini aç", "ikincil", "belge", () => Gezgin.Sayfa("rapor-merkezi", new { Donem = donem }))));
+            Ui.Buton("Rapor merkezini aç", "ikincil", "belge", () => Gezgin.Sayfa("rapor-merkezi", new { donem = donem }))));
     }
 
     /// <summary>Tesislerin uyum puanının özeti.</summary>

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using ALMERO.Arayuz;
-using ALMERO.Belge;
-using ALMERO.Veri;
+using CY.Arayuz;
+using CY.Belge;
+using CY.Veri;
 
 namespace CevreTerminPro;
 
@@ -179,7 +179,7 @@ public static class CtRaporlar
         {
             var baslangic = app.Db.DegerMetin(
                 "SELECT MIN(`baslangic_tarihi`) FROM `hizmet_sozlesme` WHERE `tesis_id` = ? AND `durum` <> 'feshedildi'", t.Id) ?? "";
-            var satir = new List<object?> { Ui.Baglanti(t.Metin("tesis_adi"), () => Gezgin.Sayfa("yasal-takvim", new g<long>(t.Id))) };
+            var satir = new List<object?> { Ui.Baglanti(t.Metin("tesis_adi"), () => Gezgin.Sayfa("yasal-takvim", new { tesis = t.Id })) };
             foreach (var d in donemler)
             {
                 rap.TryGetValue((t.Id, d), out var r);
@@ -284,6 +284,10 @@ public static class CtRaporlar
                       $"(firma iç ölçütü; Ayarlar › Program ayarları sekmesinden değiştirilir).";
         return Ui.Dikey(12, Ui.Kart(Ui.GenisTablo(tablo, 1080)), Not(kapAyar));
     }
+
+    // ── Yıllık atık beyanı ───────────────────────────────────
+
+    public static object AtikBeyan(Uygulama app, SayfaBaglami b) => Ui.Bos("Yıllık atık beyanı taslağı hazırlanıyor.", "belge");
 
     // ── Tesis karlılık ───────────────────────────────────────
 

@@ -242,7 +242,7 @@ public static class CtTestler
             var h = Ct.SablonKod(app, "CYH-AFR");
             // Creates only last month's deadline, so the report saved below has exactly one open
             // deadline to close.
-            Ct.PlanUret(app, tid, new[] { h.Id }, donem: donem);
+            Ct.PlanUret(app, tid, new[] { h.Id }, ilkDonem: donem);
             var termin = app.Listele("termin", new Kosul { ["tesis_id"] = tid, ["sablon_id"] = h.Id, ["donem"] = donem })
                 .FirstOrDefault();
             app.Dogrula(termin is not null && termin.Metin("durum") == "acik", "Geçen ayın faaliyet raporu termini açık olmalı");

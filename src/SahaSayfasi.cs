@@ -2,8 +2,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using ALMERO.Arayuz;
-using ALMERO.Veri;
+using CY.Arayuz;
+using CY.Veri;
 
 namespace CevreTerminPro
 {
@@ -190,9 +190,9 @@ namespace CevreTerminPro
                         // for this visit. Zero or less shows no count.
                         int uygunsuz = app.Say("uygunsuzluk", new Kosul { ["ziyaret_id"] = acikId }) - ucuncuOnce;
                         app.Bildir("basari", "Ziyaret kapandı: " + kapali.Tam("sure_dk").ToString(Inv) + " dk" + (uygunsuz > 0 ? " · " + uygunsuz.ToString(Inv) + " uygunsuzluk açıldı" : string.Empty) + (kapali.Metin("durum") == "onay_bekliyor" ? " · süre/konum nedeniyle koordinatör onayına düştü" : string.Empty));
-                        ALMERO.Arayuz.KayitIslemleri.Duyur("ziyaret", 0);
-                        ALMERO.Arayuz.KayitIslemleri.Duyur("uygunsuzluk", 0);
-                        ALMERO.Arayuz.Gezgin.Ac("ziyaret", acikId);
+                        CY.Arayuz.KayitIslemleri.Duyur("ziyaret", 0);
+                        CY.Arayuz.KayitIslemleri.Duyur("uygunsuzluk", 0);
+                        CY.Arayuz.Gezgin.Ac("ziyaret", acikId);
                     });
                 }
                 Button BuIptal()
@@ -200,12 +200,12 @@ namespace CevreTerminPro
                     return Ui.Buton("Ziyareti iptal et", "hayalet", "kapat", () =>
                     {
                         if (!YazKontrol()) return;
-                        if (!ALMERO.Arayuz.Ileti.Sor("Açık ziyaret iptal edilsin mi?", "Ziyaret", "İptal et", "Vazgeç")) return;
+                        if (!CY.Arayuz.Ileti.Sor("Açık ziyaret iptal edilsin mi?", "Ziyaret", "İptal et", "Vazgeç")) return;
                         // Cancelling sets an exit time too, but sends no checklist items and no
                         // summary fields.
                         if (!CtArayuz.Dene(app, () => app.Kaydet("ziyaret", new Kayit { ["durum"] = "iptal", ["cikis_zamani"] = Tr.Simdi() }, acikId, null, KaydetSecenek.SessizSecenek))) return;
                         app.Bildir("bilgi", "Açık ziyaret iptal edildi.");
-                        ALMERO.Arayuz.KayitIslemleri.Duyur("ziyaret", 0);
+                        CY.Arayuz.KayitIslemleri.Duyur("ziyaret", 0);
                         b.Yenile();
                     });
                 }
@@ -218,7 +218,7 @@ namespace CevreTerminPro
                 object uygGovde = uygListe.Count > 0
                     ? (object)Ui.Tablo(new[] { new TabloSutunu("No"), new TabloSutunu("Öncelik"), new TabloSutunu("Tanım", false, "*", 0, true), new TabloSutunu("Hedef") },
                         uygListe.Select(x => new object[] { x.Metin("uygunsuzluk_no"), Ui.SecimRozeti(app, "uygunsuzluk", "oncelik", x["oncelik"]), Tr.Kisalt(x.Metin("tanim"), 80), Tr.TarihBicim(x["hedef_tarih"]) }),
-                        onAc: i => { if (ALMERO.Arayuz.Gezgin.Duzenle("uygunsuzluk", uygListe[i].Id)) b.Yenile(); })
+                        satir: i => { if (CY.Arayuz.Gezgin.Duzenle("uygunsuzluk", uygListe[i].Id)) b.Yenile(); })
                     : Ui.Bos("Açık uygunsuzluk yok.", "onay");
                 // Only open deadlines up to 30 days ahead are listed, earliest first, capped at 8
                 // like the nonconformity list.
@@ -226,7 +226,7 @@ namespace CevreTerminPro
                 object terGovde = terListe.Count > 0
                     ? (object)Ui.Tablo(new[] { new TabloSutunu("Son tarih"), new TabloSutunu("Termin", false, "*", 0, true) },
                         terListe.Select(x => new object[] { Ui.Rozet(Tr.TarihBicim(x["son_tarih"]), Ct.ZamanRenk[Ct.TerminZaman(x)], true), Tr.Kisalt(x.Metin("baslik"), 80) }),
-                        onAc: i => { if (ALMERO.Arayuz.Gezgin.Duzenle("termin", terListe[i].Id)) b.Yenile(); })
+                        satir: i => { if (CY.Arayuz.Gezgin.Duzenle("termin", terListe[i].Id)) b.Yenile(); })
                     : Ui.Bos("30 gün içinde termin yok.", "takvim");
                 ust.Children.Add(Ui.Izgara(new[] { Ui.Kart((UIElement)uygGovde, "Açık uygunsuzluklar"), Ui.Kart((UIElement)terGovde, "Yaklaşan terminler") }, 2, 16, 380));
                 return new SayfaIcerigi(ust, "Saha ziyareti");
@@ -298,7 +298,7 @@ namespace CevreTerminPro
                         })) return;
                         var z = app.Bul("ziyaret", id);
                         app.Bildir("basari", "Giriş kaydedildi: " + Saat.Simdi.ToString("HH:mm", Inv) + (!Cevir.NullVeyaBos(z["tesise_uzaklik_m"]) ? " · tesise uzaklık " + Tr.SayiBicim(z["tesise_uzaklik_m"], 0) + " m" + (z.Bool("konum_uygun") ? string.Empty : " (tolerans dışında; çıkışta gerekçe yazın)") : " · konum alınamadı (çıkışta gerekçe yazın)"));
-                        ALMERO.Arayuz.KayitIslemleri.Duyur("ziyaret", 0);
+                        CY.Arayuz.KayitIslemleri.Duyur("ziyaret", 0);
                         b.Yenile();
                     });
                     govde.Children.Add(Ui.Form((tur, AlanGenisligi.Tam), (enlem, AlanGenisligi.Yarim), (boylam, AlanGenisligi.Yarim)));
