@@ -23,8 +23,3 @@ public static class Baslat
 {
     public static int Calistir(ArayuzSektoru sektor, string[] args) => 0;
 }
-
-public static class DisaAktar
-{
-    public static void Tablo(Uygulama app, string dosyaAdi, string baslik, IEnumerable<string> basliklar, IEnumerable<IReadOnlyList<object?>> satirlar) { }
-}

@@ -75,6 +75,9 @@ public sealed class Uygulama : IDisposable
 
     public void Dispose() => Db.Dispose();
 
+    /// <summary>Firma klasörünün (veritabanı dosyasının klasörü) alt klasörü; yoksa kurulur.</summary>
+    public string Klasor(string alt) => Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(Dosya))!, alt)).FullName;
+
     static string SutunTuru(string tip) => tip switch
     {
         "tam" or "evethayir" or "iliski" => "INTEGER",

@@ -1,0 +1,24 @@
+using System.IO;
+using CY.Veri;
+
+namespace CevreTerminPro.Tests;
+
+/// <summary>Her test için, programın açtığı gibi, geçici klasörde yeni bir firma veritabanı.</summary>
+public sealed class TestVeritabani : IDisposable
+{
+    readonly string _klasor = Path.Combine(Path.GetTempPath(), "ctp-test-" + Guid.NewGuid().ToString("N"));
+    public Uygulama App { get; }
+    public string Dosya => Path.Combine(_klasor, "firma.db");
+
+    public TestVeritabani(bool demo = false)
+    {
+        Directory.CreateDirectory(_klasor);
+        App = Uygulama.Ac(Dosya, new CevreTerminProSektoru(), demo);
+    }
+
+    public void Dispose()
+    {
+        App.Dispose();
+        try { Directory.Delete(_klasor, true); } catch (IOException) { }
+    }
+}
