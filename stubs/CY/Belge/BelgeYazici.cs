@@ -2,7 +2,9 @@
 // this repository; this holds only the members that src/ calls. It uses no WPF types, so tests can
 // run it without the WPF runtime.
 using System.Globalization;
+using System.IO;
 using System.Text;
+using CY.Veri;
 
 namespace CY.Belge;
 
@@ -175,4 +177,27 @@ public static class BelgeServisi
 {
     public static void TabloYaz(BelgeYazici b, IEnumerable<string> basliklar, IEnumerable<IReadOnlyList<string>> satirlar, IEnumerable<int> sagaYasli) =>
         b.Tablo(basliklar, satirlar, sagaYasli);
+
+    /// <summary>Belge bu kayıt için sunulur mu: şemada varlığın belgesi ve BelgeKosulu tutuyor.</summary>
+    public static bool Sunulur(Uygulama app, string varlik, Kayit kayit, string belge) =>
+        app.Varlik(varlik).Belgeler.ContainsKey(belge) && app.Davranis.BelgeKosullari(belge).All(k => k(kayit, app));
+
+    /// <summary>Kaydedilmiş belge yazıcısıyla kaydın belgesini HTML olarak üretir; koşul tutmazsa reddeder.</summary>
+    public static string Olustur(Uygulama app, string varlik, long id, string belge)
+    {
+        var kayit = app.Bul(varlik, id) ?? throw new Hata("Kayıt bulunamadı.");
+        if (!Sunulur(app, varlik, kayit, belge) || !app.Davranis.BelgeYazicilar.TryGetValue(belge, out var yaz))
+            throw new Hata("Bu kayıt için \"" + belge + "\" belgesi yazdırılamaz.");
+        var b = new BelgeYazici(app.Varlik(varlik).Belgeler[belge] + " — " + app.GorunumAdi(varlik, id));
+        yaz(b, kayit, app);
+        return b.Html();
+    }
+
+    /// <summary>Belgeyi firma klasörüne yazar; dosyanın yolunu döndürür.</summary>
+    public static string DosyayaYaz(Uygulama app, string varlik, long id, string belge)
+    {
+        var yol = Path.Combine(app.Klasor("Belgeler"), belge + "-" + id.ToString(CultureInfo.InvariantCulture) + ".html");
+        File.WriteAllText(yol, Olustur(app, varlik, id, belge), new UTF8Encoding(false));
+        return yol;
+    }
 }
