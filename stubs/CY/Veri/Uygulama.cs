@@ -68,6 +68,10 @@ public sealed class Uygulama : IDisposable
         var app = new Uygulama(dosya, sektor);
         app.SemaKur();
         sektor.Davranislar(app.Davranis);
+        // Davranış ile kaydedilen sanal alanlar şemada yoksa da tanıma eklenir.
+        foreach (var v in app.Sema.Varliklar.Values)
+            foreach (var (alan, _) in app.Davranis.Sanallar(v.Ad))
+                v.Alanlar.TryAdd(alan, new AlanTanim { Ad = alan, Etiket = alan, Sanal = true });
         foreach (var b in app.Davranis.Baslangiclar) b(app);
         if (yeni && demo) app.Db.Islem(() => { foreach (var d in app.Davranis.Demolar) d(app); });
         return app;
@@ -100,9 +104,6 @@ public sealed class Uygulama : IDisposable
     public VarlikTanim Varlik(string ad)
     {
         if (!Sema.Varliklar.TryGetValue(ad, out var v)) throw new Hata("Şemada \"" + ad + "\" varlığı yok.");
-        // Davranış ile kaydedilen sanal alanlar şemada yoksa da tanıma eklenir.
-        foreach (var (alan, _) in Davranis.Sanallar(ad))
-            if (!v.Alanlar.ContainsKey(alan)) v.Alanlar[alan] = new AlanTanim { Ad = alan, Etiket = alan, Sanal = true };
         return v;
     }
 
