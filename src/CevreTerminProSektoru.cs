@@ -94,7 +94,7 @@ public sealed class CevreTerminProSektoru : ArayuzSektoru
         // For the environmental officer role the list is further limited to deadlines whose
         // responsible person is one of the user's own staff records. If that user has no staff
         // record, the IN list is built from an empty set.
-        d.ListeKosul("termin", app => Ct.KosulTesis(app, "tesis_id", "musteriye_gorunur", new Dictionary<string, string> { ["cevre_gorevlisi"] = "`sorumlu_id` IN (" + Ct.In(Ct.BenimPersonel(app)) + ")" }));
+        d.ListeKosul("termin", app => Ct.KosulTesis(app, "tesis_id", "musteriye_gorunur") + (Ct.Rol(app) == "cevre_gorevlisi" ? new Kosul { "`sorumlu_id` IN (" + Ct.In(Ct.BenimPersonel(app)) + ")" } : null));
         d.SatirRengi("termin", (k, app) => Ct.TerminZaman(k) switch
         { "gecikti" => Ct.Kirmizi, "yaklasan" => Ct.Sari, "zamaninda" or "gec" => Ct.Yesil, "kapali" => Ct.Gri, _ => null });
 

@@ -138,12 +138,19 @@ public static class CtDemo
         }, kaydet: S);
 
         // ── atık hareketleri: en çoğu Kestel'de (tehlikeli üretim ve UATF'li çıkış) ──
-        void Atik(long tesis, int gun, string tur, string kod, decimal miktar, string birim = "kg", string? uatf = null, string? alici = null) =>
+        void Atik(long tesis, int gun, string tur, string kod, decimal miktar, string birim = "kg", string? uatf = null, string? alici = null, string? tarih = null) =>
             app.Kaydet("atik_hareket", new Kayit
             {
-                ["tesis_id"] = tesis, ["tarih"] = Ct.GunEkle(bugun, gun), ["hareket_turu"] = tur, ["atik_kodu"] = kod,
+                ["tesis_id"] = tesis, ["tarih"] = tarih ?? Ct.GunEkle(bugun, gun), ["hareket_turu"] = tur, ["atik_kodu"] = kod,
                 ["miktar"] = miktar, ["birim"] = birim, ["uatf_no"] = uatf, ["alici_tesis"] = alici
             }, kaydet: S);
+        // Geçen yılın hareketleri: yıllık atık beyanı (ATK-BEYAN) önceki yılı bildirir.
+        string gy = (Saat.Bugun.Year - 1).ToString(Ct.Inv);
+        Atik(kestel, 0, "devir", "15-01-10", 60, tarih: gy + "-01-01");
+        Atik(kestel, 0, "uretim", "15-01-10", 540, tarih: gy + "-05-20");
+        Atik(kestel, 0, "uretim", "15-01-01", 2.4m, "ton", tarih: gy + "-07-15");
+        Atik(kestel, 0, "cikis", "15-01-10", 600, uatf: "UATF-" + gy[2..] + "-0031552", alici: "Bursa Lisanslı Atık Bertaraf A.Ş.", tarih: gy + "-09-02");
+        Atik(kestel, 0, "cikis", "15-01-01", 2.4m, "ton", alici: "Kestel Geri Dönüşüm Ltd.", tarih: gy + "-10-11");
         Atik(kestel, -75, "uretim", "15-01-10", 320);
         Atik(kestel, -60, "uretim", "13-02-05", 180);
         Atik(kestel, -45, "uretim", "15-01-01", 1.2m, "ton");

@@ -287,7 +287,149 @@ public static class CtRaporlar
 
     // ── Yıllık atık beyanı ───────────────────────────────────
 
-    public static object AtikBeyan(Uygulama app, SayfaBaglami b) => Ui.Bos("Yıllık atık beyanı taslağı hazırlanıyor.", "belge");
+    /// <summary>Bir atık kodunun yıl içindeki hareketleri (kg).</summary>
+    public sealed record AtikBeyanKodu(string Kod, decimal Devir, decimal Uretim, decimal Cikis)
+    {
+        public string Ad => Ct.AtikKodlari.TryGetValue(Kod, out var a) ? a : Kod;
+        public bool Tehlikeli => Ct.AtikTehlikeli(Kod);
+        public decimal Bakiye => Devir + Uretim - Cikis;
+    }
+
+    /// <summary>Bir alıcı tesise yıl içindeki gönderimler.</summary>
+    public sealed record AtikBeyanAlici(string Alici, int Gonderim, decimal Kg, List<string> Uatf);
+
+    public sealed record AtikBeyanOzeti(List<AtikBeyanKodu> Kodlar, List<AtikBeyanAlici> Alicilar);
+
+    /// <summary>Tesisin yıl içindeki atık hareketleri: kod başına devir/üretim/çıkış, alıcı tesise göre gönderimler.</summary>
+    public static AtikBeyanOzeti AtikBeyanHesapla(Uygulama app, long tesisId, int yil)
+    {
+        var bas = yil.ToString("0000", Inv) + "-01-01";
+        var bit = yil.ToString("0000", Inv) + "-12-31";
+        var kg = new Dictionary<string, Dictionary<string, decimal>>();
+        // Amounts are read from miktar_kg, which AtikOnce fills with the unit converted to kg.
+        foreach (var r in app.Db.Satirlar(
+            "SELECT `atik_kodu`, `hareket_turu`, COALESCE(SUM(`miktar_kg`),0) AS `kg` FROM `atik_hareket` " +
+            "WHERE `tesis_id` = ? AND `tarih` >= ? AND `tarih` <= ? GROUP BY `atik_kodu`, `hareket_turu`", tesisId, bas, bit))
+        {
+            var kod = r.Metin("atik_kodu");
+            if (!kg.TryGetValue(kod, out var d)) kg[kod] = d = new Dictionary<string, decimal>();
+            d[r.Metin("hareket_turu")] = r.Ondalik("kg");
+        }
+        var kodlar = kg.OrderBy(x => x.Key, StringComparer.Ordinal)
+            .Select(x => new AtikBeyanKodu(x.Key, Al(x.Value, "devir"), Al(x.Value, "uretim"), Al(x.Value, "cikis"))).ToList();
+        var alicilar = new List<AtikBeyanAlici>();
+        // Receivers are listed in the order of their first shipment in the year.
+        foreach (var r in app.Db.Satirlar(
+            "SELECT `alici_tesis`, `uatf_no`, `miktar_kg` FROM `atik_hareket` WHERE `tesis_id` = ? AND `hareket_turu` = ? " +
+            "AND `tarih` >= ? AND `tarih` <= ? ORDER BY `tarih` ASC, `id` ASC", tesisId, "cikis", bas, bit))
+        {
+            var ad = r.Metin("alici_tesis").Trim();
+            var i = alicilar.FindIndex(a => a.Alici == ad);
+            var a = i >= 0 ? alicilar[i] : new AtikBeyanAlici(ad, 0, 0m, new List<string>());
+            var uatf = r.Metin("uatf_no").Trim();
+            if (uatf.Length > 0 && !a.Uatf.Contains(uatf)) a.Uatf.Add(uatf);
+            a = a with { Gonderim = a.Gonderim + 1, Kg = a.Kg + r.Ondalik("miktar_kg") };
+            if (i >= 0) alicilar[i] = a; else alicilar.Add(a);
+        }
+        return new AtikBeyanOzeti(kodlar, alicilar);
+    }
+
+    static decimal Al(Dictionary<string, decimal> s, string k) => s.TryGetValue(k, out var v) ? v : 0m;
+
+    public static object AtikBeyan(Uygulama app, SayfaBaglami b)
+    {
+        var buYil = Saat.Bugun.Year;
+        var yil = (int)Cevir.Tam(b.Al("yil"));
+        // ATK-BEYAN declares the previous year, so a missing or implausible year falls back to it.
+        if (yil < 2000 || yil > buYil) yil = buYil - 1;
+        var secenekler = Ct.TesisSecenekleri(app);
+        // The facility arrives as a long from the screen scenario and as text after Git. One that
+        // is not among the options (inactive or outside the user's access) counts as not chosen.
+        var tesisMetin = Cevir.Bos(b.Al("tesis")) ? "" : Cevir.Tam(b.Al("tesis")).ToString(Inv);
+        var tesisId = secenekler.Any(s => s.Key == tesisMetin) ? Cevir.Tam(tesisMetin) : 0L;
+
+        var tesisSecim = Ui.Secim(null, secenekler.Select(s => new SecimOgesi(s.Key, s.Value)), tesisId > 0 ? tesisMetin : null, "Tesis seçin");
+        tesisSecim.Width = 280;
+        tesisSecim.Degisti += (_, _) =>
+        {
+            var yeni = tesisSecim.SeciliDeger;
+            if (yeni is not null && yeni != tesisMetin) Git(b, ("tesis", yeni), ("yil", yil));
+        };
+        var yillar = Enumerable.Range(0, 6).Select(i => buYil - i).ToList();
+        if (!yillar.Contains(yil)) yillar.Add(yil);
+        var yilSecim = Ui.Secim(null, yillar.Select(y => new SecimOgesi(y.ToString(Inv), y.ToString(Inv))), yil.ToString(Inv));
+        yilSecim.Width = 110;
+        yilSecim.Degisti += (_, _) =>
+        {
+            var yeni = yilSecim.SeciliDeger;
+            if (yeni is not null && yeni != yil.ToString(Inv)) Git(b, ("tesis", tesisId > 0 ? tesisMetin : null), ("yil", yeni));
+        };
+        var filtreKart = Ui.Kart(CtArayuz.Cubuk(CtArayuz.Etiket("Tesis"), tesisSecim, CtArayuz.Etiket("Beyan yılı"), yilSecim));
+        if (tesisId == 0)
+            return Ui.Dikey(16, filtreKart, Ui.Bos("Atık beyanı taslağı için bir tesis seçin.", "yaprak"));
+
+        var o = AtikBeyanHesapla(app, tesisId, yil);
+        var depo = Ct.Depolama(app, tesisId);
+        static string Kg(decimal x) => Tr.SayiBicim(x, 2);
+        var tablo = Ui.Tablo(
+            new[]
+            {
+                new TabloSutunu("Atık kodu / adı", hucredeYatayKaydirma: false, genislik: "3*"),
+                new TabloSutunu("Devir (kg)", true), new TabloSutunu("Üretim (kg)", true),
+                new TabloSutunu("Çıkış (kg)", true), new TabloSutunu("Bakiye (kg)", true),
+            },
+            o.Kodlar.Select(k => new object?[]
+            {
+                k.Ad, Kg(k.Devir), Kg(k.Uretim), Kg(k.Cikis),
+                k.Bakiye < 0 ? Ui.Rozet(Kg(k.Bakiye), "kirmizi") : Ui.Kalin(Kg(k.Bakiye)),
+            }),
+            son: new object?[]
+            {
+                Ui.Kalin("Toplam"), Ui.Kalin(Kg(o.Kodlar.Sum(k => k.Devir))), Ui.Kalin(Kg(o.Kodlar.Sum(k => k.Uretim))),
+                Ui.Kalin(Kg(o.Kodlar.Sum(k => k.Cikis))), Ui.Kalin(Kg(o.Kodlar.Sum(k => k.Bakiye))),
+            },
+            bos: yil.ToString(Inv) + " yılında bu tesiste atık hareketi yok.");
+        var aliciTablo = Ui.Tablo(
+            new[]
+            {
+                new TabloSutunu("Alıcı tesis", hucredeYatayKaydirma: false, genislik: "2*"), new TabloSutunu("Gönderim", true),
+                new TabloSutunu("Miktar (kg)", true), new TabloSutunu("UATF no", false, "3*", sar: true),
+            },
+            o.Alicilar.Select(a => new object?[]
+            {
+                a.Alici.Length > 0 ? a.Alici : "(alıcı belirtilmemiş)", a.Gonderim.ToString(Inv), Kg(a.Kg), string.Join(", ", a.Uatf),
+            }),
+            son: new object?[] { Ui.Kalin("Toplam"), Ui.Kalin(o.Alicilar.Sum(a => a.Gonderim).ToString(Inv)), Ui.Kalin(Kg(o.Alicilar.Sum(a => a.Kg))), null },
+            bos: "Bu yıl gönderim yok.");
+        var depoTablo = Ui.Tablo(
+            new[]
+            {
+                new TabloSutunu("Atık kodu / adı", hucredeYatayKaydirma: false, genislik: "3*"), new TabloSutunu("Bekleyen (kg)", true),
+                new TabloSutunu("En eski giriş"), new TabloSutunu("Süre sonu"), new TabloSutunu("Kalan gün", true),
+            },
+            depo.Select(d => new object?[]
+            {
+                Ct.AtikKodlari.TryGetValue(d.AtikKodu, out var ad) ? ad : d.AtikKodu, Kg(d.KalanKg), Tr.TarihBicim(d.EnEski),
+                Tr.TarihBicim(d.SonGun), Ui.Rozet(d.KalanGun.ToString(Inv), d.KalanGun < 0 ? "kirmizi" : d.KalanGun <= 30 ? "sari" : "yesil"),
+            }),
+            bos: "Geçici depolamada bekleyen tehlikeli atık yok.");
+        return Ui.Dikey(16,
+            filtreKart,
+            Ui.DengeliIzgara(new UIElement[]
+            {
+                Ui.Istatistik("Üretim", Kg(o.Kodlar.Sum(k => k.Uretim)) + " kg", "fabrika", "mavi", "Devir: " + Kg(o.Kodlar.Sum(k => k.Devir)) + " kg"),
+                Ui.Istatistik("Tehlikeli üretim", Kg(o.Kodlar.Where(k => k.Tehlikeli).Sum(k => k.Uretim)) + " kg", "uyari", "turuncu"),
+                Ui.Istatistik("Çıkış", Kg(o.Kodlar.Sum(k => k.Cikis)) + " kg", "cikis", "yesil", o.Alicilar.Count.ToString(Inv) + " alıcı tesis"),
+                Ui.Istatistik("Depoda bekleyen", Kg(depo.Sum(d => d.KalanKg)) + " kg", "uyari", depo.Any(d => d.KalanGun < 0) ? "kirmizi" : "sari", "Tehlikeli, bugün itibarıyla"),
+            }, 4),
+            Ui.Kart(Ui.GenisTablo(tablo, 820), app.GorunumAdi("tesis", tesisId) + " — " + yil.ToString(Inv) + " atık hareketleri"),
+            Ui.Kart(Ui.GenisTablo(aliciTablo, 760), "Gönderimler (alıcı tesise göre)"),
+            Ui.Kart(Ui.GenisTablo(depoTablo, 760), "Geçici depolamada bekleyen tehlikeli atık"),
+            Not("Miktarlar kg'dır (ton × 1000; litre ve adet 1:1). Devir: yıl içinde girilen önceki stok kaydı; bakiye = devir + üretim − çıkış. " +
+                "* işaretli kodlar tehlikelidir. Negatif bakiye eksik devir ya da üretim kaydına işaret eder. Geçici depolama, yıl seçiminden " +
+                "bağımsız olarak bugünkü durumu gösterir (FIFO, süre " + app.SektorAyarTam("tehlikeli_depolama_gun", 180).ToString(Inv) + " gün). " +
+                "Taslaktır; beyan EÇBS'de yapılır."));
+    }
 
     // ── Tesis karlılık ───────────────────────────────────────
 
