@@ -178,9 +178,9 @@ public static class BelgeServisi
     public static void TabloYaz(BelgeYazici b, IEnumerable<string> basliklar, IEnumerable<IReadOnlyList<string>> satirlar, IEnumerable<int> sagaYasli) =>
         b.Tablo(basliklar, satirlar, sagaYasli);
 
-    /// <summary>Belge bu kayıt için sunulur mu: şemada varlığın belgesi ve BelgeKosulu tutuyor.</summary>
+    /// <summary>Belge bu kayıt için sunulur mu: şemada varlığın belgesi, kayıtlı yazıcısı var ve BelgeKosulu tutuyor.</summary>
     public static bool Sunulur(Uygulama app, string varlik, Kayit kayit, string belge) =>
-        app.Varlik(varlik).Belgeler.ContainsKey(belge) && app.Davranis.BelgeKosullari(belge).All(k => k(kayit, app));
+        app.Varlik(varlik).Belgeler.ContainsKey(belge) && app.Davranis.BelgeYazicilar.ContainsKey(belge) && app.Davranis.BelgeKosullari(belge).All(k => k(kayit, app));
 
     /// <summary>Kaydedilmiş belge yazıcısıyla kaydın belgesini HTML olarak üretir; koşul tutmazsa reddeder.</summary>
     public static string Olustur(Uygulama app, string varlik, long id, string belge)
