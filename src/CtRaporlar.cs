@@ -370,7 +370,6 @@ public static class CtRaporlar
 
         var o = AtikBeyanHesapla(app, tesisId, yil);
         var depo = Ct.Depolama(app, tesisId);
-        static string Kg(decimal x) => Tr.SayiBicim(x, 2);
         var tablo = Ui.Tablo(
             new[]
             {
@@ -380,13 +379,13 @@ public static class CtRaporlar
             },
             o.Kodlar.Select(k => new object?[]
             {
-                k.Ad, Kg(k.Devir), Kg(k.Uretim), Kg(k.Cikis),
-                k.Bakiye < 0 ? Ui.Rozet(Kg(k.Bakiye), "kirmizi") : Ui.Kalin(Kg(k.Bakiye)),
+                k.Ad, TekHane(k.Devir), TekHane(k.Uretim), TekHane(k.Cikis),
+                k.Bakiye < 0 ? Ui.Rozet(TekHane(k.Bakiye), "kirmizi") : Ui.Kalin(TekHane(k.Bakiye)),
             }),
             son: new object?[]
             {
-                Ui.Kalin("Toplam"), Ui.Kalin(Kg(o.Kodlar.Sum(k => k.Devir))), Ui.Kalin(Kg(o.Kodlar.Sum(k => k.Uretim))),
-                Ui.Kalin(Kg(o.Kodlar.Sum(k => k.Cikis))), Ui.Kalin(Kg(o.Kodlar.Sum(k => k.Bakiye))),
+                Ui.Kalin("Toplam"), Ui.Kalin(TekHane(o.Kodlar.Sum(k => k.Devir))), Ui.Kalin(TekHane(o.Kodlar.Sum(k => k.Uretim))),
+                Ui.Kalin(TekHane(o.Kodlar.Sum(k => k.Cikis))), Ui.Kalin(TekHane(o.Kodlar.Sum(k => k.Bakiye))),
             },
             bos: yil.ToString(Inv) + " yılında bu tesiste atık hareketi yok.");
         var aliciTablo = Ui.Tablo(
@@ -397,9 +396,9 @@ public static class CtRaporlar
             },
             o.Alicilar.Select(a => new object?[]
             {
-                a.Alici.Length > 0 ? a.Alici : "(alıcı belirtilmemiş)", a.Gonderim.ToString(Inv), Kg(a.Kg), string.Join(", ", a.Uatf),
+                a.Alici.Length > 0 ? a.Alici : "(alıcı belirtilmemiş)", a.Gonderim.ToString(Inv), TekHane(a.Kg), string.Join(", ", a.Uatf),
             }),
-            son: new object?[] { Ui.Kalin("Toplam"), Ui.Kalin(o.Alicilar.Sum(a => a.Gonderim).ToString(Inv)), Ui.Kalin(Kg(o.Alicilar.Sum(a => a.Kg))), null },
+            son: new object?[] { Ui.Kalin("Toplam"), Ui.Kalin(o.Alicilar.Sum(a => a.Gonderim).ToString(Inv)), Ui.Kalin(TekHane(o.Alicilar.Sum(a => a.Kg))), null },
             bos: "Bu yıl gönderim yok.");
         var depoTablo = Ui.Tablo(
             new[]
@@ -409,7 +408,7 @@ public static class CtRaporlar
             },
             depo.Select(d => new object?[]
             {
-                Ct.AtikKodlari.TryGetValue(d.AtikKodu, out var ad) ? ad : d.AtikKodu, Kg(d.KalanKg), Tr.TarihBicim(d.EnEski),
+                Ct.AtikKodlari.TryGetValue(d.AtikKodu, out var ad) ? ad : d.AtikKodu, TekHane(d.KalanKg), Tr.TarihBicim(d.EnEski),
                 Tr.TarihBicim(d.SonGun), Ui.Rozet(d.KalanGun.ToString(Inv), d.KalanGun < 0 ? "kirmizi" : d.KalanGun <= 30 ? "sari" : "yesil"),
             }),
             bos: "Geçici depolamada bekleyen tehlikeli atık yok.");
@@ -417,10 +416,10 @@ public static class CtRaporlar
             filtreKart,
             Ui.DengeliIzgara(new UIElement[]
             {
-                Ui.Istatistik("Üretim", Kg(o.Kodlar.Sum(k => k.Uretim)) + " kg", "fabrika", "mavi", "Devir: " + Kg(o.Kodlar.Sum(k => k.Devir)) + " kg"),
-                Ui.Istatistik("Tehlikeli üretim", Kg(o.Kodlar.Where(k => k.Tehlikeli).Sum(k => k.Uretim)) + " kg", "uyari", "turuncu"),
-                Ui.Istatistik("Çıkış", Kg(o.Kodlar.Sum(k => k.Cikis)) + " kg", "cikis", "yesil", o.Alicilar.Count.ToString(Inv) + " alıcı tesis"),
-                Ui.Istatistik("Depoda bekleyen", Kg(depo.Sum(d => d.KalanKg)) + " kg", "uyari", depo.Any(d => d.KalanGun < 0) ? "kirmizi" : "sari", "Tehlikeli, bugün itibarıyla"),
+                Ui.Istatistik("Üretim", TekHane(o.Kodlar.Sum(k => k.Uretim)) + " kg", "fabrika", "mavi", "Devir: " + TekHane(o.Kodlar.Sum(k => k.Devir)) + " kg"),
+                Ui.Istatistik("Tehlikeli üretim", TekHane(o.Kodlar.Where(k => k.Tehlikeli).Sum(k => k.Uretim)) + " kg", "uyari", "turuncu"),
+                Ui.Istatistik("Çıkış", TekHane(o.Kodlar.Sum(k => k.Cikis)) + " kg", "cikis", "yesil", o.Alicilar.Count.ToString(Inv) + " alıcı tesis"),
+                Ui.Istatistik("Depoda bekleyen", TekHane(depo.Sum(d => d.KalanKg)) + " kg", "uyari", depo.Any(d => d.KalanGun < 0) ? "kirmizi" : "sari", "Tehlikeli, bugün itibarıyla"),
             }, 4),
             Ui.Kart(Ui.GenisTablo(tablo, 820), app.GorunumAdi("tesis", tesisId) + " — " + yil.ToString(Inv) + " atık hareketleri"),
             Ui.Kart(Ui.GenisTablo(aliciTablo, 760), "Gönderimler (alıcı tesise göre)"),
