@@ -102,18 +102,9 @@ internal sealed class DuzenlePenceresi : Window
 
     internal static bool Ac(Uygulama app, string varlik, long id)
     {
-        var k = id != 0 ? app.Bul(varlik, id) : YeniKayit(app, varlik);
+        var k = id != 0 ? app.Bul(varlik, id) : app.VarsayilanlariDoldur(varlik, new Kayit());
         if (k == null) { app.Bildir("hata", app.Varlik(varlik).Etiket + " kaydı bulunamadı."); return false; }
         return new DuzenlePenceresi(app, varlik, id, k).ShowDialog() == true;
-    }
-
-    /// <summary>Yeni kaydın başlangıç değerleri: önce kayıtlı varsayılanlar, sonra şemadakiler (Kaydet'teki sırayla).</summary>
-    static Kayit YeniKayit(Uygulama app, string varlik)
-    {
-        var k = new Kayit();
-        foreach (var (alan, deger) in app.Davranis.Varsayilanlar(varlik)) if (Cevir.NullVeyaBos(k[alan])) k[alan] = deger(app);
-        foreach (var a in app.Varlik(varlik).Alanlar.Values) if (a.Varsayilan != null && Cevir.NullVeyaBos(k[a.Ad])) k[a.Ad] = a.Varsayilan;
-        return k;
     }
 
     DuzenlePenceresi(Uygulama app, string varlik, long id, Kayit k)
@@ -291,8 +282,7 @@ internal sealed class DuzenlePenceresi : Window
                 if (d is DBNull) { x[a.Ad] = null; continue; }
                 if (a.Tip is "tam" or "ondalik" or "para" or "iliski")
                 {
-                    var s = ((string)d).Trim().Replace(" ", "");
-                    if (s.Contains(',')) s = s.Replace(".", "").Replace(',', '.');
+                    var s = SayiAlani.Cozulebilir((string)d);
                     if (s.Length > 0 && !Cevir.SayisalMi(s)) throw new Hata(sira + ". satır: " + a.Etiket + " için geçersiz sayı: " + d);
                     d = s;
                 }

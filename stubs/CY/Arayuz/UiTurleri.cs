@@ -287,12 +287,17 @@ public sealed class SayiAlani : StackPanel
     {
         get
         {
-            var m = kutu.Text.Trim().Replace(" ", "");
-            if (m.Contains(',')) m = m.Replace(".", "").Replace(',', '.');
-            if (!decimal.TryParse(m, NumberStyles.Float, Inv, out var d)) return varsayilan;
+            if (!decimal.TryParse(Cozulebilir(kutu.Text), NumberStyles.Float, Inv, out var d)) return varsayilan;
             d = Math.Round(d, ondalik, MidpointRounding.AwayFromZero);
             return enAz is { } a && d < a ? a : d;
         }
+    }
+
+    /// <summary>Yazılan sayıyı değişmez kültürde çözülebilir yapar: "1.234,5" → "1234.5", "12.5" olduğu gibi.</summary>
+    internal static string Cozulebilir(string metin)
+    {
+        var m = metin.Trim().Replace(" ", "");
+        return m.Contains(',') ? m.Replace(".", "").Replace(',', '.') : m;
     }
 
     internal SayiAlani(string? etiket, decimal? deger, int ondalik, string? birim, string? ipucu, bool zorunlu, decimal? enAz, decimal? varsayilan)

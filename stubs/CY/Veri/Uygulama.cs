@@ -165,17 +165,11 @@ public sealed class Uygulama : IDisposable
             Kayit? eski = null;
             if (id is { } i && i != 0) eski = Bul(varlik, i) ?? throw new Hata(v.Etiket + " kaydı bulunamadı (#" + i.ToString(Inv) + ").");
             var k = eski != null ? eski.Birlestir(veri) : new Kayit(veri);
-            if (eski == null)
-            {
-                k.Remove("id");
-                foreach (var (alan, deger) in Davranis.Varsayilanlar(varlik)) if (Cevir.NullVeyaBos(k[alan])) k[alan] = deger(this);
-                foreach (var a in v.Alanlar.Values) if (a.Varsayilan != null && Cevir.NullVeyaBos(k[a.Ad])) k[a.Ad] = a.Varsayilan;
-            }
+            if (eski == null) { k.Remove("id"); VarsayilanlariDoldur(varlik, k); }
             foreach (var once in Davranis.Oncekiler(varlik)) k = once(k, eski, this, kalemListe) ?? k;
             if (kaydet.Denetim) Denetle(v, k);
 
-            var yaz = new Kayit();
-            foreach (var a in v.Alanlar.Values.Where(a => !a.Sanal && k.ContainsKey(a.Ad))) yaz[a.Ad] = Sakla(a, k[a.Ad]);
+            var yaz = Saklanacak(v, k);
             long kid;
             if (eski != null) { kid = eski.Id; Db.Guncelle(v.Ad, yaz, kid); }
             else
@@ -190,8 +184,7 @@ public sealed class Uygulama : IDisposable
                 Db.Sorgu("DELETE FROM `" + kv.Ad + "` WHERE `" + v.KalemBag + "` = ?", kid);
                 foreach (var kalem in kalemListe)
                 {
-                    var ky = new Kayit();
-                    foreach (var a in kv.Alanlar.Values.Where(a => !a.Sanal && kalem.ContainsKey(a.Ad))) ky[a.Ad] = Sakla(a, kalem[a.Ad]);
+                    var ky = Saklanacak(kv, kalem);
                     ky[v.KalemBag!] = kid;
                     ky.Remove("id");
                     kalem["id"] = Db.Ekle(kv.Ad, ky);
@@ -209,6 +202,22 @@ public sealed class Uygulama : IDisposable
             KayitIslemleri.Duyur(varlik, sonuc);
         }
         return sonuc;
+    }
+
+    /// <summary>Yeni kaydın boş alanlarını doldurur: önce kayıtlı Varsayilan'lar, sonra şemadaki varsayılanlar.</summary>
+    public Kayit VarsayilanlariDoldur(string varlik, Kayit k)
+    {
+        foreach (var (alan, deger) in Davranis.Varsayilanlar(varlik)) if (Cevir.NullVeyaBos(k[alan])) k[alan] = deger(this);
+        foreach (var a in Varlik(varlik).Alanlar.Values) if (a.Varsayilan != null && Cevir.NullVeyaBos(k[a.Ad])) k[a.Ad] = a.Varsayilan;
+        return k;
+    }
+
+    /// <summary>Kaydın şemada saklanan alanları, saklama biçiminde.</summary>
+    static Kayit Saklanacak(VarlikTanim v, Kayit k)
+    {
+        var yaz = new Kayit();
+        foreach (var a in v.Alanlar.Values.Where(a => !a.Sanal && k.ContainsKey(a.Ad))) yaz[a.Ad] = Sakla(a, k[a.Ad]);
+        return yaz;
     }
 
     /// <summary>Kalem tutarları (miktar × birim fiyat, KDV) ve üst kaydın genel toplamı.</summary>
