@@ -138,27 +138,27 @@ public static class CtDemo
         }, kaydet: S);
 
         // ── atık hareketleri: en çoğu Kestel'de (tehlikeli üretim ve UATF'li çıkış) ──
-        void Atik(long tesis, int gun, string tur, string kod, decimal miktar, string birim = "kg", string? uatf = null, string? alici = null, string? tarih = null) =>
+        void Atik(long tesis, string tarih, string tur, string kod, decimal miktar, string birim = "kg", string? uatf = null, string? alici = null) =>
             app.Kaydet("atik_hareket", new Kayit
             {
-                ["tesis_id"] = tesis, ["tarih"] = tarih ?? Ct.GunEkle(bugun, gun), ["hareket_turu"] = tur, ["atik_kodu"] = kod,
+                ["tesis_id"] = tesis, ["tarih"] = tarih, ["hareket_turu"] = tur, ["atik_kodu"] = kod,
                 ["miktar"] = miktar, ["birim"] = birim, ["uatf_no"] = uatf, ["alici_tesis"] = alici
             }, kaydet: S);
         // Geçen yılın hareketleri: yıllık atık beyanı (ATK-BEYAN) önceki yılı bildirir.
         string gy = (Saat.Bugun.Year - 1).ToString(Ct.Inv);
-        Atik(kestel, 0, "devir", "15-01-10", 60, tarih: gy + "-01-01");
-        Atik(kestel, 0, "uretim", "15-01-10", 540, tarih: gy + "-05-20");
-        Atik(kestel, 0, "uretim", "15-01-01", 2.4m, "ton", tarih: gy + "-07-15");
-        Atik(kestel, 0, "cikis", "15-01-10", 600, uatf: "UATF-" + gy[2..] + "-0031552", alici: "Bursa Lisanslı Atık Bertaraf A.Ş.", tarih: gy + "-09-02");
-        Atik(kestel, 0, "cikis", "15-01-01", 2.4m, "ton", alici: "Kestel Geri Dönüşüm Ltd.", tarih: gy + "-10-11");
-        Atik(kestel, -75, "uretim", "15-01-10", 320);
-        Atik(kestel, -60, "uretim", "13-02-05", 180);
-        Atik(kestel, -45, "uretim", "15-01-01", 1.2m, "ton");
-        Atik(kestel, -30, "uretim", "15-01-10", 210);
-        Atik(kestel, -20, "cikis", "15-01-10", 320, uatf: "UATF-16-0045871", alici: "Bursa Lisanslı Atık Bertaraf A.Ş.");
-        Atik(kestel, -15, "cikis", "15-01-01", 1.2m, "ton", alici: "Kestel Geri Dönüşüm Ltd.");
-        Atik(nilufer, -40, "uretim", "08-01-11", 90);
-        Atik(inegol, -25, "uretim", "19-08-14", 2.5m, "ton");
+        Atik(kestel, gy + "-01-01", "devir", "15-01-10", 60);
+        Atik(kestel, gy + "-05-20", "uretim", "15-01-10", 540);
+        Atik(kestel, gy + "-07-15", "uretim", "15-01-01", 2.4m, "ton");
+        Atik(kestel, gy + "-09-02", "cikis", "15-01-10", 600, uatf: "UATF-" + gy[2..] + "-0031552", alici: "Bursa Lisanslı Atık Bertaraf A.Ş.");
+        Atik(kestel, gy + "-10-11", "cikis", "15-01-01", 2.4m, "ton", alici: "Kestel Geri Dönüşüm Ltd.");
+        Atik(kestel, Ct.GunEkle(bugun, -75), "uretim", "15-01-10", 320);
+        Atik(kestel, Ct.GunEkle(bugun, -60), "uretim", "13-02-05", 180);
+        Atik(kestel, Ct.GunEkle(bugun, -45), "uretim", "15-01-01", 1.2m, "ton");
+        Atik(kestel, Ct.GunEkle(bugun, -30), "uretim", "15-01-10", 210);
+        Atik(kestel, Ct.GunEkle(bugun, -20), "cikis", "15-01-10", 320, uatf: "UATF-16-0045871", alici: "Bursa Lisanslı Atık Bertaraf A.Ş.");
+        Atik(kestel, Ct.GunEkle(bugun, -15), "cikis", "15-01-01", 1.2m, "ton", alici: "Kestel Geri Dönüşüm Ltd.");
+        Atik(nilufer, Ct.GunEkle(bugun, -40), "uretim", "08-01-11", 90);
+        Atik(inegol, Ct.GunEkle(bugun, -25), "uretim", "19-08-14", 2.5m, "ton");
 
         // ── resmî belgeler: izin ve 30 gün içinde süresi dolan zorunlu belge ──
         app.Kaydet("belge", new Kayit

@@ -1,13 +1,12 @@
 using CY.Veri;
 using Xunit;
+using static CevreTerminPro.Tests.Ortak;
 
 namespace CevreTerminPro.Tests;
 
 /// <summary>Yıllık atık beyanı taslağının rakamları (CtRaporlar.AtikBeyanHesapla).</summary>
 public class AtikBeyanTestleri
 {
-    static readonly KaydetSecenek S = KaydetSecenek.SessizSecenek;
-
     static long Tesis(Uygulama app, string ad)
     {
         var firma = app.Kaydet("musteri_firma", new Kayit { ["unvan"] = ad + " A.Ş." }, kaydet: S);

@@ -2,14 +2,13 @@ using System.IO;
 using System.Text;
 using CY.Veri;
 using Xunit;
+using static CevreTerminPro.Tests.Ortak;
 
 namespace CevreTerminPro.Tests;
 
 /// <summary>e-Fatura aktarım dosyası: toplu tahakkuk sayfasının EFaturaDosyasi'ndan DisaAktar.Tablo'ya.</summary>
 public class DisaAktarTestleri
 {
-    static readonly KaydetSecenek S = KaydetSecenek.SessizSecenek;
-
     static long Firma(Uygulama app, string unvan, string? muhasebe, string yetkili) => app.Kaydet("musteri_firma", new Kayit
     {
         ["unvan"] = unvan, ["vkn_tckn"] = "1234567890", ["vergi_dairesi"] = "Osmangazi", ["adres"] = "OSB 5. Cad. No:7\nKestel",

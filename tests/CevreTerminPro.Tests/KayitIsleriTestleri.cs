@@ -1,15 +1,13 @@
 using CevreTerminPro;
 using CY.Veri;
 using Xunit;
+using static CevreTerminPro.Tests.Ortak;
 
 namespace CevreTerminPro.Tests;
 
 /// <summary>Kayıt işleri (issue 3, işler 3–9 ve 11): sözleşme, personel, belge, uygunsuzluk, silme, tahsilat, uyum puanı, yıllık artış.</summary>
 public class KayitIsleriTestleri
 {
-    static readonly KaydetSecenek S = KaydetSecenek.SessizSecenek;
-    static string Gun(int n) => Ct.GunEkle(Ct.Bugun(), n);
-
     static long Tesis(Uygulama app, Kayit? ek = null)
     {
         long firma = app.Kaydet("musteri_firma", new Kayit { ["unvan"] = "Test Kimya A.Ş.", ["odeme_vadesi_gun"] = 15 }, kaydet: S);
@@ -18,8 +16,6 @@ public class KayitIsleriTestleri
 
     static long Personel(Uygulama app, string ad, decimal azami) =>
         app.Kaydet("personel", new Kayit { ["ad_soyad"] = ad, ["azami_kapasite_puani"] = azami }, kaydet: S);
-
-    static long Kullanici(Uygulama app, string rol) => app.Kaydet("kullanici", new Kayit { ["ad"] = "K " + rol, ["rol"] = rol }, kaydet: S);
 
     static Kayit Sozlesme(long tesis, long? gorevli) => new()
     {

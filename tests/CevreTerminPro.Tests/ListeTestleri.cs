@@ -1,14 +1,12 @@
 using CY.Veri;
 using Xunit;
+using static CevreTerminPro.Tests.Ortak;
 
 namespace CevreTerminPro.Tests;
 
 /// <summary>Liste satırları (renk, sanal alan, rol süzgeci), termin tarihleri ve şablon tohumlaması; WPF listesinin kullandığı satır kurucusuyla.</summary>
 public class ListeTestleri
 {
-    static readonly KaydetSecenek S = KaydetSecenek.SessizSecenek;
-
-    static string Gun(int n) => Ct.GunEkle(Ct.Bugun(), n);
     static long Kaydet(Uygulama app, string varlik, Kayit k, List<Kayit>? kalemler = null) => app.Kaydet(varlik, k, null, kalemler, S);
     static long Firma(Uygulama app, Kayit? ek = null) => Kaydet(app, "musteri_firma", new Kayit { ["unvan"] = "Firma", ["aktif"] = 1 }.Birlestir(ek));
     static long Tesis(Uygulama app, long firma, Kayit? ek = null) => Kaydet(app, "tesis", new Kayit
@@ -19,7 +17,6 @@ public class ListeTestleri
     {
         ["tesis_id"] = tesis, ["sablon_id"] = Ct.SablonKod(app, kod).Id, ["baslik"] = kod, ["donem"] = donem, ["son_tarih"] = son, ["durum"] = "acik",
     }.Birlestir(ek));
-    static long Kullanici(Uygulama app, string rol) => Kaydet(app, "kullanici", new Kayit { ["ad"] = rol, ["rol"] = rol });
 
     /// <summary>Satır kurucusunun verdiği satırlar, id'ye göre.</summary>
     static Dictionary<long, ListeSatiri> Satirlar(Uygulama app, string varlik) => app.ListeSatirlari(varlik).ToDictionary(s => s.Kayit.Id);

@@ -22,3 +22,11 @@ public sealed class TestVeritabani : IDisposable
         try { Directory.Delete(_klasor, true); } catch (IOException) { }
     }
 }
+
+/// <summary>Testlerin ortak kayıt yardımcıları.</summary>
+internal static class Ortak
+{
+    internal static readonly KaydetSecenek S = KaydetSecenek.SessizSecenek;
+    internal static string Gun(int n) => Ct.GunEkle(Ct.Bugun(), n);
+    internal static long Kullanici(Uygulama app, string rol) => app.Kaydet("kullanici", new Kayit { ["ad"] = rol, ["rol"] = rol }, kaydet: S);
+}
