@@ -94,11 +94,9 @@ namespace CevreTerminPro
                 long gecen = giris.HasValue ? (long)System.Math.Round((suAn - giris.Value).TotalMinutes, System.MidpointRounding.AwayFromZero) : 0;
                 bool konumu = !Cevir.NullVeyaBos(acik["tesise_uzaklik_m"]);
                 var konumRoz = konumu ? Ui.Rozet("Tesise " + Tr.SayiBicim(acik["tesise_uzaklik_m"], 0) + " m", acik.Bool("konum_uygun") ? "yesil" : "kirmizi") : Ui.Rozet("Konum alınamadı", "sari");
-                // Substring(11, 5) takes the hour and minute from a "yyyy-MM-dd HH:mm…" timestamp.
-                // A shorter stored value throws here.
                 var bilgi = Ui.Dikey(6,
                     Ui.Yazi(tesis?.Metin("tesis_adi") ?? string.Empty, false, 15, true, true),
-                    Ui.Yatay(8, Ui.Yazi("Giriş " + acik.Metin("giris_zamani").Substring(11, 5) + " · " + gecen.ToString(Inv) + " dk", false, 13), konumRoz));
+                    Ui.Yatay(8, Ui.Yazi("Giriş " + (giris.HasValue ? giris.Value.ToString("HH:mm", Inv) : "—") + " · " + gecen.ToString(Inv) + " dk", false, 13), konumRoz));
                 ust.Children.Add(Ui.Kart(bilgi, "Sahadasınız"));
 
                 // Kontrol listesi

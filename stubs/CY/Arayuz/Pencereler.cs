@@ -90,7 +90,7 @@ internal static class Pencereler
         var ana = AnaPenceresi();
         var etiket = etiketler.GetValueOrDefault(ad, ad);
         SayfaBaglami? b = null;
-        void Goster() => ana.Goster(etiket, () => ciz(app, b!));
+        void Goster() => ana.Goster(etiket, () => ciz(app, b!), ekran: true);
         b = new SayfaBaglami(app, ad, parametreler, Goster);
         Goster();
     }
@@ -275,6 +275,7 @@ internal sealed class AnaPencere : Window
     readonly DispatcherTimer _sure = new() { Interval = TimeSpan.FromSeconds(6) };
     Action? _yenile;
     string? _listeVarlik;
+    bool _ekran;
 
     internal AnaPencere(Uygulama app, string firma)
     {
@@ -290,7 +291,8 @@ internal sealed class AnaPencere : Window
 
         var menu = new Menu { Padding = new Thickness(6, 3, 6, 3) };
         menu.Items.Add(Oge("Pano", Pano));
-        menu.Items.Add(Oge("Kayıtlar", null, app.Sema.Varliklar.Values.Select(v => Oge(v.Etiket, () => Gezgin.Liste(v.Ad)))));
+        menu.Items.Add(Oge("Kayıtlar", null, app.Sema.Varliklar.Values
+            .Where(v => !app.Sema.Varliklar.Values.Any(u => u.KalemVarlik == v.Ad)).Select(v => Oge(v.Etiket, () => Gezgin.Liste(v.Ad)))));
         menu.Items.Add(Oge("Sayfalar", null, app.Davranis.Sayfalar.Keys.Select(ad => Oge(app.Sema.Sayfalar.GetValueOrDefault(ad, ad), () => Gezgin.Sayfa(ad)))));
         menu.Items.Add(Oge("Raporlar", null, app.Davranis.Raporlar.Keys.Select(ad => Oge(app.Sema.Raporlar.GetValueOrDefault(ad, ad), () => Gezgin.Rapor(ad)))));
         menu.Items.Add(Oge("Ayarlar", null, new[] { Oge("Program ayarları", Ayarlar), Oge("Doğrulama testleri", Testler) }));
@@ -328,10 +330,11 @@ internal sealed class AnaPencere : Window
     }
 
     /// <summary>İçeriği üretir ve gösterir; SayfaIcerigi başlığı, alt başlığı ve düğmeleri taşır. Liste kendisi kaydırır.</summary>
-    internal void Goster(string baslik, Func<object?> uret, string? listeVarlik = null)
+    internal void Goster(string baslik, Func<object?> uret, string? listeVarlik = null, bool ekran = false)
     {
-        _yenile = () => Goster(baslik, uret, listeVarlik);
+        _yenile = () => Goster(baslik, uret, listeVarlik, ekran);
         _listeVarlik = listeVarlik;
+        _ekran = ekran;
         object? sonuc;
         try { sonuc = uret(); }
         catch (Exception e) { sonuc = Ui.Uyari(e is Hata ? e.Message : e.GetType().Name + ": " + e.Message, "hata"); }
@@ -363,10 +366,11 @@ internal sealed class AnaPencere : Window
         if (b.Tur != "hata") _sure.Start();
     }
 
-    /// <summary>Açık liste, kendi varlığındaki değişiklikte yenilenir (başka iş parçacığındaki test kayıtları sayılmaz).</summary>
+    /// <summary>Açık liste kendi varlığındaki, açık sayfa ya da rapor her değişiklikte parametreleriyle yenilenir
+    /// (başka iş parçacığındaki test kayıtları sayılmaz).</summary>
     void Degisti(string varlik, long id)
     {
-        if (Dispatcher.CheckAccess() && varlik == _listeVarlik) _yenile?.Invoke();
+        if (Dispatcher.CheckAccess() && (varlik == _listeVarlik || _ekran)) _yenile?.Invoke();
     }
 
     void Pano() => Goster("Pano", () => new SayfaIcerigi(Ui.Dikey(16, _app.Davranis.PanoKartlari.Select(Kart).ToArray()), "Pano")
