@@ -305,36 +305,25 @@ public static class CtRaporlar
     {
         var bas = yil.ToString("0000", Inv) + "-01-01";
         var bit = yil.ToString("0000", Inv) + "-12-31";
-        var kg = new Dictionary<string, Dictionary<string, decimal>>();
         // Amounts are read from miktar_kg, which AtikOnce fills with the unit converted to kg.
-        foreach (var r in app.Db.Satirlar(
+        var kodlar = app.Db.Satirlar(
             "SELECT `atik_kodu`, `hareket_turu`, COALESCE(SUM(`miktar_kg`),0) AS `kg` FROM `atik_hareket` " +
-            "WHERE `tesis_id` = ? AND `tarih` >= ? AND `tarih` <= ? GROUP BY `atik_kodu`, `hareket_turu`", tesisId, bas, bit))
-        {
-            var kod = r.Metin("atik_kodu");
-            if (!kg.TryGetValue(kod, out var d)) kg[kod] = d = new Dictionary<string, decimal>();
-            d[r.Metin("hareket_turu")] = r.Ondalik("kg");
-        }
-        var kodlar = kg.OrderBy(x => x.Key, StringComparer.Ordinal)
-            .Select(x => new AtikBeyanKodu(x.Key, Al(x.Value, "devir"), Al(x.Value, "uretim"), Al(x.Value, "cikis"))).ToList();
-        var alicilar = new List<AtikBeyanAlici>();
+            "WHERE `tesis_id` = ? AND `tarih` >= ? AND `tarih` <= ? GROUP BY `atik_kodu`, `hareket_turu`", tesisId, bas, bit)
+            .GroupBy(r => r.Metin("atik_kodu")).OrderBy(g => g.Key, StringComparer.Ordinal)
+            .Select(g =>
+            {
+                decimal Kg(string tur) => g.Where(r => r.Metin("hareket_turu") == tur).Sum(r => r.Ondalik("kg"));
+                return new AtikBeyanKodu(g.Key, Kg("devir"), Kg("uretim"), Kg("cikis"));
+            }).ToList();
         // Receivers are listed in the order of their first shipment in the year.
-        foreach (var r in app.Db.Satirlar(
+        var alicilar = app.Db.Satirlar(
             "SELECT `alici_tesis`, `uatf_no`, `miktar_kg` FROM `atik_hareket` WHERE `tesis_id` = ? AND `hareket_turu` = ? " +
-            "AND `tarih` >= ? AND `tarih` <= ? ORDER BY `tarih` ASC, `id` ASC", tesisId, "cikis", bas, bit))
-        {
-            var ad = r.Metin("alici_tesis").Trim();
-            var i = alicilar.FindIndex(a => a.Alici == ad);
-            var a = i >= 0 ? alicilar[i] : new AtikBeyanAlici(ad, 0, 0m, new List<string>());
-            var uatf = r.Metin("uatf_no").Trim();
-            if (uatf.Length > 0 && !a.Uatf.Contains(uatf)) a.Uatf.Add(uatf);
-            a = a with { Gonderim = a.Gonderim + 1, Kg = a.Kg + r.Ondalik("miktar_kg") };
-            if (i >= 0) alicilar[i] = a; else alicilar.Add(a);
-        }
+            "AND `tarih` >= ? AND `tarih` <= ? ORDER BY `tarih` ASC, `id` ASC", tesisId, "cikis", bas, bit)
+            .GroupBy(r => r.Metin("alici_tesis").Trim())
+            .Select(g => new AtikBeyanAlici(g.Key, g.Count(), g.Sum(r => r.Ondalik("miktar_kg")),
+                g.Select(r => r.Metin("uatf_no").Trim()).Where(u => u.Length > 0).Distinct().ToList())).ToList();
         return new AtikBeyanOzeti(kodlar, alicilar);
     }
-
-    static decimal Al(Dictionary<string, decimal> s, string k) => s.TryGetValue(k, out var v) ? v : 0m;
 
     public static object AtikBeyan(Uygulama app, SayfaBaglami b)
     {
