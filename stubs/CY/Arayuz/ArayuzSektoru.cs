@@ -39,14 +39,13 @@ public sealed class SayfaBaglami
 {
     readonly Action _yenile;
     public Uygulama App { get; }
-    public string Ad { get; }
     public Dictionary<string, object?> Parametreler { get; }
     public string? Varlik { get; init; }
     public long? Id { get; init; }
 
-    public SayfaBaglami(Uygulama app, string ad, object? parametreler, Action yenile)
+    public SayfaBaglami(Uygulama app, object? parametreler, Action yenile)
     {
-        App = app; Ad = ad; _yenile = yenile;
+        App = app; _yenile = yenile;
         Parametreler = Ozellikler(parametreler);
     }
 

@@ -23,9 +23,11 @@ public static class DisaAktar
     }
 
     /// <summary>Hücre olduğu gibi yazılır; ayraç, tırnak ya da satır sonu içeriyorsa tırnağa alınır, tırnaklar ikilenir.</summary>
+    static readonly char[] Ozel = { ';', '"', '\r', '\n' };
+
     static string Hucre(object? deger)
     {
         var m = Cevir.Metin(deger);
-        return m.IndexOfAny(new[] { ';', '"', '\r', '\n' }) < 0 ? m : "\"" + m.Replace("\"", "\"\"") + "\"";
+        return m.IndexOfAny(Ozel) < 0 ? m : "\"" + m.Replace("\"", "\"\"") + "\"";
     }
 }

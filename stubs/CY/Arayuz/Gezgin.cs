@@ -67,11 +67,12 @@ public static class Baslat
         var firma = sektor.DemoFirmaAdi ?? IlkFirma(sektor.Marka);
         if (firma == null) { Console.Error.WriteLine("Açılacak firma yok; önce programı açıp bir firma kurun."); return 2; }
         var app = FirmaAc(sektor, firma, sektor.DemoFirmaAdi != null);
-        var senaryo = sektor.EkranSenaryolari(app).FirstOrDefault(s => s.Ad == args[i + 1]);
+        var senaryolar = sektor.EkranSenaryolari(app).ToList();
+        var senaryo = senaryolar.FirstOrDefault(s => s.Ad == args[i + 1]);
         if (senaryo == null)
         {
             Console.Error.WriteLine("Ekran senaryosu yok: " + args[i + 1] + ". Olanlar: "
-                + string.Join(", ", sektor.EkranSenaryolari(app).Select(s => s.Ad)));
+                + string.Join(", ", senaryolar.Select(s => s.Ad)));
             app.Dispose();
             return 2;
         }

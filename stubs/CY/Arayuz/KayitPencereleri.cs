@@ -24,6 +24,10 @@ internal sealed class KayitPenceresi : Window
         if (w.Ciz()) w.Show();
     }
 
+    /// <summary>Kalem varlığının gösterilen ve düzenlenen alanları: sanal alanlar ve başlığa bağ alanı dışında.</summary>
+    internal static List<AlanTanim> KalemAlanlari(Uygulama app, VarlikTanim v) =>
+        app.Varlik(v.KalemVarlik!).Alanlar.Values.Where(a => !a.Sanal && a.Ad != v.KalemBag).ToList();
+
     KayitPenceresi(Uygulama app, string varlik, long id)
     {
         (_app, _varlik, _id) = (app, varlik, id);
@@ -56,7 +60,7 @@ internal sealed class KayitPenceresi : Window
         var govde = Ui.Dikey(16, Ui.Yazi(Title, false, 20, true), hata == null ? null : Ui.Uyari(hata, "hata"), dugmeler, Ui.Kart(Ui.Form(alanlar.ToArray())));
         if (v.KalemVarlik is { } kv)
         {
-            var kalemAlanlari = _app.Varlik(kv).Alanlar.Values.Where(a => !a.Sanal && a.Ad != v.KalemBag).ToList();
+            var kalemAlanlari = KalemAlanlari(_app, v);
             govde.Children.Add(Ui.Kart(Ui.Tablo(kalemAlanlari.Select(a => new TabloSutunu(a.Etiket)),
                 _app.Kalemler(_varlik, _id).Select(x => kalemAlanlari.Select(a => (object?)_app.Goster(kv, a.Ad, x[a.Ad]))),
                 sikisik: true), _app.Varlik(kv).Etiket));
@@ -166,7 +170,7 @@ internal sealed class DuzenlePenceresi : Window
             }
             case "tarih":
             {
-                var t = Ui.Tarih(z ? e + " *" : e, Cevir.Tarih(d));
+                var t = Ui.Tarih(e, Cevir.Tarih(d), z);
                 return (t, () => t.Deger?.ToString("yyyy-MM-dd", Inv));
             }
             case "tarihsaat":
@@ -217,7 +221,7 @@ internal sealed class DuzenlePenceresi : Window
     List<SecimOgesi> Secenekler(AlanTanim a, object? d)
     {
         var liste = a.Tip == "iliski" && a.Iliski != null
-            ? _app.Listele(a.Iliski).Select(k => new SecimOgesi(k.Id.ToString(Inv), _app.GorunumAdi(a.Iliski, k.Id)))
+            ? _app.Listele(a.Iliski).Select(k => new SecimOgesi(k.Id.ToString(Inv), _app.GorunumAdi(a.Iliski, k)))
                 .OrderBy(o => o.Ad, StringComparer.CurrentCulture).ToList()
             : (a.Secenekler ?? new()).Select(x => new SecimOgesi(x.Key, x.Value)).ToList();
         var deger = a.Tip == "iliski" ? (Cevir.Bos(d) ? "" : Cevir.Tam(d).ToString(Inv)) : Cevir.Metin(d);
@@ -228,8 +232,7 @@ internal sealed class DuzenlePenceresi : Window
     /// <summary>Kalem satırları tablosu: bağ alanı dışındaki alanlar; seçim ve ilişki açılır liste, evet/hayır onay kutusu.</summary>
     DataGrid KalemTablosu(VarlikTanim v, string kv)
     {
-        var kvTanim = _app.Varlik(kv);
-        _kalemAlanlari = kvTanim.Alanlar.Values.Where(a => !a.Sanal && a.Ad != v.KalemBag).ToList();
+        _kalemAlanlari = KayitPenceresi.KalemAlanlari(_app, v);
         _kalemler = new DataTable();
         foreach (var a in _kalemAlanlari)
         {

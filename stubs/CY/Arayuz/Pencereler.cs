@@ -91,7 +91,7 @@ internal static class Pencereler
         var etiket = etiketler.GetValueOrDefault(ad, ad);
         SayfaBaglami? b = null;
         void Goster() => ana.Goster(etiket, () => ciz(app, b!), ekran: true);
-        b = new SayfaBaglami(app, ad, parametreler, Goster);
+        b = new SayfaBaglami(app, parametreler, Goster);
         Goster();
     }
 
@@ -404,7 +404,7 @@ internal sealed class AnaPencere : Window
     void Testler() => Goster("Doğrulama testleri", () =>
     {
         var sektor = _app.Sektor;
-        var adlar = TestKosucu.Adlar(sektor);
+        var adlar = _app.Davranis.Testler.Select(t => t.Ad).ToList();
         var sonuc = new ContentControl();
         Button? dugme = null;
         async void Calistir()

@@ -116,13 +116,8 @@ public static class Ui
         metin.Margin = new Thickness(12, 0, 0, 0);
         DockPanel.SetDock(daire, Dock.Left);
 
-        var kart = new Border
-        {
-            CornerRadius = new CornerRadius(10), BorderThickness = new Thickness(1), Padding = new Thickness(14),
-            Child = new DockPanel { Children = { daire, metin } },
-        };
-        kart.SetResourceReference(Border.BackgroundProperty, "CardBrush");
-        kart.SetResourceReference(Border.BorderBrushProperty, "LineBrush");
+        var kart = Kart(new DockPanel { Children = { daire, metin } });
+        kart.Padding = new Thickness(14);
         return kart;
     }
 
@@ -281,7 +276,7 @@ public static class Ui
         bool zorunlu = false, decimal? enAz = null, decimal? varsayilan = null) =>
         new(etiket, deger, ondalik, birim, ipucu, zorunlu, enAz, varsayilan);
 
-    public static TarihAlani Tarih(string? etiket, DateTime? deger = null) => new(etiket, deger);
+    public static TarihAlani Tarih(string? etiket, DateTime? deger = null, bool zorunlu = false) => new(etiket, deger, zorunlu);
 
     public static SecimAlani Secim(string? etiket, IEnumerable<SecimOgesi> ogeler, string? secili = null, string? yerTutucu = null, bool zorunlu = false) =>
         new(etiket, ogeler, secili, yerTutucu, zorunlu);

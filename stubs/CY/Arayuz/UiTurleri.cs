@@ -168,10 +168,13 @@ public sealed class TabloGorunumu : Border
             });
         var dolgu = new Thickness(8, sikisik ? 4 : 8, 8, sikisik ? 4 : 8);
 
-        void Satir(int r, IReadOnlyList<object?> hucreler, Thickness cizgi, bool baslik, bool kalin)
+        // Başlık ve veri satırlarının altında, toplam satırının (kalın) üstünde çizgi; tıklanan veri satırında el imleci.
+        void Satir(IReadOnlyList<object?> hucreler, bool baslik, bool kalin)
         {
+            int r = izgara.RowDefinitions.Count;
+            var imlec = satir is not null && !baslik && !kalin ? Cursors.Hand : null;
             izgara.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            var zemin = new Border { Background = Brushes.Transparent, BorderThickness = cizgi };
+            var zemin = new Border { Background = Brushes.Transparent, BorderThickness = kalin ? new Thickness(0, 1, 0, 0) : new Thickness(0, 0, 0, 1), Cursor = imlec };
             zemin.SetResourceReference(BorderBrushProperty, "LineBrush");
             Grid.SetRow(zemin, r);
             Grid.SetColumnSpan(zemin, Math.Max(1, sutunlar.Count));
@@ -188,7 +191,7 @@ public sealed class TabloGorunumu : Border
                 }
                 var kap = new Border
                 {
-                    Padding = dolgu,
+                    Padding = dolgu, Cursor = imlec,
                     Child = s.HucredeYatayKaydirma && !s.Sar && !baslik ? new YatayKaydirici { Content = oge } : oge,
                 };
                 Grid.SetRow(kap, r);
@@ -197,8 +200,8 @@ public sealed class TabloGorunumu : Border
             }
         }
 
-        Satir(0, sutunlar.Select(s => (object?)s.Baslik).ToList(), new Thickness(0, 0, 0, 1), true, false);
-        for (int i = 0; i < satirlar.Count; i++) Satir(i + 1, satirlar[i], new Thickness(0, 0, 0, 1), false, false);
+        Satir(sutunlar.Select(s => (object?)s.Baslik).ToList(), true, false);
+        foreach (var s in satirlar) Satir(s, false, false);
         if (satirlar.Count == 0)
         {
             izgara.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -209,12 +212,10 @@ public sealed class TabloGorunumu : Border
             Grid.SetColumnSpan(yazi, Math.Max(1, sutunlar.Count));
             izgara.Children.Add(yazi);
         }
-        if (son is not null) Satir(izgara.RowDefinitions.Count, son, new Thickness(0, 1, 0, 0), false, true);
+        if (son is not null) Satir(son, false, true);
 
         if (satir is not null && satirlar.Count > 0)
         {
-            foreach (FrameworkElement c in izgara.Children)
-                if (Grid.GetRow(c) is var r && r >= 1 && r <= satirlar.Count) c.Cursor = Cursors.Hand;
             // Rozet, düğme ve bağlantılar olayı kendileri işler (Handled); kalan tıklamalar satırı açar.
             izgara.MouseLeftButtonUp += (_, e) =>
             {
@@ -326,9 +327,9 @@ public sealed class TarihAlani : StackPanel
     readonly DatePicker secici;
     public DateTime? Deger => secici.SelectedDate;
 
-    internal TarihAlani(string? etiket, DateTime? deger)
+    internal TarihAlani(string? etiket, DateTime? deger, bool zorunlu)
     {
-        Ui.EtiketEkle(this, etiket, false);
+        Ui.EtiketEkle(this, etiket, zorunlu);
         secici = new DatePicker { SelectedDate = deger, SelectedDateFormat = DatePickerFormat.Short };
         Children.Add(secici);
     }

@@ -58,9 +58,9 @@ public sealed class BelgeYazici
     public const double VarsayilanPunto = 10;
     private readonly StringBuilder _g = new();
 
-    public BelgeYazici(string baslik = "Belge") => Baslik = baslik;
+    public BelgeYazici(string baslik) => Baslik = baslik;
 
-    public string Baslik { get; set; }
+    public string Baslik { get; }
     /// <summary>Landscape page (<c>@page { size: A4 landscape }</c>).</summary>
     public bool Yatay { get; set; }
 
@@ -168,8 +168,6 @@ public sealed class BelgeYazici
         + ".imzalar { margin-top: 24px }\n.imzalar td { text-align: center; vertical-align: top; padding: 0 12px }\n"
         + ".rol { font-weight: bold }\n.no { font-size: 8.5pt }\n.cizgi { border-top: 1px solid #000; margin-top: 36px; font-size: 8.5pt }\n"
         + "</style>\n</head>\n<body>\n" + _g + "</body>\n</html>\n";
-
-    public override string ToString() => Html();
 }
 
 /// <summary>Shared document helpers.</summary>
@@ -186,10 +184,9 @@ public static class BelgeServisi
     public static string Olustur(Uygulama app, string varlik, long id, string belge)
     {
         var kayit = app.Bul(varlik, id) ?? throw new Hata("Kayıt bulunamadı.");
-        if (!Sunulur(app, varlik, kayit, belge) || !app.Davranis.BelgeYazicilar.TryGetValue(belge, out var yaz))
-            throw new Hata("Bu kayıt için \"" + belge + "\" belgesi yazdırılamaz.");
+        if (!Sunulur(app, varlik, kayit, belge)) throw new Hata("Bu kayıt için \"" + belge + "\" belgesi yazdırılamaz.");
         var b = new BelgeYazici(app.Varlik(varlik).Belgeler[belge] + " — " + app.GorunumAdi(varlik, id));
-        yaz(b, kayit, app);
+        app.Davranis.BelgeYazicilar[belge](b, kayit, app);
         return b.Html();
     }
 

@@ -45,7 +45,7 @@ public sealed class Db : IDisposable
         null or DBNull => DBNull.Value,
         decimal d => (double)d,
         bool b => b ? 1L : 0L,
-        DateTime t => t.TimeOfDay == TimeSpan.Zero ? t.ToString("yyyy-MM-dd", Inv) : t.ToString("yyyy-MM-dd HH:mm:ss", Inv),
+        DateTime t => CY.Veri.Cevir.Metin(t),
         int i => (long)i,
         _ => v,
     };

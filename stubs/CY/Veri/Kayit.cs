@@ -167,6 +167,6 @@ public class Kosul : IEnumerable<KeyValuePair<string?, object?>>
         if (v is not string s || !s.StartsWith(':')) return v;
         if (s == ":bugun") return Tr.Bugun();
         var m = System.Text.RegularExpressions.Regex.Match(s, @"^:([+-]\d+)gun$");
-        return m.Success ? Saat.Bugun.AddDays(int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : v;
+        return m.Success ? Tr.TarihEkle(Tr.Bugun(), int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture), "day") : v;
     }
 }

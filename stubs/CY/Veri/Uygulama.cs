@@ -144,13 +144,18 @@ public sealed class Uygulama : IDisposable
     }
 
     /// <summary>Tek kaydı liste satırı gibi hazırlar: sanal alanlar ve renk.</summary>
-    public Func<Kayit, ListeSatiri> SatirHazirla(string varlik) => k =>
+    public Func<Kayit, ListeSatiri> SatirHazirla(string varlik)
     {
-        foreach (var (alan, hesap) in Davranis.Sanallar(varlik)) k[alan] = hesap(k, this);
-        string? renk = null;
-        foreach (var r in Davranis.SatirRenkleri(varlik)) renk = r(k, this) ?? renk;
-        return new ListeSatiri(k, renk);
-    };
+        var sanallar = Davranis.Sanallar(varlik);
+        var renkler = Davranis.SatirRenkleri(varlik);
+        return k =>
+        {
+            foreach (var (alan, hesap) in sanallar) k[alan] = hesap(k, this);
+            string? renk = null;
+            foreach (var r in renkler) renk = r(k, this) ?? renk;
+            return new ListeSatiri(k, renk);
+        };
+    }
 
     // ── kaydetme ──
 
@@ -192,8 +197,12 @@ public sealed class Uygulama : IDisposable
             }
             Hesapla(v, kid);
 
-            var son = Bul(varlik, kid)!;
-            foreach (var sonra in Davranis.Sonrakiler(varlik)) sonra(son, eski, this, kalemListe);
+            var sonrakiler = Davranis.Sonrakiler(varlik);
+            if (sonrakiler.Count > 0)
+            {
+                var son = Bul(varlik, kid)!;
+                foreach (var sonra in sonrakiler) sonra(son, eski, this, kalemListe);
+            }
             sonuc = kid;
         });
         if (!kaydet.Sessiz)
@@ -310,14 +319,15 @@ public sealed class Uygulama : IDisposable
     }
 
     /// <summary>Kaydın şemadaki görünüm alanı.</summary>
-    public string GorunumAdi(string varlik, long id)
+    public string GorunumAdi(string varlik, long id) =>
+        id == 0 ? "" : Bul(varlik, id) is { } k ? GorunumAdi(varlik, k) : "#" + id.ToString(Inv);
+
+    /// <summary>Elde olan kaydın görünüm adı; kaydı yeniden okumaz.</summary>
+    public string GorunumAdi(string varlik, Kayit k)
     {
-        if (id == 0) return "";
         var v = Varlik(varlik);
-        var k = Bul(varlik, id);
-        if (k == null) return "#" + id.ToString(Inv);
         var ad = v.Gorunum != null ? Goster(varlik, v.Gorunum, k[v.Gorunum]) : "";
-        return ad.Length > 0 ? ad : v.Etiket + " #" + id.ToString(Inv);
+        return ad.Length > 0 ? ad : v.Etiket + " #" + k.Id.ToString(Inv);
     }
 
     // ── sektör ayarları ──
