@@ -7,12 +7,6 @@ namespace CevreTerminPro.Tests;
 /// <summary>Yıllık atık beyanı taslağının rakamları (CtRaporlar.AtikBeyanHesapla).</summary>
 public class AtikBeyanTestleri
 {
-    static long Tesis(Uygulama app, string ad)
-    {
-        var firma = app.Kaydet("musteri_firma", new Kayit { ["unvan"] = ad + " A.Ş." }, kaydet: S);
-        return app.Kaydet("tesis", new Kayit { ["tesis_adi"] = ad, ["musteri_firma_id"] = firma, ["cil_kapsam"] = "ek2", ["tehlikeli_atik_uretir"] = 1 }, kaydet: S);
-    }
-
     static void Hareket(Uygulama app, long tesis, string tarih, string tur, string kod, decimal miktar, string birim = "kg", string? uatf = null, string? alici = null) =>
         app.Kaydet("atik_hareket", new Kayit
         {
@@ -25,8 +19,8 @@ public class AtikBeyanTestleri
     {
         using var db = new TestVeritabani();
         var app = db.App;
-        var t = Tesis(app, "Kestel Metal");
-        var baska = Tesis(app, "Gürsu Plastik");
+        var t = Tesis(app, new Kayit { ["tehlikeli_atik_uretir"] = 1 });
+        var baska = Tesis(app, new Kayit { ["tehlikeli_atik_uretir"] = 1 });
         // 2023: yalnız o yılın beyanına girer.
         Hareket(app, t, "2023-05-10", "uretim", "13-02-05", 500);
         Hareket(app, t, "2023-11-02", "cikis", "13-02-05", 300, uatf: "UATF-23-1", alici: "Eski Alıcı");

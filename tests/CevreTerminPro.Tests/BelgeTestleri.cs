@@ -3,22 +3,13 @@ using System.Text.RegularExpressions;
 using CY.Belge;
 using CY.Veri;
 using Xunit;
+using static CevreTerminPro.Tests.Ortak;
 
 namespace CevreTerminPro.Tests;
 
 /// <summary>Kayıtlı belge yazıcıları, Uygulama üzerinden kaydedilmiş kayıtlar için, programın çağrısıyla.</summary>
 public class BelgeTestleri
 {
-    static long Tesis(Uygulama app, string ad = "Test Tesisi")
-    {
-        var firma = app.Kaydet("musteri_firma", new Kayit { ["unvan"] = "Test Kimya A.Ş.", ["aktif"] = 1 });
-        return app.Kaydet("tesis", new Kayit
-        {
-            ["tesis_adi"] = ad, ["tesis_kodu"] = "TS9", ["musteri_firma_id"] = firma, ["cil_kapsam"] = "ek2",
-            ["izin_durumu"] = "cevre_izni", ["il"] = "Bursa", ["ilce"] = "Kestel", ["enlem"] = 40.1951m, ["boylam"] = 29.2263m, ["aktif"] = 1,
-        });
-    }
-
     /// <summary>Tesisin ~28 m yakınında girişli ziyaret; <paramref name="ek"/> üzerine yazılır.</summary>
     static long Ziyaret(Uygulama app, long tesis, string gun, string giris, string cikis, Kayit? ek = null, params Kayit[] kontrol) =>
         app.Kaydet("ziyaret", new Kayit
@@ -97,7 +88,7 @@ public class BelgeTestleri
     {
         using var db = new TestVeritabani();
         var app = db.App;
-        var tid = Tesis(app, "A*B <C> & D");
+        var tid = Tesis(app, new Kayit { ["tesis_adi"] = "A*B <C> & D" });
         // Tesisten uzak giriş; gerekçe iki satır ve işaret karakterleri içerir.
         var zid = Ziyaret(app, tid, Ct.GunEkle(Ct.Bugun(), -1), "09:00", "11:30", new Kayit
         {

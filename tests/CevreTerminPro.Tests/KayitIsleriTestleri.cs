@@ -8,12 +8,6 @@ namespace CevreTerminPro.Tests;
 /// <summary>Kayıt işleri (issue 3, işler 3–9 ve 11): sözleşme, personel, belge, uygunsuzluk, silme, tahsilat, uyum puanı, yıllık artış.</summary>
 public class KayitIsleriTestleri
 {
-    static long Tesis(Uygulama app, Kayit? ek = null)
-    {
-        long firma = app.Kaydet("musteri_firma", new Kayit { ["unvan"] = "Test Kimya A.Ş.", ["odeme_vadesi_gun"] = 15 }, kaydet: S);
-        return app.Kaydet("tesis", new Kayit { ["tesis_adi"] = "Test Tesisi", ["musteri_firma_id"] = firma, ["cil_kapsam"] = "ek2", ["izin_durumu"] = "cevre_izni" }.Birlestir(ek), kaydet: S);
-    }
-
     static long Personel(Uygulama app, string ad, decimal azami) =>
         app.Kaydet("personel", new Kayit { ["ad_soyad"] = ad, ["azami_kapasite_puani"] = azami }, kaydet: S);
 
