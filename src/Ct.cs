@@ -936,16 +936,16 @@ public static class Ct {
               tarih = GunEkle(bas, 30);
               ekNot = "İlk tarih varsayılan olarak bugün + 30 gün verildi; son ölçüm/yapılma tarihine göre teyit edin.";
             }
-            if (TerminEkle(app, s, tesis, tarih, tarih.Substring(0, 7), sorumlu, "", ekNot) != null) adet++;
+            if (TerminEkle(app, s, tesis, tarih, tarih, sorumlu, "", ekNot) != null) adet++;
             break; }
         case "tarihe_bagli": {
             object hdeges;
             DateTime? baz = Cevir.Tarih(tesis.TryGetValue(s.Metin("bagli_alan"), out hdeges) ? hdeges : null);
             if (baz == null) break;
             string tarih = GunEkle(GunMetni(baz.Value), (int)s.Tam("gun_farki"));
-            // The period is the base date's month, so a new base date gives a new period and is
-            // not blocked by the duplicate guard.
-            if (TerminEkle(app, s, tesis, tarih, GunMetni(baz.Value).Substring(0, 7), sorumlu, " (" + Tr.TarihBicim(baz.Value) + ")") != null) adet++;
+            // The period is the base date, so a new base date gives a new period and is not
+            // blocked by the duplicate guard.
+            if (TerminEkle(app, s, tesis, tarih, GunMetni(baz.Value), sorumlu, " (" + Tr.TarihBicim(baz.Value) + ")") != null) adet++;
             break; }
       }
     }
@@ -1031,7 +1031,7 @@ public static class Ct {
       int ay = (int)(periyotAy == 0 ? s.Tam("periyot_ay") != 0 ? s.Tam("periyot_ay") : 12 : periyotAy);
       string son = t.Metin("tamamlanma_tarihi");
       string sonra = AyEkle(son.Length > 0 ? son : Bugun(), ay);
-      TerminEkle(app, s, tesis, sonra, sonra.Substring(0, 7), sorumlu, "", "", t.Tam("periyot_ay") == 0 ? (long?)null : t.Tam("periyot_ay"));
+      TerminEkle(app, s, tesis, sonra, sonra, sorumlu, "", "", t.Tam("periyot_ay") == 0 ? (long?)null : t.Tam("periyot_ay"));
     } else if (s.Metin("periyot_tipi") == "aylik") {
       // Monthly deadlines top the 12-month plan back up; existing periods are skipped.
       PlanUret(app, tesis.Id, new[] { s.Id }, sorumlu);
@@ -1158,7 +1158,7 @@ public static class Ct {
       decimal sonuc = r.Ondalik("sonuc");
       int asim = 0;
       decimal? oran = null;
-      bool ustVar = !Cevir.NullVeyaBos(r["ust_sinir"]), altVar = !Cevir.NullVeyaBos(r["alt_sinir"]);
+      bool sonucVar = !Cevir.NullVeyaBos(r["sonuc"]), ustVar = sonucVar && !Cevir.NullVeyaBos(r["ust_sinir"]), altVar = sonucVar && !Cevir.NullVeyaBos(r["alt_sinir"]);
       decimal ust = r.Ondalik("ust_sinir"), alt = r.Ondalik("alt_sinir");
       // Exceedance is relative to the limit's magnitude; a zero limit counts as 100%. Example:
       // limit 50, result 65 gives 30.0%.
@@ -1168,7 +1168,7 @@ public static class Ct {
       app.Db.Guncelle("olcum_sonuc", new Kayit { { "asim", asim }, { "asim_orani", oran } }, r.Id);
       if (asim == 1) {
         enKotu = System.Math.Max(enKotu, oran ?? 0);
-        string aralik = ((altVar ? Tr.SayiKisa(alt, 4) + " – " : "≤ ") + (ustVar ? Tr.SayiKisa(ust, 4) : "")).Trim();
+        string aralik = altVar && !ustVar ? "≥ " + Tr.SayiKisa(alt, 4) : ((altVar ? Tr.SayiKisa(alt, 4) + " – " : "≤ ") + (ustVar ? Tr.SayiKisa(ust, 4) : "")).Trim();
         ihlaller.Add(Metin(r["parametre"]) + " " + Tr.SayiKisa(sonuc, 4) + " " + Metin(r["birim"]) + " (sınır " + aralik + ", %" + Tr.SayiKisa(oran, 4) + ")");
       }
     }
@@ -1204,7 +1204,7 @@ public static class Ct {
     if (acik != null) { TerminTamamla(app, acik.Id, o.Metin("numune_tarihi"), null, "olcum_analiz:" + o.Id.ToString(Inv), periyotTermin); return; }
     if (sonraki != null) {
       Kayit tesis = app.Bul("tesis", o.Tam("tesis_id"));
-      TerminEkle(app, sablon, tesis, sonraki, sonraki.Substring(0, 7), tesis != null && tesis.Tam("sorumlu_gorevli_id") != 0 ? (long?)tesis.Tam("sorumlu_gorevli_id") : null, " — " + Metin(o["olcum_noktasi"]), "", periyotTermin);
+      TerminEkle(app, sablon, tesis, sonraki, sonraki, tesis != null && tesis.Tam("sorumlu_gorevli_id") != 0 ? (long?)tesis.Tam("sorumlu_gorevli_id") : null, " — " + Metin(o["olcum_noktasi"]), "", periyotTermin);
     }
   }
 

@@ -180,23 +180,23 @@ public static class TopluTahakkukSayfasi
         cubuk.Children.Add(Ui.Kart(Ui.GenisTablo(alacakTablo, 760), "Vadesi geçen alacaklar"));
 
         // This filter (finalized, partly paid or paid, and e-invoice not issued) also appears in
-        // the marking handler and in EFaturaDosyasi. All three must stay identical, or records
-        // would be marked that were never in the exported file.
+        // the marking handler and in EFaturaDosyasi.
         var kesilmemis = app.Say("tahakkuk", new Kosul { ["durum"] = new[] { "kesildi", "kismi_odendi", "odendi" }, ["efatura_durumu"] = "kesilmedi" });
         var efatIcerik = Ui.Dikey(10, Ui.ZenginYazi(new object[] { "e-Faturası henüz kesilmemiş ", (kesilmemis.ToString(Inv), true),
             " tahakkuk var. Dosya kalem bazındadır; e-Fatura entegratörünüzün ya da muhasebe programınızın içe aktarma ekranında kullanın (doğrudan entegratör bağlantısı yol haritasındadır)." }));
         var efatButonlar = Ui.Yatay(8, indir);
         if (kesilmemis > 0 && yazabilir)
         {
-            // Marking re-queries the current records and does not check that a download happened.
-            // Records added since the last export are marked too.
+            // Marking re-queries the current records and marks only those that were in the last
+            // file written; records added since then, or without items, stay unmarked.
             efatButonlar.Children.Add(Ui.Buton("İndirilenleri \"dışa aktarıldı\" işaretle", "hayalet", "onay", () =>
             {
                 if (!yetkiVar()) return;
                 var sayi = 0;
+                var indirilen = (app.AyarOku("efatura_son_aktarim") ?? "").Split(',');
                 if (!CtArayuz.Dene(app, () =>
                 {
-                    foreach (var t in app.Listele("tahakkuk", new Kosul { ["durum"] = new[] { "kesildi", "kismi_odendi", "odendi" }, ["efatura_durumu"] = "kesilmedi" }))
+                    foreach (var t in app.Listele("tahakkuk", new Kosul { ["durum"] = new[] { "kesildi", "kismi_odendi", "odendi" }, ["efatura_durumu"] = "kesilmedi" }).Where(t => indirilen.Contains(t.Id.ToString(Inv))))
                     {
                         app.Kaydet("tahakkuk", new Kayit { ["efatura_durumu"] = "disa_aktarildi" }, t.Id, null, KaydetSecenek.SessizSecenek);
                         sayi++;
@@ -222,6 +222,7 @@ public static class TopluTahakkukSayfasi
         var basliklar = new[] { "Tahakkuk no", "Tahakkuk tarihi", "Vade", "Müşteri", "VKN/TCKN", "Vergi dairesi", "Adres", "İlçe", "İl", "E-posta",
             "Kalem açıklaması", "Miktar", "Birim fiyat", "KDV oranı", "Tutar", "KDV", "Kalem toplamı" };
         var satirlar = new List<IReadOnlyList<object?>>();
+        var aktarilan = new HashSet<long>();
         foreach (var t in app.Listele("tahakkuk", new Kosul { ["durum"] = new[] { "kesildi", "kismi_odendi", "odendi" }, ["efatura_durumu"] = "kesilmedi" }, "tahakkuk_tarihi ASC, id ASC"))
         {
             var musteri = app.Bul("musteri_firma", t.Tam("musteri_firma_id"));
@@ -232,6 +233,7 @@ public static class TopluTahakkukSayfasi
             // nothing to the file.
             foreach (var kalem in app.Kalemler("tahakkuk", t.Id))
             {
+                aktarilan.Add(t.Id);
                 satirlar.Add(new object?[] {
                     t.Metin("tahakkuk_no"), Tr.TarihBicim(t["tahakkuk_tarihi"]), Tr.TarihBicim(t["vade_tarihi"]),
                     musteri?.Metin("unvan"), musteri?.Metin("vkn_tckn"), musteri?.Metin("vergi_dairesi"),
@@ -249,5 +251,6 @@ public static class TopluTahakkukSayfasi
             return;
         }
         DisaAktar.Tablo(app, "efatura-aktarim-" + Tr.Bugun(), "e-Fatura aktarımı", basliklar, satirlar);
+        app.AyarYaz("efatura_son_aktarim", string.Join(",", aktarilan));
     }
 }

@@ -56,9 +56,10 @@ public class DisaAktarTestleri
         var app = db.App;
         var a = Firma(app, "Anadolu \"Yeşil\" Kimya; Ltd.", null, "yetkili@anadolu.test");
         var b = Firma(app, "Marmara Döküm A.Ş.", "muhasebe@marmara.test", "yetkili@marmara.test");
-        Tahakkuk(app, a, "2025-03-10", "kesildi", ("Mart hizmet bedeli", 2, 1234.5m), ("Ölçüm bedeli", 1, 800));
-        Tahakkuk(app, b, "2025-03-12", "kesildi", ("Mart hizmet bedeli", 1, 3100));
+        var ta = Tahakkuk(app, a, "2025-03-10", "kesildi", ("Mart hizmet bedeli", 2, 1234.5m), ("Ölçüm bedeli", 1, 800));
+        var tb = Tahakkuk(app, b, "2025-03-12", "kesildi", ("Mart hizmet bedeli", 1, 3100));
         Tahakkuk(app, b, "2025-03-13", null, ("Taslak kalem", 1, 500));
+        Tahakkuk(app, b, "2025-03-13", "kesildi");
         var aktarilmis = Tahakkuk(app, b, "2025-03-14", "kesildi", ("Aktarılmış kalem", 1, 700));
         app.Kaydet("tahakkuk", new Kayit { ["efatura_durumu"] = "disa_aktarildi" }, aktarilmis, kaydet: S);
 
@@ -85,6 +86,8 @@ public class DisaAktarTestleri
         Assert.Equal(new[] { "Marmara Döküm A.Ş.", "OSB 5. Cad. No:7\nKestel", "muhasebe@marmara.test", "Mart hizmet bedeli", "1", "3100,00", "3100,00", "620,00", "3720,00" }, Sec(s[3]));
         Assert.Equal(new[] { "TH-00001", "10.03.2025", "25.03.2025" }, s[1].Take(3));
         Assert.Equal(new[] { "TH-00001", "TH-00002" }, new[] { s[2][0], s[3][0] });
+        // "İndirilenleri işaretle" yalnız dosyaya giren tahakkukları işaretler; kalemsiz kesilmiş tahakkuk dışarıda kalır.
+        Assert.Equal($"{ta},{tb}", app.AyarOku("efatura_son_aktarim"));
     }
 
     [Fact]

@@ -83,13 +83,14 @@ public class KayitIsleriTestleri
         Assert.Equal(1, Ct.PlanUret(app, tid, new[] { izn }));
         long eskiTermin = Ct.AcikTermin(app, tid, izn)!.Id;
 
-        long bid = app.Kaydet("belge", new Kayit { ["tesis_id"] = tid, ["tur"] = "cevre_izin_lisans", ["belge_no"] = "ÇİL-2031", ["gecerlilik_bitis"] = Gun(1800) }, kaydet: S);
+        string bitis = Ct.DonemEkle(Ct.BuAy(), 60) + "-10";
+        long bid = app.Kaydet("belge", new Kayit { ["tesis_id"] = tid, ["tur"] = "cevre_izin_lisans", ["belge_no"] = "ÇİL-2031", ["gecerlilik_bitis"] = bitis }, kaydet: S);
         var tesis = app.Bul("tesis", tid)!;
-        Assert.Equal((Gun(1800), "cevre_izin_lisans", "ÇİL-2031"), (tesis.Metin("izin_bitis"), tesis.Metin("izin_durumu"), tesis.Metin("izin_belge_no")));
+        Assert.Equal((bitis, "cevre_izin_lisans", "ÇİL-2031"), (tesis.Metin("izin_bitis"), tesis.Metin("izin_durumu"), tesis.Metin("izin_belge_no")));
         var eski = app.Bul("termin", eskiTermin)!;
         Assert.Equal(("tamamlandi", "belge:" + bid), (eski.Metin("durum"), eski.Metin("kaynak_kayit")));
         var yeni = Ct.AcikTermin(app, tid, izn)!;
-        Assert.Equal(Gun(1800 - 120), yeni.Metin("son_tarih"));
+        Assert.Equal(Ct.GunEkle(bitis, -120), yeni.Metin("son_tarih"));
 
         // Daha eski tarihli belge ve süresiz belge tesisi ve terminleri değiştirmez.
         app.Kaydet("belge", new Kayit { ["tesis_id"] = tid, ["tur"] = "cevre_izni", ["belge_no"] = "ESKİ-2", ["gecerlilik_bitis"] = Gun(400) }, kaydet: S);
@@ -98,6 +99,26 @@ public class KayitIsleriTestleri
         Assert.Equal(yeni.Id, Ct.AcikTermin(app, tid, izn)!.Id);
         var suresiz = app.ListeSatirlari("belge", new Kosul { ["id"] = sb }).Single().Kayit;
         Assert.Equal((null, null), (suresiz["gecerlilik_bitis"], suresiz["kalan_gun"]));
+
+        // Bitiş aynı ay içinde ileri düzeltilince de yeni tarihe termin açılır.
+        string duzeltme = bitis[..8] + "20";
+        app.Kaydet("belge", new Kayit { ["gecerlilik_bitis"] = duzeltme }, bid, kaydet: S);
+        Assert.Equal(Ct.GunEkle(duzeltme, -120), Ct.AcikTermin(app, tid, izn)?.Metin("son_tarih"));
+    }
+
+    [Fact]
+    public void OlcumBosSonucAsimSayilmazAylikPeriyotErkenYapilincaSonrakiTerminAcilir()
+    {
+        using var db = new TestVeritabani(); var app = db.App;
+        long tid = Tesis(app), ats = Ct.SablonKod(app, "ATS-ANL").Id;
+        long Olcum(string numune, params Kayit[] kalemler) => app.Kaydet("olcum_analiz",
+            new Kayit { ["tesis_id"] = tid, ["tur"] = "atiksu", ["numune_tarihi"] = numune, ["periyot_ay"] = 1 }, kalemler: kalemler, kaydet: S);
+        long oid = Olcum("2025-11-20", new Kayit { ["parametre"] = "pH", ["alt_sinir"] = 6, ["ust_sinir"] = 9 });
+        Assert.Equal((0, 0L), (app.Say("uygunsuzluk", new Kosul { ["olcum_analiz_id"] = oid }), app.Kalemler("olcum_analiz", oid).Single().Tam("asim")));
+        Assert.Equal("2025-12-20", Ct.AcikTermin(app, tid, ats)!.Metin("son_tarih"));
+        // Vadesinden önceki ay alınan numune termini kapatır; bir ay sonrası aynı aya düşse de yeni termin açılır.
+        Olcum("2025-11-28");
+        Assert.Equal("2025-12-28", Ct.AcikTermin(app, tid, ats)?.Metin("son_tarih"));
     }
 
     [Fact]
