@@ -211,10 +211,10 @@ public static class Ct {
       // A user linked to no personnel record sees no facilities.
       if (p.Count == 0) return new List<long>();
       // sorumlu olduğum tesisler + aktif sözleşmede gözettiğim tesisler
-      string I = In(p);
+      string pIn = In(p);
       // Facilities the user is responsible for, plus those where the user is primary or backup
       // officer on an active contract.
-      return app.Db.KolonTam("SELECT `id` FROM `tesis` WHERE `sorumlu_gorevli_id` IN (" + I + ") UNION SELECT `tesis_id` FROM `hizmet_sozlesme` WHERE `durum` = 'aktif' AND (`gorevli_id` IN (" + I + ") OR `yedek_gorevli_id` IN (" + I + "))").Distinct().ToList();
+      return app.Db.KolonTam("SELECT `id` FROM `tesis` WHERE `sorumlu_gorevli_id` IN (" + pIn + ") UNION SELECT `tesis_id` FROM `hizmet_sozlesme` WHERE `durum` = 'aktif' AND (`gorevli_id` IN (" + pIn + ") OR `yedek_gorevli_id` IN (" + pIn + "))").Distinct().ToList();
     }
     if (r == "musteri") {
       List<long> f = BenimFirmalar(app);
@@ -376,15 +376,15 @@ public static class Ct {
     decimal oran = s.Ondalik("yillik_artis_orani");
     // No rate or no start date means the stored fee is used unchanged.
     if (oran <= 0 || Cevir.Bos(s["baslangic_tarihi"])) return (ucret, null);
-    string ayS = AySon(ym);
+    string aySon = AySon(ym);
     string sonTarih = null;
     // Anniversaries are start date plus 12, 24, … months, up to 40 years, keeping the last one
     // that falls on or before the month end. Example: start 2022-03-10 and period 2024-05 give
     // 2023-03-10 and 2024-03-10, so the last anniversary is 2024-03-10.
     for (int i = 1; i <= 40; i++) {
-      string anni = AyEkle(s.Metin("baslangic_tarihi"), 12 * i);
-      if (string.CompareOrdinal(anni, ayS) > 0) break;
-      sonTarih = anni;
+      string yilDonumu = AyEkle(s.Metin("baslangic_tarihi"), 12 * i);
+      if (string.CompareOrdinal(yilDonumu, aySon) > 0) break;
+      sonTarih = yilDonumu;
     }
     // The increase applies only once per anniversary: when son_artis_tarihi is already at or past
     // it, the stored fee is returned unchanged. No anniversary reached yet also means no increase.
@@ -410,9 +410,9 @@ public static class Ct {
       // The billed span is the overlap of the contract with the month. Its day count prorates the
       // fee. Example: a contract starting 2024-04-11 in April (30 days) gives 20 active days, and
       // 3,000 × 20 / 30 = 2,000.00.
-      string palas = string.CompareOrdinal(ay1, s.Metin("baslangic_tarihi")) >= 0 ? ay1 : s.Metin("baslangic_tarihi");
+      string baslangic = string.CompareOrdinal(ay1, s.Metin("baslangic_tarihi")) >= 0 ? ay1 : s.Metin("baslangic_tarihi");
       string bitis = string.CompareOrdinal(aySon, s.Metin("bitis_tarihi")) <= 0 ? aySon : s.Metin("bitis_tarihi");
-      int aktif = GunFarki(palas, bitis) + 1;
+      int aktif = GunFarki(baslangic, bitis) + 1;
       var (ucret, artis) = ArtisHesapla(s, ym);
       // Zaten marks contracts that already have a non-cancelled monthly accrual for this period,
       // so the caller can skip them.
@@ -574,9 +574,9 @@ public static class Ct {
   public static void SablonYukle(Uygulama app) {
     // Seeds only into an empty template table, so user edits are never overwritten.
     if (app.Say("yukumluluk_sablon") > 0) return;
-    string dogruls = Tr.TarihEkle(Bugun(), -2, "month");
+    string teyitTarihi = Tr.TarihEkle(Bugun(), -2, "month");
     // These two templates get an older verification date than the rest.
-    string atikDogrula = Tr.TarihEkle(Bugun(), -14, "month");
+    string eskiTeyitTarihi = Tr.TarihEkle(Bugun(), -14, "month");
     // kod, ad, kategori, dayanak, periyot_tipi, periyot alanları, uyari_gun, (uygulama_kosulu, kanit_zorunlu, ecbs_islemi, yasal_mi, aciklama)
     foreach (var r in new[] {
       ("CYH-AFR", "Aylık faaliyet raporunun EÇBS'ye yüklenmesi", "cevre_yonetimi", "Çevre Yönetimi Hizmetleri Hakkında Yönetmelik", "aylik", new Kayit { { "son_gun", 15 } }, 5, ("cil_kapsam in (ek1,ek2)", 1, 1, 1, "Faaliyet raporu dönemi izleyen ayın 15'ine kadar EÇBS'ye yüklenir. Rapor merkezinde \"EÇBS'ye yüklendi\" işaretlenince termin kendiliğinden kapanır.")),
@@ -598,7 +598,7 @@ public static class Ct {
       ("EGT-YIL", "Çalışanlara yıllık çevre eğitimi", "egitim", "Çevre Yönetimi Hizmetleri Hakkında Yönetmelik", "yillik", new Kayit { { "yil_ay", 12 }, { "yil_gun", 31 } }, 30, ("cil_kapsam in (ek1,ek2)", 0, 0, 1, "Eğitim ziyareti \"Eğitim\" türüyle girilir; katılım listesi kanıt olarak yüklenir.")),
       ("ACL-TAT", "Acil durum ve kimyasal döküntü tatbikatı", "diger", "Firma iç prosedürü", "yillik", new Kayit { { "yil_ay", 6 }, { "yil_gun", 30 } }, 30, ("cil_kapsam = ek1", 0, 0, 0, "Yasal değil; danışmanlık hizmet kalitesi için iç kural."))
     }) {
-      Kayit row = new Kayit { { "kod", r.Item1 }, { "ad", r.Item2 }, { "kategori", r.Item3 }, { "mevzuat_dayanagi", r.Item4 }, { "periyot_tipi", r.Item5 }, { "uyari_gun", r.Item7 }, { "uygulama_kosulu", r.Item8.Item1 }, { "kanit_zorunlu", r.Item8.Item2 }, { "ecbs_islemi", r.Item8.Item3 }, { "yasal_mi", r.Item8.Item4 }, { "musteriye_gorunur", 1 }, { "mevzuat_teyit_tarihi", r.Item1 == "AMB-BEYAN" || r.Item1 == "SRG-IRD" ? atikDogrula : dogruls }, { "hazir_sablon", 1 }, { "aktif", 1 }, { "aciklama", r.Item8.Item5 } }
+      Kayit row = new Kayit { { "kod", r.Item1 }, { "ad", r.Item2 }, { "kategori", r.Item3 }, { "mevzuat_dayanagi", r.Item4 }, { "periyot_tipi", r.Item5 }, { "uyari_gun", r.Item7 }, { "uygulama_kosulu", r.Item8.Item1 }, { "kanit_zorunlu", r.Item8.Item2 }, { "ecbs_islemi", r.Item8.Item3 }, { "yasal_mi", r.Item8.Item4 }, { "musteriye_gorunur", 1 }, { "mevzuat_teyit_tarihi", r.Item1 == "AMB-BEYAN" || r.Item1 == "SRG-IRD" ? eskiTeyitTarihi : teyitTarihi }, { "hazir_sablon", 1 }, { "aktif", 1 }, { "aciklama", r.Item8.Item5 } }
         .Birlestir(r.Item6);
       app.Kaydet("yukumluluk_sablon", row, null, null, SessizDenetimsiz);
     }
@@ -765,18 +765,18 @@ public static class Ct {
         string madde = Metin(k["kontrol_maddesi"]);
         // Matching on visit and checklist item prevents a second non-conformity when the visit is
         // saved again.
-        long uid = app.Db.DegerTam("SELECT `id` FROM `uygunsuzluk` WHERE `ziyaret_id` = ? AND `kontrol_maddesi` = ?", new object[] { z.Id, madde });
-        if (uid == 0) {
+        long uygunsuzlukId = app.Db.DegerTam("SELECT `id` FROM `uygunsuzluk` WHERE `ziyaret_id` = ? AND `kontrol_maddesi` = ?", new object[] { z.Id, madde });
+        if (uygunsuzlukId == 0) {
           string ac = Metin(k["aciklama"]);
           string g = z.Metin("giris_zamani");
-          uid = app.Kaydet("uygunsuzluk", new Kayit {
+          uygunsuzlukId = app.Kaydet("uygunsuzluk", new Kayit {
             { "tesis_id", z.Tam("tesis_id") }, { "ziyaret_id", z.Id }, { "kontrol_maddesi", madde }, { "kaynak", "saha_ziyareti" },
             { "kategori", UygKategori.ContainsKey(k.Metin("kategori")) ? k.Metin("kategori") : "diger" }, { "tespit_tarihi", g.Length >= 10 ? g.Substring(0, 10) : g },
             { "tespit_eden_id", z["gorevli_id"] }, { "tanim", madde + (ac.Length > 0 ? " — " + ac : "") }, { "oncelik", "orta" },
             { "sorumlu_taraf", "musteri" }, { "durum", "acik" }, { "musteriye_gorunur", 1 }
           }, null, null, KaydetSecenek.SessizSecenek);
         }
-        app.Db.Guncelle("ziyaret_kontrol", new Kayit { { "uygunsuzluk_id", uid } }, k.Id);
+        app.Db.Guncelle("ziyaret_kontrol", new Kayit { { "uygunsuzluk_id", uygunsuzlukId } }, k.Id);
       }
     }
   }
@@ -799,9 +799,9 @@ public static class Ct {
       }
     }
     if (Cevir.Bos(u["hedef_tarih"]) && !Cevir.Bos(u["tespit_tarihi"])) {
-      string oz = u.MetinVeyaNull("oncelik") ?? "orta";
+      string oncelik = u.MetinVeyaNull("oncelik") ?? "orta";
       // The target date depends on priority, from settings: critical 7, low 60, others 30 days.
-      long gun = oz == "kritik" ? app.SektorAyarTam("oncelik_kritik_gun", 7) : oz == "dusuk" ? app.SektorAyarTam("oncelik_dusuk_gun", 60) : app.SektorAyarTam("oncelik_orta_gun", 30);
+      long gun = oncelik == "kritik" ? app.SektorAyarTam("oncelik_kritik_gun", 7) : oncelik == "dusuk" ? app.SektorAyarTam("oncelik_dusuk_gun", 60) : app.SektorAyarTam("oncelik_orta_gun", 30);
       u["hedef_tarih"] = GunEkle(u.Metin("tespit_tarihi"), (int)gun);
     }
     if (u.Metin("durum") == "kapandi") {
@@ -887,17 +887,17 @@ public static class Ct {
         case "aylik": {
             long son_gun_deger = s.Tam("son_gun");
             // The due day is clamped to 1–31, with 15 when unset.
-            int liste = (int)System.Math.Max(1, System.Math.Min(31, son_gun_deger == 0 ? 15 : son_gun_deger));
+            int sonGun = (int)System.Math.Max(1, System.Math.Min(31, son_gun_deger == 0 ? 15 : son_gun_deger));
             // bugün son günü geçmediyse önceki aydan, geçtiyse bu aydan başla
-            string donemBas = Saat.Bugun.Day <= liste ? DonemEkle(BuAy(), -1) : BuAy();
+            string donemBas = Saat.Bugun.Day <= sonGun ? DonemEkle(BuAy(), -1) : BuAy();
             // An earlier start period may be requested to backfill; a later one is ignored.
             string d0 = ilkDonem != null && DonemGecerli(ilkDonem) && string.CompareOrdinal(ilkDonem, donemBas) < 0 ? ilkDonem : donemBas;
             // Twelve periods from the computed start are generated.
             string d1 = DonemEkle(donemBas, 11);
             for (string m = d0; string.CompareOrdinal(m, d1) <= 0; m = DonemEkle(m, 1)) {
-              string veri = DonemEkle(m, 1);
+              string vadeAyi = DonemEkle(m, 1);
               // The day is clamped to the month length, so 31 becomes 30 in a 30-day month.
-              string tarih = veri + "-" + Math.Min(liste, AyGunSayisi(veri)).ToString("00", Inv);
+              string tarih = vadeAyi + "-" + Math.Min(sonGun, AyGunSayisi(vadeAyi)).ToString("00", Inv);
               if (TerminEkle(app, s, tesis, tarih, m, sorumlu, " — " + DonemAdi(m)) != null) adet++;
             }
             break; }
@@ -922,13 +922,13 @@ public static class Ct {
         case "n_ayda_bir": {
             // açık termin varsa ikincisini üretme
             if (AcikTermin(app, tesisId, sid) != null) break;
-            string son2 = app.Db.DegerMetin("SELECT MAX(`tamamlanma_tarihi`) FROM `termin` WHERE `tesis_id` = ? AND `sablon_id` = ? AND `durum` = 'tamamlandi'", new object[] { tesisId, sid });
+            string sonTamamlanma = app.Db.DegerMetin("SELECT MAX(`tamamlanma_tarihi`) FROM `termin` WHERE `tesis_id` = ? AND `sablon_id` = ? AND `durum` = 'tamamlandi'", new object[] { tesisId, sid });
             long periyotAy = s.Tam("periyot_ay");
             int ay = (int)System.Math.Max(1, periyotAy == 0 ? 12 : periyotAy);
             string tarih;
             string ekNot;
-            if (!string.IsNullOrEmpty(son2)) {
-              tarih = AyEkle(son2, ay);
+            if (!string.IsNullOrEmpty(sonTamamlanma)) {
+              tarih = AyEkle(sonTamamlanma, ay);
               ekNot = "";
             } else {
               // Without a completion history the first date is today plus 30 days, with a note
@@ -1091,17 +1091,17 @@ public static class Ct {
       r["olcum_ozeti"] = satirlar.Count > 0 ? string.Join("\n", satirlar) : "Dönem içinde ölçüm / analiz yapılmadı.";
     }
     if (Metin(r["atik_ozeti"]).Length == 0) {
-      var sirali = new Dictionary<string, Dictionary<string, decimal>>();
+      var kodMiktarlari = new Dictionary<string, Dictionary<string, decimal>>();
       var kodlar = new List<string>();
       foreach (Kayit a in app.Db.Satirlar(@"SELECT `atik_kodu`, `hareket_turu`, COALESCE(SUM(`miktar_kg`),0) AS `kg` FROM `atik_hareket`
           WHERE `tesis_id` = ? AND `tarih` >= ? AND `tarih` <= ? GROUP BY `atik_kodu`, `hareket_turu`", new object[] { tesisId, ay1, aySon })) {
         string k = a.Metin("atik_kodu");
-        if (!sirali.TryGetValue(k, out var d)) { sirali[k] = d = new Dictionary<string, decimal>(); kodlar.Add(k); }
+        if (!kodMiktarlari.TryGetValue(k, out var d)) { kodMiktarlari[k] = d = new Dictionary<string, decimal>(); kodlar.Add(k); }
         d[a.Metin("hareket_turu")] = a.Ondalik("kg");
       }
       List<string> satirlar = new List<string>();
       foreach (string k in kodlar) {
-        var d = sirali[k];
+        var d = kodMiktarlari[k];
         decimal G(string tur) => d.TryGetValue(tur, out var v) ? v : 0;
         // "Production" includes carry-over amounts.
         satirlar.Add("• " + (AtikKodlari.TryGetValue(k, out var ad) ? ad : k) + ": üretim " + Tr.SayiBicim(G("uretim") + G("devir"), 0) + " kg, çıkış " + Tr.SayiBicim(G("cikis"), 0) + " kg");
@@ -1178,7 +1178,7 @@ public static class Ct {
     app.Db.Guncelle("olcum_analiz", new Kayit { { "genel_sonuc", genel }, { "sonraki_olcum_tarihi", sonraki } }, o.Id);
 
     string tur = o.Metin("tur");
-    string turAd = OlcumTur.TryGetValue(tur, out var ad0) ? ad0 : tur;
+    string turAd = OlcumTur.TryGetValue(tur, out var ad) ? ad : tur;
     // One non-conformity per measurement; later saves do not add more.
     if (ihlaller.Count > 0 && app.Db.DegerTam("SELECT `id` FROM `uygunsuzluk` WHERE `olcum_analiz_id` = ?", new object[] { o.Id }) == 0) {
       string rapTarih = o.Metin("rapor_tarihi");
@@ -1251,7 +1251,7 @@ public static class Ct {
     foreach (string k in sira) {
       var g = gruplar[k];
       decimal dus = g.cikan, kalan = 0; string enEskiTarih = null;
-      foreach (var (tt, kg) in g.Gelen) {
+      foreach (var (tarih, kg) in g.Gelen) {
         // FIFO deduction: total outflow is consumed from the oldest inflows first. Example:
         // inflows 100 kg and 50 kg with 120 kg out leaves 0 of the first and 30 of the second, so
         // the oldest date still in storage is the second inflow's date. The 0.0001 tolerance lets
@@ -1260,7 +1260,7 @@ public static class Ct {
         kalan += kg - dus; dus = 0;
         // Only the first inflow that is not fully consumed sets the date; the storage deadline is
         // counted from the oldest kilogram still held.
-        if (enEskiTarih == null) enEskiTarih = tt;
+        if (enEskiTarih == null) enEskiTarih = tarih;
       }
       // A group whose outflow covers every inflow produces no row, so an over-recorded outflow
       // cannot produce a negative balance.

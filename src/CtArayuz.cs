@@ -126,10 +126,10 @@ public static class CtArayuz
         var sol = new StackPanel { VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center };
         var deger = new TextBlock { Text = buyuk, FontSize = 34, FontWeight = FontWeights.Bold, HorizontalAlignment = HorizontalAlignment.Center };
         deger.SetResourceReference(TextBlock.ForegroundProperty, RenkPaleti.Anahtar(renk, "Metin"));
-        var alt1 = new TextBlock { Text = alt, FontSize = 12, HorizontalAlignment = HorizontalAlignment.Center };
-        alt1.SetResourceReference(TextBlock.ForegroundProperty, RenkPaleti.Anahtar(renk, "Metin"));
+        var altYazi = new TextBlock { Text = alt, FontSize = 12, HorizontalAlignment = HorizontalAlignment.Center };
+        altYazi.SetResourceReference(TextBlock.ForegroundProperty, RenkPaleti.Anahtar(renk, "Metin"));
         sol.Children.Add(deger);
-        sol.Children.Add(alt1);
+        sol.Children.Add(altYazi);
         izgara.Children.Add(sol);
 
         var sag = Ui.Dikey(8d, govde);

@@ -107,7 +107,7 @@ public static class CtBelgeler
         {
             (i + 1).ToString(Inv), K(k.Metin("kontrol_maddesi")),
             Ct.UygKategori.TryGetValue(k.Metin("kategori"), out var kat) ? kat : k.Metin("kategori"),
-            sonucAd.TryGetValue(k.Metin("sonuc"), out var ss) ? ss : k.Metin("sonuc"),
+            sonucAd.TryGetValue(k.Metin("sonuc"), out var sonuc) ? sonuc : k.Metin("sonuc"),
             K(Ct.Metin(k["aciklama"]) + (k.Tam("uygunsuzluk_id") != 0 ? " (" + app.GorunumAdi("uygunsuzluk", k.Tam("uygunsuzluk_id")) + ")" : string.Empty)),
         }).ToList();
 
@@ -168,7 +168,7 @@ public static class CtBelgeler
         // Both range bounds are "yyyy-MM-dd" strings, so the query relies on son_tarih being
         // stored in that form; the window runs from the first day of the current month to the last
         // day of the eleventh month after it.
-        var ler = app.Listele("termin", new Kosul { ["tesis_id"] = kayit.Id, ["durum !="] = "iptal", ["son_tarih >="] = aylar[0] + "-01", ["son_tarih <="] = Ct.AySon(aylar[11]) }, "son_tarih ASC");
+        var terminler = app.Listele("termin", new Kosul { ["tesis_id"] = kayit.Id, ["durum !="] = "iptal", ["son_tarih >="] = aylar[0] + "-01", ["son_tarih <="] = Ct.AySon(aylar[11]) }, "son_tarih ASC");
         // Only still-open deadlines before the window are listed as overdue; completed or
         // cancelled ones from earlier months are left out.
         var gecikmis = app.Listele("termin", new Kosul { ["tesis_id"] = kayit.Id, ["durum"] = "acik", ["son_tarih <"] = aylar[0] + "-01" }, "son_tarih ASC");
@@ -178,7 +178,7 @@ public static class CtBelgeler
 
         var gruplar = new Dictionary<string, (List<Kayit> Liste, Kayit? Sablon, string Ad)>();
         var sira = new List<string>();
-        foreach (var t in ler)
+        foreach (var t in terminler)
         {
             // Rows from the same template share a "s"+id key, and free deadlines share a "b"+title
             // key; the prefix keeps a numeric id from colliding with a title that looks like a

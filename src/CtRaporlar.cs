@@ -27,12 +27,12 @@ public static class CtRaporlar
         b.Parametreler.Clear();
         if (k is not null) b.Parametreler["k"] = k;
         if (s is not null) b.Parametreler["s"] = s;
-        foreach (var (ask, asv) in parametreler)
+        foreach (var (anahtar, deger) in parametreler)
         {
-            var sv = asv is null ? "" : Cevir.Metin(asv);
+            var metin = deger is null ? "" : Cevir.Metin(deger);
             // Empty or null values are not written, so leaving a filter blank falls back to the
             // page default.
-            if (sv.Length > 0) b.Parametreler[ask] = sv;
+            if (metin.Length > 0) b.Parametreler[anahtar] = metin;
         }
         b.Yenile();
     }
@@ -207,10 +207,10 @@ public static class CtRaporlar
         }
         var sutunlar = new List<TabloSutunu> { new("Tesis", false, "*", 220) };
         sutunlar.AddRange(donemler.Select(a => new TabloSutunu(Ct.KisaAy(a))));
-        var son2 = new List<object?> { Ui.Kalin("Zamanında") };
-        son2.AddRange(donemler.Select(a =>
+        var zamanindaSatiri = new List<object?> { Ui.Kalin("Zamanında") };
+        zamanindaSatiri.AddRange(donemler.Select(a =>
             beklenen[a] <= 0 ? (object?)"—" : "%" + Ct.Yuvarla((decimal)zamaninda[a] / beklenen[a] * 100, 0).ToString("0", Inv)));
-        var tablo = Ui.Tablo(sutunlar, satirlar, son: son2, bos: "Ek-1/Ek-2 kapsamında tesis yok.");
+        var tablo = Ui.Tablo(sutunlar, satirlar, son: zamanindaSatiri, bos: "Ek-1/Ek-2 kapsamında tesis yok.");
         return Ui.Dikey(16,
             Ui.Uyari("✓ zamanında yüklendi · Geç: 15'inden sonra yüklendi · … hazırlanıyor · ! süresi geçti, yüklenmedi · ✗ rapor yok ve süre geçti · — süresi gelmedi · nokta: sözleşme öncesi"),
             Ui.Kart(Ui.GenisTablo(tablo, 1020)));
@@ -250,12 +250,12 @@ public static class CtRaporlar
             }
             // With no facilities this list may be empty. The count then rests on sorumlu_id, and
             // for uygunsuzluk only on what Ct.In yields.
-            var m = Ct.In(tesisler.Select(t => t.Id));
+            var sqlIn = Ct.In(tesisler.Select(t => t.Id));
             var termin = app.Db.DegerTam(
                 "SELECT COUNT(*) FROM `termin` WHERE `durum` = 'acik' AND `son_tarih` <= ? " +
-                "AND (`sorumlu_id` = ? OR `tesis_id` IN (" + m + "))", Ct.GunEkle(Ct.Bugun(), 30), pid);
+                "AND (`sorumlu_id` = ? OR `tesis_id` IN (" + sqlIn + "))", Ct.GunEkle(Ct.Bugun(), 30), pid);
             var uygn = app.Db.DegerTam(
-                "SELECT COUNT(*) FROM `uygunsuzluk` WHERE `durum` IN ('acik','musteride','dogrulama_bekliyor') AND `tesis_id` IN (" + m + ")");
+                "SELECT COUNT(*) FROM `uygunsuzluk` WHERE `durum` IN ('acik','musteride','dogrulama_bekliyor') AND `tesis_id` IN (" + sqlIn + ")");
             // Without a maximum capacity the load shows as 0% rather than dividing by zero.
             // Example: 17 points out of 20 gives 85, which is shown in yellow.
             var doluluk = azami > 0 ? Ct.Yuvarla(kapasite / azami * 100, 0) : 0m;
@@ -469,10 +469,10 @@ public static class CtRaporlar
             var maliyet = Al(iscilik, tid) + Al(yol, tid) + Al(analiz, tid);
             // Active facilities with neither income nor cost in the period are not listed.
             if (tutar <= 0 && maliyet <= 0) continue;
-            var toplamKar = tutar - maliyet;
+            var kar = tutar - maliyet;
             // Margin is undefined without income. Example: income 1000 and cost 700 give 30.0%,
             // which is shown in yellow.
-            var marj = tutar > 0 ? Ct.Yuvarla(toplamKar / tutar * 100, 1) : (decimal?)null;
+            var marj = tutar > 0 ? Ct.Yuvarla(kar / tutar * 100, 1) : (decimal?)null;
             topGelir += tutar; topMaliyet += maliyet;
             // A facility with no income is sorted under -999 so it appears above every real
             // margin.
@@ -480,7 +480,7 @@ public static class CtRaporlar
             {
                 Ui.Baglanti(t.Metin("tesis_adi"), () => Gezgin.Ac("tesis", tid)),
                 Tr.ParaBicim(tutar), Ct.SaatMetin(Al(saat, tid)), Tr.ParaBicim(Al(iscilik, tid)),
-                Tr.ParaBicim(Al(yol, tid)), Tr.ParaBicim(Al(analiz, tid)), Ui.Kalin(Tr.ParaBicim(toplamKar)),
+                Tr.ParaBicim(Al(yol, tid)), Tr.ParaBicim(Al(analiz, tid)), Ui.Kalin(Tr.ParaBicim(kar)),
                 marj is { } mj ? Ui.Rozet("%" + Tr.SayiKisa(mj, 4),
                     mj >= yesilMarj ? "yesil" : mj >= sariMarj ? "sari" : "kirmizi") : Ui.Rozet("Gelir yok", "kirmizi"),
             }));

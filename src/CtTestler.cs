@@ -65,9 +65,9 @@ public static class CtTestler
                 ["tehlikeli_atik_uretir"] = 1,
                 ["yillik_tehlikeli_atik_kg"] = 2500
             });
-            var done = Ct.OnerileriBul(app, app.Bul("tesis", tid));
-            var uygun = done.Uygun.Select(x => x.Sablon.Metin("kod")).ToList();
-            var dusen = done.Uygulanmaz.Select(x => x.Sablon.Metin("kod")).ToList();
+            var oneriler = Ct.OnerileriBul(app, app.Bul("tesis", tid));
+            var uygun = oneriler.Uygun.Select(x => x.Sablon.Metin("kod")).ToList();
+            var dusen = oneriler.Uygulanmaz.Select(x => x.Sablon.Metin("kod")).ToList();
             foreach (string k in new[] { "CYH-AFR", "EMS-OLC", "IMS-OLC", "ATK-BEYAN" })
                 app.Dogrula(uygun.Contains(k), $"{k} önerilmeli; önerilenler: {string.Join(", ", uygun)}");
             foreach (string k in new[] { "ATS-ANL", "GRL-OLC", "SFR-VERI", "AYP-YEN" })
@@ -183,8 +183,8 @@ public static class CtTestler
         d.Test("Saha ziyareti süre ve konum doğrulaması; \"uygun değil\" maddesi uygunsuzluk açar", app =>
         {
             long tid = TestTesis(app);
-            string bugun = Saat.Bugun.AddDays(-1).ToString("yyyy-MM-dd", Inv);
-            string giris = bugun + " 09:00:00", cikis = bugun + " 11:30:00";
+            string dun = Saat.Bugun.AddDays(-1).ToString("yyyy-MM-dd", Inv);
+            string giris = dun + " 09:00:00", cikis = dun + " 11:30:00";
             long zid = app.Kaydet("ziyaret", new Kayit
             {
                 ["tesis_id"] = tid, ["ziyaret_turu"] = "rutin",
@@ -227,7 +227,7 @@ public static class CtTestler
             long zid2 = app.Kaydet("ziyaret", new Kayit
             {
                 ["tesis_id"] = tid, ["ziyaret_turu"] = "rutin",
-                ["giris_zamani"] = giris, ["cikis_zamani"] = bugun + " 09:08:00",
+                ["giris_zamani"] = giris, ["cikis_zamani"] = dun + " 09:08:00",
                 ["giris_enlem"] = 40.1952m, ["giris_boylam"] = 29.2264m, ["durum"] = "tamamlandi"
             }, kalemler: System.Array.Empty<Kayit>(), kaydet: S);
             app.Dogrula(app.Bul("ziyaret", zid2).Metin("durum") == "onay_bekliyor",
@@ -239,11 +239,11 @@ public static class CtTestler
         {
             long tid = TestTesis(app);
             string donem = Ct.DonemEkle(Ct.BuAy(), -1);
-            var h = Ct.SablonKod(app, "CYH-AFR");
+            var sablon = Ct.SablonKod(app, "CYH-AFR");
             // Creates only last month's deadline, so the report saved below has exactly one open
             // deadline to close.
-            Ct.PlanUret(app, tid, new[] { h.Id }, ilkDonem: donem);
-            var termin = app.Listele("termin", new Kosul { ["tesis_id"] = tid, ["sablon_id"] = h.Id, ["donem"] = donem })
+            Ct.PlanUret(app, tid, new[] { sablon.Id }, ilkDonem: donem);
+            var termin = app.Listele("termin", new Kosul { ["tesis_id"] = tid, ["sablon_id"] = sablon.Id, ["donem"] = donem })
                 .FirstOrDefault();
             app.Dogrula(termin is not null && termin.Metin("durum") == "acik", "Geçen ayın faaliyet raporu termini açık olmalı");
 
@@ -309,11 +309,11 @@ public static class CtTestler
                 ["aylik_asgari_saat"] = 6, ["durum"] = "aktif"
             }, kaydet: S);
 
-            int ningun = Ct.AyGunSayisi(ym);
+            int ayGun = Ct.AyGunSayisi(ym);
             // Prorates the monthly fee by the days left after the 15th, counting the start day 16
             // as the first billed day. In a 30-day month this gives 3100 × 15 / 30 = 1550.00, and
             // in a 31-day month 3100 × 16 / 31 = 1600.00.
-            decimal bekTutar = Ct.Yuvarla(3100m * (ningun - 15) / ningun, 2);
+            decimal bekTutar = Ct.Yuvarla(3100m * (ayGun - 15) / ayGun, 2);
 
             app.Dogrula(Ct.TahakkukOlustur(app, ym, new[] { sid }) == 1, "Bir tahakkuk oluşmalı");
             var t = app.Listele("tahakkuk", new Kosul { ["musteri_firma_id"] = firma });
@@ -451,8 +451,8 @@ public static class CtTestler
 
             // With the approval flag set, the over-capacity assignment is accepted; the flag is
             // then reset so that it applies to one save only.
-            long tid3 = TestTesis(app, new Kayit { ["cil_kapsam"] = "ek2", ["sorumlu_gorevli_id"] = pid, ["kapasite_onay"] = 1 });
-            app.Dogrula(app.Bul("tesis", tid3).Tam("kapasite_onay") == 0, "Onay kutusu kayıttan sonra sıfırlanmalı");
+            long tid = TestTesis(app, new Kayit { ["cil_kapsam"] = "ek2", ["sorumlu_gorevli_id"] = pid, ["kapasite_onay"] = 1 });
+            app.Dogrula(app.Bul("tesis", tid).Tam("kapasite_onay") == 0, "Onay kutusu kayıttan sonra sıfırlanmalı");
             app.Dogrula(Ct.Kapasite(app, pid) == 3m, "Kullanılan kapasite 2 + 1 = 3 olmalı");
         });
     }

@@ -50,7 +50,7 @@ public static class RaporMerkeziSayfasi
         {
             var tid = tesis.Id;
             var rapor = Rapor(tid);
-            var zivOzet = Ct.AyZiyaret(app, tid, donem);
+            var ziyOzet = Ct.AyZiyaret(app, tid, donem);
             var akt = Ct.AktifSozlesme(app, tid, donem + "-01", Ct.AySon(donem));
             var hedef = akt is not null ? (int)akt.Tam("aylik_ziyaret_sayisi") : 0;
             var saatHedef = akt?.Ondalik("aylik_asgari_saat") ?? 0m;
@@ -58,7 +58,7 @@ public static class RaporMerkeziSayfasi
             // e.g. 7.9995 against a target of 8 counts as met. Facilities without an active
             // contract are never flagged.
             var saatEksik = akt is not null &&
-                (zivOzet.Saat + 0.001m < saatHedef || zivOzet.Sayi < hedef);
+                (ziyOzet.Saat + 0.001m < saatHedef || ziyOzet.Sayi < hedef);
             var uygAcik = app.Say("uygunsuzluk", new Kosul { ["tesis_id"] = tid, ["durum"] = Ct.UygAcik });
             if (saatEksik) eksikZiyaret++;
 
@@ -68,7 +68,7 @@ public static class RaporMerkeziSayfasi
             // Sort priority: 0 for short hours or visits, or no visits at all; 1 for no report; 2
             // for a report not yet uploaded; 3 for uploaded. An uploaded report always sorts last,
             // even if visits were short.
-            var oncelik = yuklendi ? 3 : saatEksik || zivOzet.Sayi == 0 ? 0 : rapor is null ? 1 : 2;
+            var oncelik = yuklendi ? 3 : saatEksik || ziyOzet.Sayi == 0 ? 0 : rapor is null ? 1 : 2;
 
             // Uploaded rows get no checkbox, so bulk actions can only ever select rows that are
             // not yet uploaded.
@@ -95,13 +95,13 @@ public static class RaporMerkeziSayfasi
 
             // Unlike saatEksik, this checks hours alone, so the hours cell is only red when hours
             // are short, not when only the visit count is.
-            var saatAz = akt is not null && zivOzet.Saat + 0.001m < saatHedef;
-            object ziyHucre = zivOzet.Sayi >= hedef
-                ? zivOzet.Sayi.ToString(Inv) + " / " + hedef.ToString(Inv)
-                : Rozet(zivOzet.Sayi.ToString(Inv) + " / " + hedef.ToString(Inv), "kirmizi");
+            var saatAz = akt is not null && ziyOzet.Saat + 0.001m < saatHedef;
+            object ziyHucre = ziyOzet.Sayi >= hedef
+                ? ziyOzet.Sayi.ToString(Inv) + " / " + hedef.ToString(Inv)
+                : Rozet(ziyOzet.Sayi.ToString(Inv) + " / " + hedef.ToString(Inv), "kirmizi");
             object saatHucre = !saatAz
-                ? Tr.SayiBicim(zivOzet.Saat, 1) + " / " + Tr.SayiBicim(saatHedef, 1)
-                : Rozet(Tr.SayiBicim(zivOzet.Saat, 1) + " / " + Tr.SayiBicim(saatHedef, 1), "kirmizi");
+                ? Tr.SayiBicim(ziyOzet.Saat, 1) + " / " + Tr.SayiBicim(saatHedef, 1)
+                : Rozet(Tr.SayiBicim(ziyOzet.Saat, 1) + " / " + Tr.SayiBicim(saatHedef, 1), "kirmizi");
             object uygHucre = uygAcik > 0 ? Rozet(uygAcik.ToString(Inv), "turuncu") : "0";
 
             UIElement raporHucre;

@@ -25,7 +25,7 @@ namespace CevreTerminPro
 
         public static object Ciz(Uygulama app, SayfaBaglami b)
         {
-            var gorevliId = Ct.BenimPersonel(app);
+            var benimPersonel = Ct.BenimPersonel(app);
             bool yetkili = Ct.TeknikYetkili(app);
             var personeller = app.Listele("personel", new Kosul { ["aktif"] = 1 }, "ad_soyad ASC");
             string gorevliIstek = Ct.Metin(b.Al("gorevli"));
@@ -33,7 +33,7 @@ namespace CevreTerminPro
             // Yetkisiz kullanıcı ya da listede olmayan bir görevli istendiyse kullanıcının kendi personel kaydına dön
             if (!yetkili || personeller.All(x => x.Id != gorevli))
             {
-                gorevli = gorevliId.Count > 0 ? gorevliId[0] : 0;
+                gorevli = benimPersonel.Count > 0 ? benimPersonel[0] : 0;
             }
             // Tesis listesi: görevli seçiliyse yalnız onun sorumlu olduğu aktif tesisler
             var erisim = Ct.ErisimTesisler(app);
@@ -92,8 +92,8 @@ namespace CevreTerminPro
                 // Elapsed minutes round half away from zero, so 90.5 becomes 91. A missing or
                 // unparsable entry time shows 0.
                 long gecen = giris.HasValue ? (long)System.Math.Round((suAn - giris.Value).TotalMinutes, System.MidpointRounding.AwayFromZero) : 0;
-                bool konumu = !Cevir.NullVeyaBos(acik["tesise_uzaklik_m"]);
-                var konumRoz = konumu ? Ui.Rozet("Tesise " + Tr.SayiBicim(acik["tesise_uzaklik_m"], 0) + " m", acik.Bool("konum_uygun") ? "yesil" : "kirmizi") : Ui.Rozet("Konum alınamadı", "sari");
+                bool konumVar = !Cevir.NullVeyaBos(acik["tesise_uzaklik_m"]);
+                var konumRoz = konumVar ? Ui.Rozet("Tesise " + Tr.SayiBicim(acik["tesise_uzaklik_m"], 0) + " m", acik.Bool("konum_uygun") ? "yesil" : "kirmizi") : Ui.Rozet("Konum alınamadı", "sari");
                 var bilgi = Ui.Dikey(6,
                     Ui.Yazi(tesis?.Metin("tesis_adi") ?? string.Empty, false, 15, true, true),
                     Ui.Yatay(8, Ui.Yazi("Giriş " + (giris.HasValue ? giris.Value.ToString("HH:mm", Inv) : "—") + " · " + gecen.ToString(Inv) + " dk", false, 13), konumRoz));
@@ -101,7 +101,7 @@ namespace CevreTerminPro
 
                 // Kontrol listesi
                 var kontrol = Ct.KontrolMaddeleri(tesis);
-                var secimler = new List<(string kontrolMaddesi, string kategori, List<RadioButton> kilitler, MetinAlani aciklama)>();
+                var secimler = new List<(string kontrolMaddesi, string kategori, List<RadioButton> dugmeler, MetinAlani aciklama)>();
                 var kontrolKutu = Ui.Dikey(12);
                 for (int m = 0; m < kontrol.Count; m++)
                 {
@@ -110,26 +110,26 @@ namespace CevreTerminPro
                     // item's three radio buttons exclusive among themselves only; a shared name
                     // would let one answer uncheck another item's.
                     string grup = "ct_kontrol_" + acik.Id.ToString(Inv) + "_" + m.ToString(Inv);
-                    var kilitler = new List<RadioButton>();
-                    var bud = new WrapPanel();
+                    var dugmeler = new List<RadioButton>();
+                    var dugmePaneli = new WrapPanel();
                     foreach (var (v, etiket) in new[] { ("uygun", "Uygun"), ("uygun_degil", "Uygun değil"), ("gozlemlenmedi", "Gözlemlenmedi") })
                     {
                         var rb = new RadioButton { Content = etiket, GroupName = grup, Tag = v, Margin = new Thickness(0, 2, 18, 2), VerticalContentAlignment = VerticalAlignment.Center };
                         rb.SetResourceReference(Control.ForegroundProperty, "TextBrush");
-                        kilitler.Add(rb);
-                        bud.Children.Add(rb);
+                        dugmeler.Add(rb);
+                        dugmePaneli.Children.Add(rb);
                     }
-                    var acik2 = Ui.Metin(null, null, "Açıklama (uygun değilse ne gözlendi?)");
-                    secimler.Add((maddeAd, kategori, kilitler, acik2));
+                    var aciklama = Ui.Metin(null, null, "Açıklama (uygun değilse ne gözlendi?)");
+                    secimler.Add((maddeAd, kategori, dugmeler, aciklama));
                     var baslik = Ui.ZenginYazi((maddeAd, true), "  " + (Ct.UygKategori.TryGetValue(kategori, out var kategoriAdi) ? kategoriAdi : kategori));
                     var satir = new Border { BorderThickness = new Thickness(0, 0, 0, 1), Padding = new Thickness(0, 0, 0, 10) };
                     satir.SetResourceReference(Border.BorderBrushProperty, "LineBrush");
-                    satir.Child = Ui.Dikey(6, baslik, bud, acik2);
+                    satir.Child = Ui.Dikey(6, baslik, dugmePaneli, aciklama);
                     kontrolKutu.Children.Add(satir);
                 }
 
                 // Konum gerekçesi: konum alınamadıysa veya tolerans dışındaysa zorunlu
-                bool gerekceLazim = !konumu || !acik.Bool("konum_uygun");
+                bool gerekceLazim = !konumVar || !acik.Bool("konum_uygun");
                 var gorusulen = Ui.Metin("Görüşülen kişi", tesis?.Metin("tesis_yetkilisi"));
                 // Distance defaults to 0 km, so yol_km is never left empty by omission.
                 var yolKm = Ui.Sayi("Yol (gidiş-dönüş, km)", null, 1, "km", default, default, default, 0m);
@@ -155,9 +155,9 @@ namespace CevreTerminPro
                     {
                         if (!YazKontrol()) return;
                         var kalemler = new List<Kayit>();
-                        foreach (var (maddeAd, kategori, kilitler, aciklama) in secimler)
+                        foreach (var (maddeAd, kategori, dugmeler, aciklama) in secimler)
                         {
-                            var sec = kilitler.FirstOrDefault(r => r.IsChecked == true)?.Tag as string;
+                            var sec = dugmeler.FirstOrDefault(r => r.IsChecked == true)?.Tag as string;
                             // Unanswered checklist items are skipped, so they are not sent with
                             // the visit at all. An untouched list closes the visit with no items.
                             if (sec == null) continue;
@@ -166,7 +166,7 @@ namespace CevreTerminPro
                         // Records counted before the save are subtracted after it. The toast then
                         // reports only nonconformities added while this visit was closing, not
                         // ones opened earlier for it.
-                        int ucuncuOnce = app.Say("uygunsuzluk", new Kosul { ["ziyaret_id"] = acikId });
+                        int uygunsuzOnce = app.Say("uygunsuzluk", new Kosul { ["ziyaret_id"] = acikId });
                         if (!CtArayuz.Dene(app, () =>
                         {
                             var gerekceMetin = Ct.Metin(gerekce?.Deger);
@@ -186,7 +186,7 @@ namespace CevreTerminPro
                         var kapali = app.Bul("ziyaret", acikId);
                         // This can only be positive if the save itself added nonconformity rows
                         // for this visit. Zero or less shows no count.
-                        int uygunsuz = app.Say("uygunsuzluk", new Kosul { ["ziyaret_id"] = acikId }) - ucuncuOnce;
+                        int uygunsuz = app.Say("uygunsuzluk", new Kosul { ["ziyaret_id"] = acikId }) - uygunsuzOnce;
                         app.Bildir("basari", "Ziyaret kapandı: " + kapali.Tam("sure_dk").ToString(Inv) + " dk" + (uygunsuz > 0 ? " · " + uygunsuz.ToString(Inv) + " uygunsuzluk açıldı" : string.Empty) + (kapali.Metin("durum") == "onay_bekliyor" ? " · süre/konum nedeniyle koordinatör onayına düştü" : string.Empty));
                         CY.Arayuz.KayitIslemleri.Duyur("ziyaret", 0);
                         CY.Arayuz.KayitIslemleri.Duyur("uygunsuzluk", 0);

@@ -18,7 +18,7 @@ public static class TopluTahakkukSayfasi
     static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
 
     /// <summary>Aktarım dosyası için 2 ondalıklı, virgül ayraçlı tutar metni.</summary>
-    internal static string ed(object? x) => Ct.Yuvarla(Cevir.Ondalik(x), 2).ToString("0.00", Inv).Replace('.', ',');
+    internal static string TutarMetni(object? x) => Ct.Yuvarla(Cevir.Ondalik(x), 2).ToString("0.00", Inv).Replace('.', ',');
 
     public static object Ciz(Uygulama app, SayfaBaglami b)
     {
@@ -37,7 +37,7 @@ public static class TopluTahakkukSayfasi
         }
 
         var satirlar = Ct.TahakkukSatirlari(app, donem);
-        decimal matrah = 0, kdv = 0; int artisSayisi = 0, bos = 0;
+        decimal matrah = 0, kdv = 0; int artisSayisi = 0, bekleyen = 0;
         var secimler = new List<CheckBox>();
         var satirlarIcerik = new List<object?[]>();
         foreach (var s in satirlar)
@@ -47,7 +47,7 @@ public static class TopluTahakkukSayfasi
             // totals. They get a badge instead of a checkbox, so they can never be selected again.
             if (!s.Zaten)
             {
-                bos++; matrah += s.Tutar;
+                bekleyen++; matrah += s.Tutar;
                 // VAT is rounded per contract and then summed, so the card total matches the
                 // per-line figures. For example, 333.33 at 20% gives 66.666, which is added as
                 // 66.67.
@@ -93,7 +93,7 @@ public static class TopluTahakkukSayfasi
 
         var taslakSayisi = app.Say("tahakkuk", new Kosul { ["donem"] = donem, ["durum"] = "taslak" });
         cubuk.Children.Add(Ui.DengeliIzgara(new UIElement[] {
-            Ui.Istatistik("Sözleşme", satirlar.Count.ToString(Inv), "kitap", "mavi", bos.ToString(Inv) + " tahakkuk bekliyor"),
+            Ui.Istatistik("Sözleşme", satirlar.Count.ToString(Inv), "kitap", "mavi", bekleyen.ToString(Inv) + " tahakkuk bekliyor"),
             Ui.Istatistik("Matrah", Tr.ParaBicim(matrah), "hesap", "turuncu", "Bekleyen kalemler"),
             Ui.Istatistik("KDV dahil", Tr.ParaBicim(matrah + kdv), "para", "yesil", null),
             Ui.Istatistik("Yıllık artış", artisSayisi.ToString(Inv), "artis", artisSayisi > 0 ? "mor" : "gri", "Bu dönem uygulanacak")
@@ -101,7 +101,7 @@ public static class TopluTahakkukSayfasi
 
         // The create button exists only when something is pending and the user can write.
         // Otherwise the card is drawn without it.
-        var olustur = bos > 0 && yazabilir ? Ui.Buton("Seçililer için taslak tahakkuk oluştur", "ana", "onay", () =>
+        var olustur = bekleyen > 0 && yazabilir ? Ui.Buton("Seçililer için taslak tahakkuk oluştur", "ana", "onay", () =>
         {
             if (!yetkiVar()) return;
             var secili = secimler.Where(c => c.IsChecked == true).Select(c => (long)c.Tag!).ToList();
@@ -238,9 +238,9 @@ public static class TopluTahakkukSayfasi
                     t.Metin("tahakkuk_no"), Tr.TarihBicim(t["tahakkuk_tarihi"]), Tr.TarihBicim(t["vade_tarihi"]),
                     musteri?.Metin("unvan"), musteri?.Metin("vkn_tckn"), musteri?.Metin("vergi_dairesi"),
                     musteri?.Metin("adres"), musteri?.Metin("ilce"), musteri?.Metin("il"), eposta,
-                    kalem.Metin("aciklama"), Tr.SayiKisa(kalem["miktar"], 4), ed(kalem["birim_fiyat"]),
-                    Tr.SayiKisa(kalem["kdv_orani"], 4), ed(kalem["tutar"]), ed(kalem["kdv"]),
-                    ed(kalem.Ondalik("tutar") + kalem.Ondalik("kdv")) });
+                    kalem.Metin("aciklama"), Tr.SayiKisa(kalem["miktar"], 4), TutarMetni(kalem["birim_fiyat"]),
+                    Tr.SayiKisa(kalem["kdv_orani"], 4), TutarMetni(kalem["tutar"]), TutarMetni(kalem["kdv"]),
+                    TutarMetni(kalem.Ondalik("tutar") + kalem.Ondalik("kdv")) });
             }
         }
         // No file is written when there are no rows, which includes the case of matching records

@@ -18,8 +18,8 @@ public static class YasalTakvimSayfasi
 
     public static object Ciz(Uygulama app, SayfaBaglami b)
     {
-        string tid = Ct.Metin(b.Al("tesis"));
-        long tesis = Cevir.SayisalMi(tid) ? Cevir.Tam(tid) : 0;
+        string tesisMetni = Ct.Metin(b.Al("tesis"));
+        long tesis = Cevir.SayisalMi(tesisMetni) ? Cevir.Tam(tesisMetni) : 0;
         // If no "tesis" parameter is given, a context that points at a tesis record supplies its
         // id directly.
         if (tesis == 0 && b.Varlik == "tesis") tesis = b.Id ?? 0;
@@ -166,13 +166,13 @@ public static class YasalTakvimSayfasi
                     if (secili.Count == 0)
                     { app.Bildir("uyari", "Plan için en az bir yükümlülük seçin."); return; }
                     // An empty or "0" selection means no responsible person, passed as null.
-                    long? sid = Cevir.SayisalMi(sorumlu.SeciliDeger) && Cevir.Tam(sorumlu.SeciliDeger) != 0
+                    long? sorumluId = Cevir.SayisalMi(sorumlu.SeciliDeger) && Cevir.Tam(sorumlu.SeciliDeger) != 0
                         ? Cevir.Tam(sorumlu.SeciliDeger) : null;
                     int uretilen = 0;
                     // Plan generation runs in one database transaction, so a failure leaves no
                     // partial plan. On failure Dene has already reported it, so the method just
                     // returns.
-                    if (!CtArayuz.Dene(app, () => app.Db.Islem(() => uretilen = Ct.PlanUret(app, tid, secili, sid, null))))
+                    if (!CtArayuz.Dene(app, () => app.Db.Islem(() => uretilen = Ct.PlanUret(app, tid, secili, sorumluId, null))))
                         return;
                     // The returned count leaves out termins that already exist for the same
                     // period, so it can be lower than the number of items selected.
@@ -219,7 +219,7 @@ public static class YasalTakvimSayfasi
         ana.Children.Add(TakvimMatrisi(app, tid));
 
         // --- Uygulanmayanlar ---
-        var uyg = new List<object[]>();
+        var uygulanmayanlar = new List<object[]>();
         // One list shows all three non-active groups. Membership is checked per row to choose the
         // reason shown, and only manually excluded items can be undone.
         foreach (Ct.OneriSatiri r in o.Haric.Concat(o.Uygulanmaz).Concat(o.Olay))
@@ -232,18 +232,18 @@ public static class YasalTakvimSayfasi
                 ? Ui.Yatay(6, Ui.Rozet("Olayla açılır", "mavi", true), Ui.Yazi(Ct.KuralOzeti(sablon), true, 12, false, true))
                 : haric ? Ui.Rozet("Elle uygulanmaz işaretlendi", "gri", true)
                 : r.Gecerli ? Ui.Yazi(r.Gerekce, false, 12.5, false, true) : Ui.Rozet(r.Gerekce, "kirmizi", true);
-            uyg.Add(new object[]
+            uygulanmayanlar.Add(new object[]
             {
                 Ui.Kalin(kod), sablon.Metin("ad"), gerekce,
                 (haric && yazabilir) ? Ui.Buton("Geri al", "hayalet", "yenile", () => Karar("geri_al", kod)) : null,
             });
         }
-        TabloGorunumu tablo2 = Ui.Tablo(new[]
+        TabloGorunumu tabloUygulanmayan = Ui.Tablo(new[]
         {
             new TabloSutunu("Kod"), new TabloSutunu("Yükümlülük", false, "2*", 0, true),
             new TabloSutunu("Gerekçe", false, "3*", 0, true), new TabloSutunu(string.Empty),
-        }, uyg, null, null, "Kayıt yok.", true);
-        ana.Children.Add(Ui.Kart(Ui.GenisTablo(tablo2, 820), "Uygulanmayan yükümlülükler (gerekçesiyle)"));
+        }, uygulanmayanlar, null, null, "Kayıt yok.", true);
+        ana.Children.Add(Ui.Kart(Ui.GenisTablo(tabloUygulanmayan, 820), "Uygulanmayan yükümlülükler (gerekçesiyle)"));
         ana.Children.Add(Ui.Ipucu("Süreler mevzuat kütüphanesindeki varsayılan değerlere göre hesaplanır; son kontrol sorumluluğu kullanıcıdadır. Son güne hafta sonu ya da resmî tatil denk gelirse uyarılar önceki iş gününe (güvenli tarih) göre yapılır."));
 
         return new SayfaIcerigi(ana, "Yasal takvim — " + tesis.Metin("tesis_adi"))
@@ -308,7 +308,7 @@ public static class YasalTakvimSayfasi
             yigin.Add(t);
         }
 
-        var satirlarV = new List<object[]>();
+        var tabloSatirlari = new List<object[]>();
         foreach (string sat in satirlar)
         {
             var hucreler = new List<object?> { Ui.Yazi(Tr.Kisalt(adlar[sat], 55), false, 12, false, true) };
@@ -334,11 +334,11 @@ public static class YasalTakvimSayfasi
                 }
                 hucreler.Add(kap);
             }
-            satirlarV.Add(hucreler.ToArray());
+            tabloSatirlari.Add(hucreler.ToArray());
         }
         var sutunlar = new List<TabloSutunu> { new("Yükümlülük", false, "*", 220, true), new("Geciken", true) };
         sutunlar.AddRange(aylar.Select(a => new TabloSutunu(Ct.KisaAy(a), true, "Auto")));
-        TabloGorunumu tablo = Ui.Tablo(sutunlar, satirlarV, null, null, "Önümüzdeki 12 ay için termin yok.", true);
+        TabloGorunumu tablo = Ui.Tablo(sutunlar, tabloSatirlari, null, null, "Önümüzdeki 12 ay için termin yok.", true);
         var yazdir = Ui.Buton("Yıllık takvimi yazdır", "hayalet", "yazdir",
             () => Gezgin.Yazdir("tesis", tid, "yasal-takvim"));
         return Ui.Kart(Ui.Dikey(10, Ui.GenisTablo(tablo, 1100),
