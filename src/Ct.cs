@@ -170,9 +170,8 @@ public static class Ct {
     if (x == null || x is System.DBNull) return false;
     if (Cevir.SayiTuruMu(x)) return true;
     string m = Cevir.Metin(x).Trim();
-    decimal d;
     // Numbers are parsed with invariant culture, so "1.5" counts as numeric but "1,5" does not.
-    return m.Length > 0 && decimal.TryParse(m, System.Globalization.NumberStyles.Float, Inv, out d);
+    return m.Length > 0 && decimal.TryParse(m, System.Globalization.NumberStyles.Float, Inv, out _);
   }
   public static decimal SayiCoz(object x) {
     if (Cevir.SayiTuruMu(x)) return Cevir.Ondalik(x);
@@ -314,8 +313,7 @@ public static class Ct {
     var islecAd = new Dictionary<string, string> { { "=", "" }, { "!=", "değil " }, { "in", "şunlardan biri: " }, { "icerir", "içerir " }, { ">=", "≥ " }, { "<=", "≤ " }, { ">", "> " }, { "<", "< " } };
     foreach (KosulIfadesi ifade in ifadeler) {
       AlanTanim a = alanlar[ifade.Alan];
-      object hamDeger;
-      object deger = tesis.TryGetValue(ifade.Alan, out hamDeger) ? hamDeger : null;
+      object deger = tesis[ifade.Alan];
       // Yes/no values are normalised to "0"/"1" so they compare with the parsed yes/no words.
       if (a.Tip == "evethayir") deger = Cevir.Tam(deger).ToString(Inv);
       // Multi-select fields are stored comma-separated; "0" and empty entries are ignored. For
@@ -358,8 +356,7 @@ public static class Ct {
       case "yillik": return "Her yıl " + ya(s.Tam("yil_gun"), 31).ToString("00", Inv) + "." + ya(s.Tam("yil_ay"), 12).ToString("00", Inv) + (s.Bool("onceki_yil_donemi") ? " (önceki yıl dönemi)" : "");
       case "tarihe_bagli": {
           long gf = s.Tam("gun_farki");
-          string ba;
-          if (!BagliAlan.TryGetValue(s.Metin("bagli_alan"), out ba)) ba = "Bağlı tarih";
+          if (!BagliAlan.TryGetValue(s.Metin("bagli_alan"), out var ba)) ba = "Bağlı tarih";
           return ba + " " + (gf < 0 ? System.Math.Abs(gf).ToString(Inv) + " gün önce" : gf.ToString(Inv) + " gün sonra");
         }
       case "olay_sonrasi": return "Olaydan sonra " + ya(s.Tam("olay_gun"), 30).ToString(Inv) + " gün içinde";
@@ -416,7 +413,7 @@ public static class Ct {
       var (ucret, artis) = ArtisHesapla(s, ym);
       // Zaten marks contracts that already have a non-cancelled monthly accrual for this period,
       // so the caller can skip them.
-      satirlar.Add(new TahakkukSatiri(s, aktif, ayGun, ucret, artis, Yuvarla(ucret * aktif / (decimal)ayGun, 2), TahakkukVar(app, s.Id, ym)));
+      satirlar.Add(new TahakkukSatiri(s, aktif, ayGun, ucret, artis, Yuvarla(ucret * aktif / ayGun, 2), TahakkukVar(app, s.Id, ym)));
     }
     return satirlar;
   }
@@ -445,10 +442,8 @@ public static class Ct {
     // every firm in the batch.
     app.Db.Islem(() => {
       foreach (var g in gruplar) {
-        long firmaId = g.FirmaId;
-        List<TahakkukSatiri> satirlar = g.Satirlar;
         List<Kayit> kalemler = new List<Kayit>();
-        foreach (TahakkukSatiri tk in satirlar) {
+        foreach (TahakkukSatiri tk in g.Satirlar) {
           Kayit s = tk.S;
           // The raised fee and its anniversary are stored before the line is written, so the next
           // ArtisHesapla call sees son_artis_tarihi and does not apply the increase again.
@@ -460,7 +455,7 @@ public static class Ct {
             { "kdv_orani", Cevir.NullVeyaBos(s["kdv_orani"]) ? 20m : s.Ondalik("kdv_orani") }
           });
         }
-        app.Kaydet("tahakkuk", new Kayit { { "musteri_firma_id", firmaId }, { "donem_ayi", ym + "-01" }, { "tahakkuk_tarihi", tarih }, { "durum", "taslak" }, { "aciklama", "Aylık toplu tahakkuk" } }, null, kalemler, KaydetSecenek.SessizSecenek);
+        app.Kaydet("tahakkuk", new Kayit { { "musteri_firma_id", g.FirmaId }, { "donem_ayi", ym + "-01" }, { "tahakkuk_tarihi", tarih }, { "durum", "taslak" }, { "aciklama", "Aylık toplu tahakkuk" } }, null, kalemler, KaydetSecenek.SessizSecenek);
         n++;
       }
     });
@@ -643,7 +638,7 @@ public static class Ct {
     // Excluded template codes are upper-cased, trimmed and de-duplicated to match codes stored
     // upper-case by SablonOnce. An empty result is stored as null.
     string haric = string.Join(",", Metin(t["haric_yukumlulukler"]).Split(',').Select(x => Tr.TrBuyuk(x.Trim())).Where(x => x.Length > 0).Distinct());
-    t["haric_yukumlulukler"] = haric.Length > 0 ? haric : (object)null;
+    t["haric_yukumlulukler"] = haric.Length > 0 ? haric : null;
     return t;
   }
 
@@ -712,7 +707,7 @@ public static class Ct {
       List<long> p = BenimPersonel(app);
       // An empty officer defaults to the current user's first personnel record, otherwise the
       // facility's responsible officer.
-      z["gorevli_id"] = p.Count > 0 ? (object)p[0] : (tesis != null && !Cevir.Bos(tesis["sorumlu_gorevli_id"]) ? (object)tesis.Tam("sorumlu_gorevli_id") : null);
+      z["gorevli_id"] = p.Count > 0 ? p[0] : (tesis != null && !Cevir.Bos(tesis["sorumlu_gorevli_id"]) ? (object)tesis.Tam("sorumlu_gorevli_id") : null);
     }
     // Duration is always recalculated from the times, never taken from input.
     z["sure_dk"] = null;
@@ -744,7 +739,7 @@ public static class Ct {
       // Once approved, a visit keeps its approver. A technical user completing a visit that was
       // waiting becomes its approver.
       if ((eski != null && !Cevir.Bos(eski["onaylayan"])) || (eski != null && eski.Metin("durum") == "onay_bekliyor" && TeknikYetkili(app))) {
-        long oy = eski?.Tam("onaylayan") ?? 0;
+        long oy = eski.Tam("onaylayan");
         if (oy == 0) oy = Uid(app);
         z["onaylayan"] = oy != 0 ? (object)oy : null;
       } else {
@@ -839,14 +834,11 @@ public static class Ct {
       // A date-based template with an empty base date on the facility is shown as not applicable,
       // with that reason.
       if (sonuc.Uygun && s.Metin("periyot_tipi") == "tarihe_bagli") {
-        object hdeges;
-        if (Cevir.Bos(tesis.TryGetValue(s.Metin("bagli_alan"), out hdeges) ? hdeges : null)) {
-          string ba;
-          sonuc = new KosulSonucu(true, false, (BagliAlan.TryGetValue(s.Metin("bagli_alan"), out ba) ? ba : "Bağlı tarih") + " tesis kartında boş");
+        if (Cevir.Bos(tesis[s.Metin("bagli_alan")])) {
+          sonuc = new KosulSonucu(true, false, (BagliAlan.TryGetValue(s.Metin("bagli_alan"), out var ba) ? ba : "Bağlı tarih") + " tesis kartında boş");
         }
       }
-      SablonOzeti ozet;
-      OneriSatiri satir = new OneriSatiri(s, sonuc.Gerekce, sonuc.Gecerli, sonuc.Uygun, mevcut.TryGetValue(s.Id, out ozet) ? ozet : null);
+      OneriSatiri satir = new OneriSatiri(s, sonuc.Gerekce, sonuc.Gecerli, sonuc.Uygun, mevcut.TryGetValue(s.Id, out var ozet) ? ozet : null);
       // Buckets are exclusive and checked in this order: already planned, condition fails,
       // excluded by code, event-driven, otherwise suggested.
       if (satir.Ozet != null) o.Aktif.Add(satir);
@@ -939,8 +931,7 @@ public static class Ct {
             if (TerminEkle(app, s, tesis, tarih, tarih, sorumlu, "", ekNot) != null) adet++;
             break; }
         case "tarihe_bagli": {
-            object hdeges;
-            DateTime? baz = Cevir.Tarih(tesis.TryGetValue(s.Metin("bagli_alan"), out hdeges) ? hdeges : null);
+            DateTime? baz = Cevir.Tarih(tesis[s.Metin("bagli_alan")]);
             if (baz == null) break;
             string tarih = GunEkle(GunMetni(baz.Value), (int)s.Tam("gun_farki"));
             // The period is the base date, so a new base date gives a new period and is not
@@ -1185,7 +1176,7 @@ public static class Ct {
       app.Kaydet("uygunsuzluk", new Kayit {
         { "tesis_id", o.Tam("tesis_id") }, { "olcum_analiz_id", o.Id }, { "kaynak", "olcum_asimi" },
         { "kategori", OlcumKategori.TryGetValue(tur, out var kat) ? kat : "diger" },
-        { "tespit_tarihi", rapTarih.Length > 0 ? rapTarih : (object)o["numune_tarihi"] },
+        { "tespit_tarihi", rapTarih.Length > 0 ? rapTarih : o["numune_tarihi"] },
         { "tanim", "Ölçüm sınır aşımı — " + Metin(o["olcum_noktasi"]) + " (" + turAd + "): " + string.Join("; ", ihlaller) },
         { "mevzuat_maddesi", OlcumDayanak.TryGetValue(tur, out var dy) ? dy : "" },
         { "oncelik", enKotu >= app.SektorAyarOndalik("kritik_asim_yuzde", 20m) ? "kritik" : "orta" },
@@ -1209,14 +1200,13 @@ public static class Ct {
   }
 
   // --- atık hareket / tehlikeli depolama -----------------------------------
-  public static bool AtikTehlikeli(string kod) { string ad; return kod != null && AtikKodlari.TryGetValue(kod, out ad) && ad.Contains('*'); }
+  public static bool AtikTehlikeli(string kod) { return kod != null && AtikKodlari.TryGetValue(kod, out var ad) && ad.Contains('*'); }
   public static Kayit AtikOnce(Kayit a, Kayit eski, Uygulama app) {
     var carpan = new Dictionary<string, decimal> { { "kg", 1m }, { "ton", 1000m }, { "litre", 1m }, { "adet", 1m } };
     string b = a.MetinVeyaNull("birim") ?? "kg";
-    decimal c2;
     // Tonnes are multiplied by 1,000; litre and piece are taken at 1:1, and unknown units count as
     // kg.
-    a["miktar_kg"] = Yuvarla(a.Ondalik("miktar") * (carpan.TryGetValue(b, out c2) ? c2 : 1m), 2);
+    a["miktar_kg"] = Yuvarla(a.Ondalik("miktar") * (carpan.TryGetValue(b, out var kat) ? kat : 1m), 2);
     bool td = AtikTehlikeli(a.MetinVeyaNull("atik_kodu"));
     a["tehlikeli_mi"] = td ? 1 : 0;
     string uatf = Metin(a["uatf_no"]);
@@ -1292,8 +1282,7 @@ public static class Ct {
   };
   public static void BelgeSonra(Kayit b, Kayit eski, Uygulama app) {
     UyumTemizle();
-    (string bitis, string gecerlilik, string izin) alan;
-    if (!BelgeTesis.TryGetValue(b.Metin("tur"), out alan) || Cevir.Bos(b["tesis_id"]) || Cevir.Bos(b[alan.gecerlilik])) return;
+    if (!BelgeTesis.TryGetValue(b.Metin("tur"), out var alan) || Cevir.Bos(b["tesis_id"]) || Cevir.Bos(b[alan.gecerlilik])) return;
     Kayit tesis = app.Bul("tesis", b.Tam("tesis_id"));
     string tarih = b.Metin(alan.gecerlilik);
     // The facility date moves only forward; an older or equal document changes nothing.
@@ -1324,8 +1313,7 @@ public static class Ct {
     // Thread-local cache lasting 3 seconds per application, so a screen listing many facilities
     // computes each score once; saves clear it.
     if (_uyumOnbellek == null || _uyumApp != app || (simdi - _uyumZaman).TotalSeconds > 3) { _uyumOnbellek = new Dictionary<long, UyumSonucu>(); _uyumApp = app; _uyumZaman = simdi; }
-    UyumSonucu o;
-    if (!taze && _uyumOnbellek.TryGetValue(id, out o)) return o;
+    if (!taze && _uyumOnbellek.TryGetValue(id, out var o)) return o;
     Db db = app.Db;
     string bugun = Bugun();
     int puan = 100;

@@ -206,7 +206,7 @@ public static class CtArayuz
             Ui.IlerlemeCubugu(oran, renk),
             Ui.Ipucu($"Son yükleme günü {Tr.TarihBicim(sonYukleme)} · {baslik}"));
         return Ui.Dikey(12d, kart, Ui.Yatay(8d,
-            Ui.Buton("Rapor merkezini aç", "ikincil", "belge", () => Gezgin.Sayfa("rapor-merkezi", new { donem = donem }))));
+            Ui.Buton("Rapor merkezini aç", "ikincil", "belge", () => Gezgin.Sayfa("rapor-merkezi", new { donem }))));
     }
 
     /// <summary>Tesislerin uyum puanının özeti.</summary>
@@ -245,9 +245,9 @@ public static class CtArayuz
             };
         }).ToList();
 
-        var kartlar = Ui.Izgara(new[]
+        var kartlar = Ui.Izgara(new UIElement[]
         {
-            (UIElement)Ui.Istatistik("Yeşil", sayac["yesil"].ToString(Ct.Inv), "onay", "yesil", "85 ve üzeri"),
+            Ui.Istatistik("Yeşil", sayac["yesil"].ToString(Ct.Inv), "onay", "yesil", "85 ve üzeri"),
             Ui.Istatistik("Sarı", sayac["sari"].ToString(Ct.Inv), "uyari", "sari", "60 – 84"),
             Ui.Istatistik("Kırmızı", sayac["kirmizi"].ToString(Ct.Inv), "uyari", "kirmizi", "60 altı"),
         }, 3, 16d, 170d);
@@ -272,7 +272,7 @@ public static class CtArayuz
             return Ui.Bos("Kapasite tanımlı görevli yok.", "kullanicilar");
         }
 
-        var satirlar = personel.Select<Kayit, object[]>(p =>
+        var satirlar = personel.Select(p =>
         {
             var kap = Ct.Kapasite(app, p.Id);
             var azami = p.Ondalik("azami_kapasite_puani");

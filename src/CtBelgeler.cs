@@ -103,7 +103,7 @@ public static class CtBelgeler
         };
         // Checklist rows are numbered from 1 in the order the items are returned, and unknown
         // category or result codes are printed as they stand.
-        var kontrol = app.Kalemler("ziyaret", kayit.Id).Select((k, i) => (IReadOnlyList<string>)new[]
+        var kontrol = app.Kalemler("ziyaret", kayit.Id).Select((k, i) => new[]
         {
             (i + 1).ToString(Inv), K(k.Metin("kontrol_maddesi")),
             Ct.UygKategori.TryGetValue(k.Metin("kategori"), out var kat) ? kat : k.Metin("kategori"),

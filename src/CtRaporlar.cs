@@ -209,7 +209,7 @@ public static class CtRaporlar
         sutunlar.AddRange(donemler.Select(a => new TabloSutunu(Ct.KisaAy(a))));
         var zamanindaSatiri = new List<object?> { Ui.Kalin("Zamanında") };
         zamanindaSatiri.AddRange(donemler.Select(a =>
-            beklenen[a] <= 0 ? (object?)"—" : "%" + Ct.Yuvarla((decimal)zamaninda[a] / beklenen[a] * 100, 0).ToString("0", Inv)));
+            beklenen[a] <= 0 ? "—" : "%" + Ct.Yuvarla((decimal)zamaninda[a] / beklenen[a] * 100, 0).ToString("0", Inv)));
         var tablo = Ui.Tablo(sutunlar, satirlar, son: zamanindaSatiri, bos: "Ek-1/Ek-2 kapsamında tesis yok.");
         return Ui.Dikey(16,
             Ui.Uyari("✓ zamanında yüklendi · Geç: 15'inden sonra yüklendi · … hazırlanıyor · ! süresi geçti, yüklenmedi · ✗ rapor yok ve süre geçti · — süresi gelmedi · nokta: sözleşme öncesi"),

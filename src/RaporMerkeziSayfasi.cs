@@ -234,7 +234,7 @@ public static class RaporMerkeziSayfasi
                         {
                             // Only reports in taslak, hazir or iade can be sent; other states are
                             // skipped silently.
-                            if (r is { } x && x.Metin("durum") is "taslak" or "hazir" or "iade")
+                            if (r is not null && r.Metin("durum") is "taslak" or "hazir" or "iade")
                             {
                                 app.Kaydet("faaliyet_raporu", new Kayit { ["durum"] = "musteri_onayinda" }, r.Id, null,
                                     KaydetSecenek.SessizSecenek);
@@ -245,7 +245,7 @@ public static class RaporMerkeziSayfasi
                         {
                             // A locked report is skipped and not counted. The return only exits
                             // this facility's action, not the loop.
-                            if (r is { } x && x.Bool("kilitli")) return; // Kilitli rapor değişmez
+                            if (r is not null && r.Bool("kilitli")) return; // Kilitli rapor değişmez
                             var no = Ct.Metin(s.OnayNo?.Deger);
                             var yaz = new Kayit
                             {

@@ -132,7 +132,7 @@ namespace CevreTerminPro
                 bool gerekceLazim = !konumVar || !acik.Bool("konum_uygun");
                 var gorusulen = Ui.Metin("Görüşülen kişi", tesis?.Metin("tesis_yetkilisi"));
                 // Distance defaults to 0 km, so yol_km is never left empty by omission.
-                var yolKm = Ui.Sayi("Yol (gidiş-dönüş, km)", null, 1, "km", default, default, default, 0m);
+                var yolKm = Ui.Sayi("Yol (gidiş-dönüş, km)", null, 1, "km", null, false, null, 0m);
                 // A reason field exists only when the location is missing or outside tolerance.
                 // Otherwise gerekce stays null and the save reads it through ?.
                 var gerekce = gerekceLazim ? Ui.Metin("Konum gerekçesi (zorunlu)", acik.Metin("konum_gerekce"), null, true) : null;
@@ -244,7 +244,7 @@ namespace CevreTerminPro
                 var sozlesme = Ct.AktifSozlesme(app, tid);
                 // The 0.001 hour margin keeps a total that matches the contract minimum, apart
                 // from decimal rounding, from being flagged as short.
-                bool eksik = sozlesme != null && ozet.Saat + (decimal)0.001 < sozlesme.Ondalik("aylik_asgari_saat");
+                bool eksik = sozlesme != null && ozet.Saat + 0.001m < sozlesme.Ondalik("aylik_asgari_saat");
                 string sonZiyaret = app.Db.DegerMetin("SELECT MAX(`giris_zamani`) FROM `ziyaret` WHERE `tesis_id` = ? AND `durum` = 'tamamlandi'", tid);
                 string altSatir = ((Ct.Metin(t["osb_adi"]).Length > 0 ? t.Metin("osb_adi") + " · " : string.Empty) + t.Metin("ilce")).Trim();
                 var govde = Ui.Dikey(8, Ui.IkiSatir(t.Metin("tesis_adi"), altSatir));

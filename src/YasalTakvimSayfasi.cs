@@ -112,7 +112,7 @@ public static class YasalTakvimSayfasi
         Ct.Oneriler o = Ct.OnerileriBul(app, tesis);
         Ct.UyumSonucu uyum = Ct.Uyum(app, tid, false);
 
-        var ozet = Ui.Dikey(16,
+        var ana = Ui.Dikey(16,
             Ui.DengeliIzgara(new System.Windows.UIElement[]
             {
                 Ui.Istatistik("Uyum puanı", uyum.Puan.ToString(Inv), "kalkan", uyum.Renk),
@@ -123,7 +123,6 @@ public static class YasalTakvimSayfasi
             }, 4, 16, 200));
 
         // Henüz planlanmamış aktif öneriler — ziyaretçide plan düğmesi yok.
-        CY.Arayuz.Yigin ana = ozet;
         if (o.Uygun.Count > 0)
         {
             var secimler = new List<CheckBox>();
