@@ -84,7 +84,7 @@ public sealed class CevreTerminProSektoru : ArayuzSektoru
         // A template with a condition error is red. A template whose legislation was never
         // confirmed, or was last confirmed more than a year ago, is yellow.
         d.SatirRengi("yukumluluk_sablon", (k, app) => !k.Bool("aktif") ? Ct.Gri
-            : !k["kosul_hatasi"].Bos() ? Ct.Kirmizi : k["mevzuat_teyit_tarihi"].Bos() || string.CompareOrdinal(k.Metin("mevzuat_teyit_tarihi"), CY.Veri.Tr.TarihEkle(Ct.Bugun(), -1, "year")) < 0 ? Ct.Sari : null);
+            : !k["kosul_hatasi"].Bos() ? Ct.Kirmizi : k["mevzuat_teyit_tarihi"].Bos() || string.CompareOrdinal(k.Metin("mevzuat_teyit_tarihi"), Tr.TarihEkle(Ct.Bugun(), -1, "year")) < 0 ? Ct.Sari : null);
 
         // ── yasal termin ──
         d.Varsayilan("termin", "sorumlu_id", app => Ct.BenimPersonel(app) is { Count: > 0 } v ? v[0] : (long?)null);
@@ -219,7 +219,7 @@ public sealed class CevreTerminProSektoru : ArayuzSektoru
         return azami > 0 ? Ct.Yuvarla(Ct.Kapasite(app, k.Id) / azami * 100m, 1) : null;
     }
 
-    public override IEnumerable<EkranSenaryosu> EkranSenaryolari(CY.Veri.Uygulama app)
+    public override IEnumerable<EkranSenaryosu> EkranSenaryolari(Uygulama app)
     {
         // Each screen scenario is produced only when matching data exists. The first site of each
         // regulatory scope is picked by lowest id, and the first staff member with a linked user

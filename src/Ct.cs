@@ -70,46 +70,46 @@ public static class Ct {
   static readonly KaydetSecenek SessizDenetimsiz = new KaydetSecenek { Sessiz = true, Denetim = false };
 
   // ------------------------------- çekirdek -------------------------------
-  public static string Metin(object x) { return x == null || x is System.DBNull ? "" : Cevir.Metin(x).Trim(); }
-  public static decimal Yuvarla(decimal x, int basamak = 0) { return System.Math.Round(x, basamak, System.MidpointRounding.AwayFromZero); }
+  public static string Metin(object x) { return x == null || x is DBNull ? "" : Cevir.Metin(x).Trim(); }
+  public static decimal Yuvarla(decimal x, int basamak = 0) { return Math.Round(x, basamak, MidpointRounding.AwayFromZero); }
 
   public static string Bugun() { return Tr.Bugun(); }
   public static string BuAy() { return Saat.Bugun.ToString("yyyy-MM", Inv); }
-  public static System.DateTime Gun(string tarih) {
+  public static DateTime Gun(string tarih) {
     string s = tarih ?? "";
-    System.DateTime d;
+    DateTime d;
     // The first 10 characters are tried as yyyy-MM-dd, so a datetime such as "2024-05-01 08:30:00"
     // also parses. Anything unparseable falls back to today, never throwing.
-    if (s.Length >= 10 && System.DateTime.TryParseExact(s.Substring(0, 10), "yyyy-MM-dd", Inv, System.Globalization.DateTimeStyles.None, out d)) return d;
-    System.DateTime? t = Cevir.Tarih(s);
+    if (s.Length >= 10 && DateTime.TryParseExact(s.Substring(0, 10), "yyyy-MM-dd", Inv, DateTimeStyles.None, out d)) return d;
+    DateTime? t = Cevir.Tarih(s);
     return t.HasValue ? t.Value.Date : Saat.Bugun;
   }
-  public static string GunMetni(System.DateTime t) { return t.ToString("yyyy-MM-dd", Inv); }
+  public static string GunMetni(DateTime t) { return t.ToString("yyyy-MM-dd", Inv); }
   public static string GunEkle(string tarih, int gun) { return GunMetni(Gun(tarih).AddDays(gun)); }
   /// <summary>
   /// Positive when b is after a. Example: GunFarki("2024-05-01", "2024-05-10") = 9.
   /// </summary>
   public static int GunFarki(string a, string b) { return (int)(Gun(b) - Gun(a)).TotalDays; }
   public static string AyEkle(string tarih, int ay) {
-    System.DateTime g = Gun(tarih);
+    DateTime g = Gun(tarih);
     // Months are counted from year 0 so year rollover comes from integer division. The day is
     // clamped to the target month's length: 2024-01-31 plus 1 month is 2024-02-29.
     int toplam = g.Year * 12 + (g.Month - 1) + ay;
     int yil = toplam / 12, m = toplam % 12 + 1;
-    int gunSay = System.DateTime.DaysInMonth(yil, m);
-    return new System.DateTime(yil, m, System.Math.Min(g.Day, gunSay)).ToString("yyyy-MM-dd", Inv);
+    int gunSay = DateTime.DaysInMonth(yil, m);
+    return new DateTime(yil, m, Math.Min(g.Day, gunSay)).ToString("yyyy-MM-dd", Inv);
   }
   /// <summary>
   /// Works on yyyy-MM periods by going through the first of the month; DonemEkle("2024-12", 1) =
   /// "2025-01".
   /// </summary>
   public static string DonemEkle(string ym, int n) { return AyEkle(ym + "-01", n).Substring(0, 7); }
-  public static string AySon(string ym) { System.DateTime g = Gun(ym + "-01"); return GunMetni(new System.DateTime(g.Year, g.Month, System.DateTime.DaysInMonth(g.Year, g.Month))); }
-  public static int AyGunSayisi(string ym) { System.DateTime g = Gun(ym + "-01"); return System.DateTime.DaysInMonth(g.Year, g.Month); }
+  public static string AySon(string ym) { DateTime g = Gun(ym + "-01"); return GunMetni(new DateTime(g.Year, g.Month, DateTime.DaysInMonth(g.Year, g.Month))); }
+  public static int AyGunSayisi(string ym) { DateTime g = Gun(ym + "-01"); return DateTime.DaysInMonth(g.Year, g.Month); }
   public static string DonemAdi(string ym) {
     // Text that is not yyyy-MM is returned unchanged; a month outside 1–12 keeps its digits
     // instead of a name.
-    if (string.IsNullOrEmpty(ym) || !System.Text.RegularExpressions.Regex.IsMatch(ym, @"^\d{4}-\d{2}$")) return ym ?? "";
+    if (string.IsNullOrEmpty(ym) || !Regex.IsMatch(ym, @"^\d{4}-\d{2}$")) return ym ?? "";
     int ay = int.Parse(ym.Substring(5, 2), Inv);
     return (ay >= 1 && ay <= 12 ? Aylar[ay] : ym.Substring(5, 2)) + " " + ym.Substring(0, 4);
   }
@@ -122,7 +122,7 @@ public static class Ct {
   /// The upload deadline is the 15th of the following month: 2024-05 becomes 2024-06-15.
   /// </summary>
   public static string SonYukleme(string ym) { return DonemEkle(ym, 1) + "-15"; }
-  public static bool DonemGecerli(string ym) { return ym != null && System.Text.RegularExpressions.Regex.IsMatch(ym, @"^\d{4}-(0[1-9]|1[0-2])$"); }
+  public static bool DonemGecerli(string ym) { return ym != null && Regex.IsMatch(ym, @"^\d{4}-(0[1-9]|1[0-2])$"); }
 
   // hafta sonu / resmi tatile düşen tarihi önceki iş gününe çek; tatiller sektör ayarından
   public static string IsGunu(Uygulama app, string tarih) {
@@ -147,10 +147,10 @@ public static class Ct {
   /// latitude then longitude in degrees for both points.
   /// </summary>
   public static double MesafeM(double e1, double b1, double e2, double b2) {
-    double Rad(double f) { return f * System.Math.PI / 180.0; }
+    double Rad(double f) { return f * Math.PI / 180.0; }
     double r1 = Rad(e1), r2 = Rad(e2), dE = Rad(e2 - e1), dB = Rad(b2 - b1);
-    double a = System.Math.Pow(System.Math.Sin(dE / 2), 2) + System.Math.Cos(r1) * System.Math.Cos(r2) * System.Math.Pow(System.Math.Sin(dB / 2), 2);
-    return 2 * 6371000 * System.Math.Atan2(System.Math.Sqrt(a), System.Math.Sqrt(1 - a));
+    double a = Math.Pow(Math.Sin(dE / 2), 2) + Math.Cos(r1) * Math.Cos(r2) * Math.Pow(Math.Sin(dB / 2), 2);
+    return 2 * 6371000 * Math.Atan2(Math.Sqrt(a), Math.Sqrt(1 - a));
   }
 
   public static string In(IEnumerable<long> ids) {
@@ -167,18 +167,18 @@ public static class Ct {
   public static string SaatMetin(object saat) { return Tr.SayiBicim(Cevir.Ondalik(saat), 1) + " sa"; }
 
   public static bool Sayisal(object x) {
-    if (x == null || x is System.DBNull) return false;
+    if (x == null || x is DBNull) return false;
     if (Cevir.SayiTuruMu(x)) return true;
     string m = Cevir.Metin(x).Trim();
     // Numbers are parsed with invariant culture, so "1.5" counts as numeric but "1,5" does not.
-    return m.Length > 0 && decimal.TryParse(m, System.Globalization.NumberStyles.Float, Inv, out _);
+    return m.Length > 0 && decimal.TryParse(m, NumberStyles.Float, Inv, out _);
   }
   public static decimal SayiCoz(object x) {
     if (Cevir.SayiTuruMu(x)) return Cevir.Ondalik(x);
     decimal d;
     // Unparseable input yields 0 rather than throwing; callers check Sayisal first where 0 would
     // be misleading.
-    return decimal.TryParse(Cevir.Metin(x).Trim(), System.Globalization.NumberStyles.Float, Inv, out d) ? d : 0m;
+    return decimal.TryParse(Cevir.Metin(x).Trim(), NumberStyles.Float, Inv, out d) ? d : 0m;
   }
 
   // ------------------------------- kapsam -------------------------------
@@ -275,7 +275,7 @@ public static class Ct {
     // Clauses are joined only by " ve " (and). There is no "or"; every clause must hold.
     foreach (string parca in Regex.Split(kosul, @"\s+ve\s+")) {
       string s = parca.Trim();
-      System.Text.RegularExpressions.Match m = IfadeListe.Match(s);
+      Match m = IfadeListe.Match(s);
       // The list pattern is tried first so that "x in (…)" is not parsed as a comparison.
       if (!m.Success) m = IfadeKarsilastirma.Match(s);
       if (!m.Success) throw new KosulHatasi("anlaşılamayan ifade \"" + s + "\"");
@@ -320,7 +320,7 @@ public static class Ct {
       // them "=" and "icerir" mean membership, and "in" means any overlap.
       List<string> coklu = a.Tip == "coklusecim" ? Cevir.Metin(deger).Split(',').Where(x => x.Length > 0 && x != "0").ToList() : null;
       bool esit;
-      string d = deger == null || deger is System.DBNull ? "" : Cevir.Metin(deger);
+      string d = deger == null || deger is DBNull ? "" : Cevir.Metin(deger);
       string u = ifade.Deger;
       switch (ifade.Islec) {
         case "in": esit = coklu != null ? coklu.Intersect(ifade.Liste).Any() : ifade.Liste.Contains(d); break;
@@ -349,7 +349,7 @@ public static class Ct {
   public static string KuralOzeti(Kayit s) {
     // Zero means unset; each period type has its own default, matching the defaults used when
     // plans are generated.
-    System.Func<long, long, long> ya = (x, y) => x != 0 ? x : y;
+    Func<long, long, long> ya = (x, y) => x != 0 ? x : y;
     switch (s.Metin("periyot_tipi")) {
       case "aylik": return "Her ay, izleyen ayın " + ya(s.Tam("son_gun"), 15).ToString(Inv) + "'i";
       case "n_ayda_bir": return ya(s.Tam("periyot_ay"), 12).ToString(Inv) + " ayda bir (son yapılmadan itibaren)";
@@ -357,7 +357,7 @@ public static class Ct {
       case "tarihe_bagli": {
           long gf = s.Tam("gun_farki");
           if (!BagliAlan.TryGetValue(s.Metin("bagli_alan"), out var ba)) ba = "Bağlı tarih";
-          return ba + " " + (gf < 0 ? System.Math.Abs(gf).ToString(Inv) + " gün önce" : gf.ToString(Inv) + " gün sonra");
+          return ba + " " + (gf < 0 ? Math.Abs(gf).ToString(Inv) + " gün önce" : gf.ToString(Inv) + " gün sonra");
         }
       case "olay_sonrasi": return "Olaydan sonra " + ya(s.Tam("olay_gun"), 30).ToString(Inv) + " gün içinde";
       default: return "";
@@ -527,7 +527,7 @@ public static class Ct {
       if (!atanan.ContainsKey(tid)) { havuz += tutar; continue; }
       // A linked payment is capped at its invoice's total; the overpayment goes to the pool.
       // Example: 1,200 paid against an 1,000 invoice books 1,000 there and adds 200 to the pool.
-      decimal o = System.Math.Min(tutar, toplam[tid]);
+      decimal o = Math.Min(tutar, toplam[tid]);
       atanan[tid] += o; havuz += tutar - o;
     }
     // serbest ödemeyi en eski açık faturaya devret
@@ -536,7 +536,7 @@ public static class Ct {
       // Pool money fills remaining balances oldest-first. The 0.001 thresholds stop sub-cent
       // leftovers from being spread around.
       if (kalan > 0.001m && havuz > 0.001m) {
-        decimal o = System.Math.Min(kalan, havuz);
+        decimal o = Math.Min(kalan, havuz);
         atanan[tid] += o; havuz -= o;
       }
     }
@@ -712,12 +712,12 @@ public static class Ct {
     // Duration is always recalculated from the times, never taken from input.
     z["sure_dk"] = null;
     if (!Cevir.Bos(z["giris_zamani"]) && !Cevir.Bos(z["cikis_zamani"])) {
-      System.DateTime? a = Cevir.Tarih(z["giris_zamani"]), b = Cevir.Tarih(z["cikis_zamani"]);
+      DateTime? a = Cevir.Tarih(z["giris_zamani"]), b = Cevir.Tarih(z["cikis_zamani"]);
       if (a != null && b != null) {
         double sn = (b.Value - a.Value).TotalSeconds;
         if (sn < 0) throw new Hata("Çıkış zamanı giriş zamanından önce olamaz.");
         // Rounded to whole minutes, half away from zero.
-        z["sure_dk"] = (long)System.Math.Round(sn / 60.0, System.MidpointRounding.AwayFromZero);
+        z["sure_dk"] = (long)Math.Round(sn / 60.0, MidpointRounding.AwayFromZero);
       }
     }
     long? mesafe = null;
@@ -727,7 +727,7 @@ public static class Ct {
     z["konum_uygun"] = 0;
     long tol = app.SektorAyarTam("konum_toleransi_m", 500);
     if (tesis != null && Sayisal(z["giris_enlem"]) && Sayisal(z["giris_boylam"]) && Sayisal(tesis["enlem"]) && Sayisal(tesis["boylam"])) {
-      mesafe = (long)System.Math.Round(MesafeM((double)SayiCoz(z["giris_enlem"]), (double)SayiCoz(z["giris_boylam"]), (double)SayiCoz(tesis["enlem"]), (double)SayiCoz(tesis["boylam"])), System.MidpointRounding.AwayFromZero);
+      mesafe = (long)Math.Round(MesafeM((double)SayiCoz(z["giris_enlem"]), (double)SayiCoz(z["giris_boylam"]), (double)SayiCoz(tesis["enlem"]), (double)SayiCoz(tesis["boylam"])), MidpointRounding.AwayFromZero);
       z["tesise_uzaklik_m"] = mesafe;
       // Tolerance comes from settings, default 500 m.
       z["konum_uygun"] = (mesafe ?? 0) <= tol ? 1 : 0;
@@ -814,7 +814,7 @@ public static class Ct {
     if (Cevir.Bos(u["hedef_tarih"]) || u.Metin("durum") == "iptal") return 0;
     string kapanis = u.Metin("kapanis_tarihi");
     // Delay counts up to the close date or today and is never negative.
-    return System.Math.Max(0, GunFarki(u.Metin("hedef_tarih"), kapanis.Length > 0 ? kapanis : Bugun()));
+    return Math.Max(0, GunFarki(u.Metin("hedef_tarih"), kapanis.Length > 0 ? kapanis : Bugun()));
   }
 
   // --- termin ----------------------------------------------------------
@@ -879,7 +879,7 @@ public static class Ct {
         case "aylik": {
             long son_gun_deger = s.Tam("son_gun");
             // The due day is clamped to 1–31, with 15 when unset.
-            int sonGun = (int)System.Math.Max(1, System.Math.Min(31, son_gun_deger == 0 ? 15 : son_gun_deger));
+            int sonGun = (int)Math.Max(1, Math.Min(31, son_gun_deger == 0 ? 15 : son_gun_deger));
             // bugün son günü geçmediyse önceki aydan, geçtiyse bu aydan başla
             string donemBas = Saat.Bugun.Day <= sonGun ? DonemEkle(BuAy(), -1) : BuAy();
             // An earlier start period may be requested to backfill; a later one is ignored.
@@ -895,7 +895,7 @@ public static class Ct {
             break; }
         case "yillik": {
             long yil_ay = s.Tam("yil_ay");
-            int hedefAy = (int)System.Math.Max(1, System.Math.Min(12, yil_ay == 0 ? 12 : yil_ay));
+            int hedefAy = (int)Math.Max(1, Math.Min(12, yil_ay == 0 ? 12 : yil_ay));
             // başlangıçtan bugün + 12 aya kadar düşen yıllık terminler
             string yilBas = ilkDonem != null && DonemGecerli(ilkDonem) ? ilkDonem + "-01" : bas;
             long yilGunVal = s.Tam("yil_gun");
@@ -916,7 +916,7 @@ public static class Ct {
             if (AcikTermin(app, tesisId, sid) != null) break;
             string sonTamamlanma = app.Db.DegerMetin("SELECT MAX(`tamamlanma_tarihi`) FROM `termin` WHERE `tesis_id` = ? AND `sablon_id` = ? AND `durum` = 'tamamlandi'", new object[] { tesisId, sid });
             long periyotAy = s.Tam("periyot_ay");
-            int ay = (int)System.Math.Max(1, periyotAy == 0 ? 12 : periyotAy);
+            int ay = (int)Math.Max(1, periyotAy == 0 ? 12 : periyotAy);
             string tarih;
             string ekNot;
             if (!string.IsNullOrEmpty(sonTamamlanma)) {
@@ -990,10 +990,10 @@ public static class Ct {
       // automatically.
       if (s != null && s.Bool("kanit_zorunlu") && Cevir.Bos(t["kanit_dosyasi"]) && Metin(t["ecbs_onay_no"]).Length == 0 && Metin(t["kaynak_kayit"]).Length == 0)
         throw new Hata("Bu yükümlülükte kanıt zorunludur: tamamlamak için kanıt dosyası yükleyin ya da EÇBS onay numarasını girin.");
-      t["gecikme_gun"] = Cevir.Bos(t["son_tarih"]) ? 0 : System.Math.Max(0, GunFarki(t.Metin("son_tarih"), t.Metin("tamamlanma_tarihi")));
+      t["gecikme_gun"] = Cevir.Bos(t["son_tarih"]) ? 0 : Math.Max(0, GunFarki(t.Metin("son_tarih"), t.Metin("tamamlanma_tarihi")));
     } else {
       t["tamamlanma_tarihi"] = null;
-      t["gecikme_gun"] = t.Metin("durum") == "acik" && !Cevir.Bos(t["son_tarih"]) ? System.Math.Max(0, GunFarki(t.Metin("son_tarih"), Bugun())) : 0;
+      t["gecikme_gun"] = t.Metin("durum") == "acik" && !Cevir.Bos(t["son_tarih"]) ? Math.Max(0, GunFarki(t.Metin("son_tarih"), Bugun())) : 0;
     }
     // The same template, period and facility (or null facility) can have only one non-cancelled
     // deadline; the record itself is excluded.
@@ -1056,7 +1056,7 @@ public static class Ct {
     Kayit sozlesme = AktifSozlesme(app, tesisId, ay1, aySon);
     r["asgari_saat"] = sozlesme != null ? (object)sozlesme.Ondalik("aylik_asgari_saat") : null;
     // Missing hours are never negative and are 0 when there is no contract.
-    r["eksik_saat"] = sozlesme != null ? System.Math.Max(0m, Yuvarla(sozlesme.Ondalik("aylik_asgari_saat") - yoklama.Saat, 2)) : 0m;
+    r["eksik_saat"] = sozlesme != null ? Math.Max(0m, Yuvarla(sozlesme.Ondalik("aylik_asgari_saat") - yoklama.Saat, 2)) : 0m;
     if (Cevir.Bos(r["hazirlayan_id"])) r["hazirlayan_id"] = app.Db.Deger("SELECT `sorumlu_gorevli_id` FROM `tesis` WHERE `id` = ?", new object[] { tesisId });
     // Each text section is generated only when empty, so manual edits survive a re-save.
     if (Metin(r["yapilan_calismalar"]).Length == 0) {
@@ -1153,12 +1153,12 @@ public static class Ct {
       decimal ust = r.Ondalik("ust_sinir"), alt = r.Ondalik("alt_sinir");
       // Exceedance is relative to the limit's magnitude; a zero limit counts as 100%. Example:
       // limit 50, result 65 gives 30.0%.
-      if (ustVar && sonuc > ust) { asim = 1; oran = ust != 0 ? Yuvarla((sonuc - ust) / System.Math.Abs(ust) * 100, 1) : 100m; }
+      if (ustVar && sonuc > ust) { asim = 1; oran = ust != 0 ? Yuvarla((sonuc - ust) / Math.Abs(ust) * 100, 1) : 100m; }
       // When both limits are broken the upper exceedance rate is kept.
-      if (altVar && sonuc < alt) { asim = 1; oran = oran ?? (alt != 0 ? Yuvarla((alt - sonuc) / System.Math.Abs(alt) * 100, 1) : 100m); }
+      if (altVar && sonuc < alt) { asim = 1; oran = oran ?? (alt != 0 ? Yuvarla((alt - sonuc) / Math.Abs(alt) * 100, 1) : 100m); }
       app.Db.Guncelle("olcum_sonuc", new Kayit { { "asim", asim }, { "asim_orani", oran } }, r.Id);
       if (asim == 1) {
-        enKotu = System.Math.Max(enKotu, oran ?? 0);
+        enKotu = Math.Max(enKotu, oran ?? 0);
         string aralik = altVar && !ustVar ? "≥ " + Tr.SayiKisa(alt, 4) : ((altVar ? Tr.SayiKisa(alt, 4) + " – " : "≤ ") + (ustVar ? Tr.SayiKisa(ust, 4) : "")).Trim();
         ihlaller.Add(Metin(r["parametre"]) + " " + Tr.SayiKisa(sonuc, 4) + " " + Metin(r["birim"]) + " (sınır " + aralik + ", %" + Tr.SayiKisa(oran, 4) + ")");
       }
@@ -1305,11 +1305,11 @@ public static class Ct {
 
   // --- uyum puanı --------------------------------------------------------
   public static void UyumTemizle() { _uyumOnbellek = null; }
-  [System.ThreadStatic] static Dictionary<long, UyumSonucu> _uyumOnbellek;
-  [System.ThreadStatic] static Uygulama _uyumApp;
-  [System.ThreadStatic] static System.DateTime _uyumZaman;
+  [ThreadStatic] static Dictionary<long, UyumSonucu> _uyumOnbellek;
+  [ThreadStatic] static Uygulama _uyumApp;
+  [ThreadStatic] static DateTime _uyumZaman;
   public static UyumSonucu Uyum(Uygulama app, long id, bool taze = false) {
-    System.DateTime simdi = System.DateTime.UtcNow;
+    DateTime simdi = DateTime.UtcNow;
     // Thread-local cache lasting 3 seconds per application, so a screen listing many facilities
     // computes each score once; saves clear it.
     if (_uyumOnbellek == null || _uyumApp != app || (simdi - _uyumZaman).TotalSeconds > 3) { _uyumOnbellek = new Dictionary<long, UyumSonucu>(); _uyumApp = app; _uyumZaman = simdi; }
@@ -1358,7 +1358,7 @@ public static class Ct {
       if (ay.Saat + 0.001m < sozlesme.Ondalik("aylik_asgari_saat")) Dus(1, 5, "Geçen ay ziyaret saati eksik (" + SaatMetin(ay.Saat) + " / " + SaatMetin(sozlesme["aylik_asgari_saat"]) + ")");
     }
     // The score never drops below 0. 85 and above is green, 60 and above yellow.
-    puan = System.Math.Max(0, puan);
+    puan = Math.Max(0, puan);
     string renk = puan >= 85 ? "yesil" : puan >= 60 ? "sari" : "kirmizi";
     // An overdue monthly report caps the colour at yellow without changing the score.
     if (db.DegerTam("SELECT COUNT(*) FROM `termin` t JOIN `yukumluluk_sablon` s ON s.`id` = t.`sablon_id` WHERE t.`tesis_id` = ? AND t.`durum` = 'acik' AND t.`son_tarih` < ? AND s.`kod` = 'CYH-AFR'", new object[] { id, bugun }) > 0 && renk == "yesil") { renk = "sari"; nedenler.Add("Geciken aylık faaliyet raporu var (renk en iyi sarı)"); }
@@ -1366,7 +1366,7 @@ public static class Ct {
   }
 
   // --- veri türleri --------------------------------------------------------
-  public sealed class KosulHatasi : System.Exception {
+  public sealed class KosulHatasi : Exception {
     public KosulHatasi(string mesaj) : base(mesaj) { }
   }
   public sealed record KosulIfadesi(string Alan, string Islec, string Deger, List<string> Liste);

@@ -101,7 +101,7 @@ public static class CtDemo
             var kalemler = Ct.KontrolMaddeleri(t).Select(m => new Kayit { ["kontrol_maddesi"] = m.Madde, ["kategori"] = m.Kat, ["sonuc"] = "uygun" }).ToList();
             if (uygunDegil != null)
             {
-                var k = kalemler.First(x => x.Metin("kontrol_maddesi").StartsWith("Tehlikeli atık", System.StringComparison.Ordinal));
+                var k = kalemler.First(x => x.Metin("kontrol_maddesi").StartsWith("Tehlikeli atık", StringComparison.Ordinal));
                 k["sonuc"] = "uygun_degil"; k["aciklama"] = uygunDegil;
             }
             app.Kaydet("ziyaret", new Kayit

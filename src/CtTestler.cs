@@ -43,7 +43,7 @@ public static class CtTestler
     }
 
     /// <summary>İşlem kayıt sırasında reddedilir mi; reddedilirse hata metni döndürülür.</summary>
-    private static string? HataBekle(System.Action fn)
+    private static string? HataBekle(Action fn)
     {
         // Validation errors are joined across all fields, so callers can look for one keyword
         // without knowing which field raised it.
@@ -111,7 +111,7 @@ public static class CtTestler
             // "kanıt".
             string? h = HataBekle(() => app.Kaydet("termin",
                 new Kayit { ["durum"] = "tamamlandi", ["tamamlanma_tarihi"] = Ct.Bugun() }, termin.Id, kaydet: S));
-            app.Dogrula(h != null && h.Contains("kanıt", System.StringComparison.Ordinal),
+            app.Dogrula(h != null && h.Contains("kanıt", StringComparison.Ordinal),
                 "Kanıtsız kapatma engellenmeli");
 
             // 24 ayda bir: tamamlanınca bir sonraki terminin son tarihi bugün + 24 ay olmalı.
@@ -219,8 +219,8 @@ public static class CtTestler
                 ["tesis_id"] = tid, ["ziyaret_turu"] = "rutin",
                 ["giris_zamani"] = giris, ["cikis_zamani"] = cikis,
                 ["giris_enlem"] = 40.2600m, ["giris_boylam"] = 29.1000m, ["durum"] = "tamamlandi"
-            }, kalemler: System.Array.Empty<Kayit>(), kaydet: S));
-            app.Dogrula(h != null && h.Contains("gerekçe", System.StringComparison.Ordinal),
+            }, kalemler: Array.Empty<Kayit>(), kaydet: S));
+            app.Dogrula(h != null && h.Contains("gerekçe", StringComparison.Ordinal),
                 "Tesisten uzak konumda gerekçesiz ziyaret tamamlanamamalı");
 
             // 15 dakikadan kısa ziyaret koordinatör onayına düşer.
@@ -229,7 +229,7 @@ public static class CtTestler
                 ["tesis_id"] = tid, ["ziyaret_turu"] = "rutin",
                 ["giris_zamani"] = giris, ["cikis_zamani"] = dun + " 09:08:00",
                 ["giris_enlem"] = 40.1952m, ["giris_boylam"] = 29.2264m, ["durum"] = "tamamlandi"
-            }, kalemler: System.Array.Empty<Kayit>(), kaydet: S);
+            }, kalemler: Array.Empty<Kayit>(), kaydet: S);
             app.Dogrula(app.Bul("ziyaret", zid2).Metin("durum") == "onay_bekliyor",
                 "15 dakikadan kısa ziyaret koordinatör onayına düşmeli");
         });
@@ -254,7 +254,7 @@ public static class CtTestler
             var r = app.Bul("faaliyet_raporu", rid);
             app.Dogrula(r.Metin("son_yukleme_tarihi") == Ct.DonemEkle(donem, 1) + "-15" && r.Tam("kilitli") == 0,
                 "Son yükleme günü izleyen ayın 15'i olmalı, rapor kilitsiz");
-            app.Dogrula(r.Metin("rapor_no").StartsWith("FAR-", System.StringComparison.Ordinal)
+            app.Dogrula(r.Metin("rapor_no").StartsWith("FAR-", StringComparison.Ordinal)
                         && r.Metin("yapilan_calismalar").Length > 0,
                 "Rapor no ve dönem özeti kendiliğinden dolmalı");
 
@@ -366,7 +366,7 @@ public static class CtTestler
             var s = app.Bul("yukumluluk_sablon", sid);
             // Template codes are stored in upper case, so "tst-kosul" is saved as "TST-KOSUL".
             app.Dogrula(s.Metin("kod") == "TST-KOSUL", "Kod büyük harfe çevrilmeli: " + s.Metin("kod"));
-            app.Dogrula(s.Metin("kosul_hatasi").Contains("alanı yok", System.StringComparison.Ordinal),
+            app.Dogrula(s.Metin("kosul_hatasi").Contains("alanı yok", StringComparison.Ordinal),
                 "Koşul hatası yazılmalı: " + s.Metin("kosul_hatasi"));
             // A yearly template with no day or month set defaults to 31 December.
             app.Dogrula(s.Tam("yil_ay") == 12 && s.Tam("yil_gun") == 31, "Yıllık şablonda varsayılan 31.12 olmalı");
@@ -389,7 +389,7 @@ public static class CtTestler
                 ["tesis_id"] = tid, ["tarih"] = Ct.Bugun(), ["hareket_turu"] = "cikis",
                 ["atik_kodu"] = "15-01-10", ["miktar"] = 50, ["birim"] = "kg"
             }, kaydet: S));
-            app.Dogrula(h != null && h.Contains("UATF", System.StringComparison.Ordinal),
+            app.Dogrula(h != null && h.Contains("UATF", StringComparison.Ordinal),
                 "Tehlikeli çıkış UATF'siz kaydedilmemeli");
 
             app.Kaydet("atik_hareket", new Kayit
@@ -446,7 +446,7 @@ public static class CtTestler
             {
                 ["cil_kapsam"] = "ek2", ["sorumlu_gorevli_id"] = pid // 2 + Ek-2 1 = 3 > 2
             }));
-            app.Dogrula(h != null && h.Contains("kapasite aşılıyor", System.StringComparison.Ordinal),
+            app.Dogrula(h != null && h.Contains("kapasite aşılıyor", StringComparison.Ordinal),
                 "Kapasite aşan atama engellenmeli: " + h);
 
             // With the approval flag set, the over-capacity assignment is accepted; the flag is

@@ -1,8 +1,5 @@
 using System;
-using System.Runtime.CompilerServices;
-using CY.Veri;
 using CY.Arayuz;
-using CY.Belge;
 
 namespace CevreTerminPro;
 

@@ -91,7 +91,7 @@ namespace CevreTerminPro
                 var suAn = Saat.Simdi;
                 // Elapsed minutes round half away from zero, so 90.5 becomes 91. A missing or
                 // unparsable entry time shows 0.
-                long gecen = giris.HasValue ? (long)System.Math.Round((suAn - giris.Value).TotalMinutes, System.MidpointRounding.AwayFromZero) : 0;
+                long gecen = giris.HasValue ? (long)Math.Round((suAn - giris.Value).TotalMinutes, MidpointRounding.AwayFromZero) : 0;
                 bool konumVar = !Cevir.NullVeyaBos(acik["tesise_uzaklik_m"]);
                 var konumRoz = konumVar ? Ui.Rozet("Tesise " + Tr.SayiBicim(acik["tesise_uzaklik_m"], 0) + " m", acik.Bool("konum_uygun") ? "yesil" : "kirmizi") : Ui.Rozet("Konum alınamadı", "sari");
                 var bilgi = Ui.Dikey(6,
@@ -188,9 +188,9 @@ namespace CevreTerminPro
                         // for this visit. Zero or less shows no count.
                         int uygunsuz = app.Say("uygunsuzluk", new Kosul { ["ziyaret_id"] = acikId }) - uygunsuzOnce;
                         app.Bildir("basari", "Ziyaret kapandı: " + kapali.Tam("sure_dk").ToString(Inv) + " dk" + (uygunsuz > 0 ? " · " + uygunsuz.ToString(Inv) + " uygunsuzluk açıldı" : string.Empty) + (kapali.Metin("durum") == "onay_bekliyor" ? " · süre/konum nedeniyle koordinatör onayına düştü" : string.Empty));
-                        CY.Arayuz.KayitIslemleri.Duyur("ziyaret", 0);
-                        CY.Arayuz.KayitIslemleri.Duyur("uygunsuzluk", 0);
-                        CY.Arayuz.Gezgin.Ac("ziyaret", acikId);
+                        KayitIslemleri.Duyur("ziyaret", 0);
+                        KayitIslemleri.Duyur("uygunsuzluk", 0);
+                        Gezgin.Ac("ziyaret", acikId);
                     });
                 }
                 Button BuIptal()
@@ -198,12 +198,12 @@ namespace CevreTerminPro
                     return Ui.Buton("Ziyareti iptal et", "hayalet", "kapat", () =>
                     {
                         if (!YazKontrol()) return;
-                        if (!CY.Arayuz.Ileti.Sor("Açık ziyaret iptal edilsin mi?", "Ziyaret", "İptal et", "Vazgeç")) return;
+                        if (!Ileti.Sor("Açık ziyaret iptal edilsin mi?", "Ziyaret", "İptal et", "Vazgeç")) return;
                         // Cancelling sets an exit time too, but sends no checklist items and no
                         // summary fields.
                         if (!CtArayuz.Dene(app, () => app.Kaydet("ziyaret", new Kayit { ["durum"] = "iptal", ["cikis_zamani"] = Tr.Simdi() }, acikId, null, KaydetSecenek.SessizSecenek))) return;
                         app.Bildir("bilgi", "Açık ziyaret iptal edildi.");
-                        CY.Arayuz.KayitIslemleri.Duyur("ziyaret", 0);
+                        KayitIslemleri.Duyur("ziyaret", 0);
                         b.Yenile();
                     });
                 }
@@ -216,7 +216,7 @@ namespace CevreTerminPro
                 object uygGovde = uygListe.Count > 0
                     ? (object)Ui.Tablo(new[] { new TabloSutunu("No"), new TabloSutunu("Öncelik"), new TabloSutunu("Tanım", false, "*", 0, true), new TabloSutunu("Hedef") },
                         uygListe.Select(x => new object[] { x.Metin("uygunsuzluk_no"), Ui.SecimRozeti(app, "uygunsuzluk", "oncelik", x["oncelik"]), Tr.Kisalt(x.Metin("tanim"), 80), Tr.TarihBicim(x["hedef_tarih"]) }),
-                        satir: i => { if (CY.Arayuz.Gezgin.Duzenle("uygunsuzluk", uygListe[i].Id)) b.Yenile(); })
+                        satir: i => { if (Gezgin.Duzenle("uygunsuzluk", uygListe[i].Id)) b.Yenile(); })
                     : Ui.Bos("Açık uygunsuzluk yok.", "onay");
                 // Only open deadlines up to 30 days ahead are listed, earliest first, capped at 8
                 // like the nonconformity list.
@@ -224,7 +224,7 @@ namespace CevreTerminPro
                 object terGovde = terListe.Count > 0
                     ? (object)Ui.Tablo(new[] { new TabloSutunu("Son tarih"), new TabloSutunu("Termin", false, "*", 0, true) },
                         terListe.Select(x => new object[] { Ui.Rozet(Tr.TarihBicim(x["son_tarih"]), Ct.ZamanRenk[Ct.TerminZaman(x)], true), Tr.Kisalt(x.Metin("baslik"), 80) }),
-                        satir: i => { if (CY.Arayuz.Gezgin.Duzenle("termin", terListe[i].Id)) b.Yenile(); })
+                        satir: i => { if (Gezgin.Duzenle("termin", terListe[i].Id)) b.Yenile(); })
                     : Ui.Bos("30 gün içinde termin yok.", "takvim");
                 ust.Children.Add(Ui.Izgara(new[] { Ui.Kart((UIElement)uygGovde, "Açık uygunsuzluklar"), Ui.Kart((UIElement)terGovde, "Yaklaşan terminler") }, 2, 16, 380));
                 return new SayfaIcerigi(ust, "Saha ziyareti");
@@ -296,7 +296,7 @@ namespace CevreTerminPro
                         })) return;
                         var z = app.Bul("ziyaret", id);
                         app.Bildir("basari", "Giriş kaydedildi: " + Saat.Simdi.ToString("HH:mm", Inv) + (!Cevir.NullVeyaBos(z["tesise_uzaklik_m"]) ? " · tesise uzaklık " + Tr.SayiBicim(z["tesise_uzaklik_m"], 0) + " m" + (z.Bool("konum_uygun") ? string.Empty : " (tolerans dışında; çıkışta gerekçe yazın)") : " · konum alınamadı (çıkışta gerekçe yazın)"));
-                        CY.Arayuz.KayitIslemleri.Duyur("ziyaret", 0);
+                        KayitIslemleri.Duyur("ziyaret", 0);
                         b.Yenile();
                     });
                     govde.Children.Add(Ui.Form((tur, AlanGenisligi.Tam), (enlem, AlanGenisligi.Yarim), (boylam, AlanGenisligi.Yarim)));

@@ -1,4 +1,3 @@
-using CevreTerminPro;
 using CY.Arayuz;
 using CY.Veri;
 using System.Collections.Generic;

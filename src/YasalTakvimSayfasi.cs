@@ -113,7 +113,7 @@ public static class YasalTakvimSayfasi
         Ct.UyumSonucu uyum = Ct.Uyum(app, tid, false);
 
         var ana = Ui.Dikey(16,
-            Ui.DengeliIzgara(new System.Windows.UIElement[]
+            Ui.DengeliIzgara(new UIElement[]
             {
                 Ui.Istatistik("Uyum puanı", uyum.Puan.ToString(Inv), "kalkan", uyum.Renk),
                 Ui.Istatistik("Aktif yükümlülük", o.Aktif.Count.ToString(Inv), "onay", "mavi"),
@@ -193,7 +193,7 @@ public static class YasalTakvimSayfasi
             long sid = sablon.Id;
             // An active obligation whose condition no longer holds stays listed with a yellow
             // warning and is not removed.
-            System.Windows.UIElement kosulBicim = r.KosulUyuyor
+            UIElement kosulBicim = r.KosulUyuyor
                 ? Ui.Yazi(sablon.Metin("ad"), false, 12.8, false, true)
                 : Ui.Dikey(3, Ui.Yazi(sablon.Metin("ad"), false, 12.8, false, true),
                     Ui.Rozet("Koşul artık sağlanmıyor: " + Tr.Kisalt(r.Gerekce, 70), "sari", true));
@@ -227,7 +227,7 @@ public static class YasalTakvimSayfasi
             bool haric = o.Haric.Contains(r);
             bool olay = o.Olay.Contains(r);
             string kod = sablon.Metin("kod");
-            System.Windows.UIElement gerekce = olay
+            UIElement gerekce = olay
                 ? Ui.Yatay(6, Ui.Rozet("Olayla açılır", "mavi", true), Ui.Yazi(Ct.KuralOzeti(sablon), true, 12, false, true))
                 : haric ? Ui.Rozet("Elle uygulanmaz işaretlendi", "gri", true)
                 : r.Gecerli ? Ui.Yazi(r.Gerekce, false, 12.5, false, true) : Ui.Rozet(r.Gerekce, "kirmizi", true);
@@ -261,7 +261,7 @@ public static class YasalTakvimSayfasi
     /// 12 aylık matris: satırlar yükümlülükler, sütunlar önce + 12 ay. Termin varsa son günü hücrede;
     /// renk terminle aynı (Ct.ZamanRenk). "Geciken" sütunu bu aydan önce son günü olan açık terminleri gösterir.
     /// </summary>
-    static System.Windows.UIElement TakvimMatrisi(Uygulama app, long tid)
+    static UIElement TakvimMatrisi(Uygulama app, long tid)
     {
         // The grid covers the current month plus the next eleven. For example, if the current
         // month is 2024-11, it runs 2024-11 through 2025-10, and aylar[11] bounds the query
@@ -322,7 +322,7 @@ public static class YasalTakvimSayfasi
                 {
                     string zaman = Ct.TerminZaman(t);
                     var rozet = Ui.Rozet(t.Metin("son_tarih")[8..10], Ct.ZamanRenk[zaman], false);
-                    rozet.Margin = new System.Windows.Thickness(2, 1, 0, 1);
+                    rozet.Margin = new Thickness(2, 1, 0, 1);
                     rozet.ToolTip = t.Metin("baslik") + " — " + Ct.Zaman[zaman];
                     rozet.Cursor = Cursors.Hand;
                     long id = t.Id;
