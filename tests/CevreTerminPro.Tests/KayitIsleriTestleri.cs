@@ -5,7 +5,7 @@ using static CevreTerminPro.Tests.Ortak;
 
 namespace CevreTerminPro.Tests;
 
-/// <summary>Kayıt işleri (issue 3, işler 3–9 ve 11): sözleşme, personel, belge, uygunsuzluk, silme, tahsilat, uyum puanı, yıllık artış.</summary>
+/// <summary>Kayıt işleri: sözleşme, personel, belge, uygunsuzluk, silme, tahsilat, uyum puanı, yıllık artış.</summary>
 public class KayitIsleriTestleri
 {
     static long Personel(Uygulama app, string ad, decimal azami) =>
@@ -94,10 +94,10 @@ public class KayitIsleriTestleri
 
         // Daha eski tarihli belge ve süresiz belge tesisi ve terminleri değiştirmez.
         app.Kaydet("belge", new Kayit { ["tesis_id"] = tid, ["tur"] = "cevre_izni", ["belge_no"] = "ESKİ-2", ["gecerlilik_bitis"] = Gun(400) }, kaydet: S);
-        long sb = app.Kaydet("belge", new Kayit { ["tesis_id"] = tid, ["tur"] = "gfb", ["suresiz"] = 1, ["gecerlilik_bitis"] = Gun(3000) }, kaydet: S);
+        long suresizId = app.Kaydet("belge", new Kayit { ["tesis_id"] = tid, ["tur"] = "gfb", ["suresiz"] = 1, ["gecerlilik_bitis"] = Gun(3000) }, kaydet: S);
         Assert.Equal(tesis, app.Bul("tesis", tid));
         Assert.Equal(yeni.Id, Ct.AcikTermin(app, tid, izn)!.Id);
-        var suresiz = app.ListeSatirlari("belge", new Kosul { ["id"] = sb }).Single().Kayit;
+        var suresiz = app.ListeSatirlari("belge", new Kosul { ["id"] = suresizId }).Single().Kayit;
         Assert.Equal((null, null), (suresiz["gecerlilik_bitis"], suresiz["kalan_gun"]));
 
         // Bitiş aynı ay içinde ileri düzeltilince de yeni tarihe termin açılır.

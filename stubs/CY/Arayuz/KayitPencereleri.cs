@@ -62,7 +62,7 @@ internal sealed class KayitPenceresi : Window
         {
             var kalemAlanlari = KalemAlanlari(_app, v);
             govde.Children.Add(Ui.Kart(Ui.Tablo(kalemAlanlari.Select(a => new TabloSutunu(a.Etiket)),
-                _app.Kalemler(_varlik, _id).Select(x => kalemAlanlari.Select(a => (object?)_app.Goster(kv, a.Ad, x[a.Ad]))),
+                _app.Kalemler(_varlik, _id).Select(x => kalemAlanlari.Select(a => _app.Goster(kv, a.Ad, x[a.Ad]))),
                 sikisik: true), _app.Varlik(kv).Etiket));
         }
         foreach (var ek in _app.Davranis.DetayEkleri(_varlik))

@@ -200,7 +200,7 @@ public sealed class TabloGorunumu : Border
             }
         }
 
-        Satir(sutunlar.Select(s => (object?)s.Baslik).ToList(), true, false);
+        Satir(sutunlar.Select(s => s.Baslik).ToList(), true, false);
         foreach (var s in satirlar) Satir(s, false, false);
         if (satirlar.Count == 0)
         {

@@ -56,7 +56,7 @@ public static class BelgeBicim
 public sealed class BelgeYazici
 {
     public const double VarsayilanPunto = 10;
-    private readonly StringBuilder _g = new();
+    private readonly StringBuilder _govde = new();
 
     public BelgeYazici(string baslik) => Baslik = baslik;
 
@@ -71,20 +71,20 @@ public sealed class BelgeYazici
         var stil = "text-align:" + HizaCss(hiza)
             + (italik ? ";font-style:italic" : string.Empty)
             + (punto != VarsayilanPunto ? ";font-size:" + punto.ToString(CultureInfo.InvariantCulture) + "pt" : string.Empty);
-        _g.Append("<p style=\"").Append(stil).Append("\">").Append(BelgeBicim.Isle(metin)).Append("</p>\n");
+        _govde.Append("<p style=\"").Append(stil).Append("\">").Append(BelgeBicim.Isle(metin)).Append("</p>\n");
     }
 
     public void Kutu(string baslik, Action<BelgeYazici> govde)
     {
-        _g.Append("<div class=\"kutu\"><div class=\"kutu-baslik\">").Append(BelgeBicim.Isle(baslik)).Append("</div><div class=\"kutu-govde\">\n");
+        _govde.Append("<div class=\"kutu\"><div class=\"kutu-baslik\">").Append(BelgeBicim.Isle(baslik)).Append("</div><div class=\"kutu-govde\">\n");
         govde(this);
-        _g.Append("</div></div>\n");
+        _govde.Append("</div></div>\n");
     }
 
     /// <summary>A titled box with one line per item.</summary>
     public void Kutu(string baslik, IEnumerable<string> satirlar) => Kutu(baslik, k =>
     {
-        foreach (var s in satirlar) k._g.Append("<div class=\"satir\">").Append(BelgeBicim.Isle(s)).Append("</div>\n");
+        foreach (var s in satirlar) k._govde.Append("<div class=\"satir\">").Append(BelgeBicim.Isle(s)).Append("</div>\n");
     });
 
     /// <summary>Label–value pairs, <paramref name="sutun"/> pairs per row.</summary>
@@ -92,17 +92,17 @@ public sealed class BelgeYazici
     {
         sutun = Math.Max(1, sutun);
         var liste = ciftler.ToList();
-        _g.Append("<table class=\"tanim\">\n");
+        _govde.Append("<table class=\"tanim\">\n");
         for (var i = 0; i < liste.Count; i += sutun)
         {
-            _g.Append("<tr>");
+            _govde.Append("<tr>");
             for (var j = i; j < i + sutun; j++)
-                _g.Append(j < liste.Count
+                _govde.Append(j < liste.Count
                     ? "<th>" + BelgeBicim.Isle(liste[j].Etiket) + "</th><td>" + BelgeBicim.Isle(liste[j].Deger) + "</td>"
                     : "<th></th><td></td>");
-            _g.Append("</tr>\n");
+            _govde.Append("</tr>\n");
         }
-        _g.Append("</table>\n");
+        _govde.Append("</table>\n");
     }
 
     /// <summary>A bordered table; <paramref name="sagaYasli"/> lists the indexes of right-aligned columns.</summary>
@@ -113,41 +113,41 @@ public sealed class BelgeYazici
         string Hucre(string etiket, int i, string? metin) =>
             "<" + etiket + (sag.Contains(i) ? " class=\"sag\">" : ">") + BelgeBicim.Isle(metin) + "</" + etiket + ">";
 
-        _g.Append("<table class=\"tablo\">\n<thead><tr>");
-        for (var i = 0; i < bas.Count; i++) _g.Append(Hucre("th", i, bas[i]));
-        _g.Append("</tr></thead>\n<tbody>\n");
+        _govde.Append("<table class=\"tablo\">\n<thead><tr>");
+        for (var i = 0; i < bas.Count; i++) _govde.Append(Hucre("th", i, bas[i]));
+        _govde.Append("</tr></thead>\n<tbody>\n");
         foreach (var satir in satirlar)
         {
-            _g.Append("<tr>");
-            for (var i = 0; i < Math.Max(bas.Count, satir.Count); i++) _g.Append(Hucre("td", i, i < satir.Count ? satir[i] : string.Empty));
-            _g.Append("</tr>\n");
+            _govde.Append("<tr>");
+            for (var i = 0; i < Math.Max(bas.Count, satir.Count); i++) _govde.Append(Hucre("td", i, i < satir.Count ? satir[i] : string.Empty));
+            _govde.Append("</tr>\n");
         }
-        _g.Append("</tbody>\n</table>\n");
+        _govde.Append("</tbody>\n</table>\n");
     }
 
     public void IkiSutun(Action<BelgeYazici> sol, Action<BelgeYazici> sag)
     {
-        _g.Append("<div class=\"iki\"><div>\n");
+        _govde.Append("<div class=\"iki\"><div>\n");
         sol(this);
-        _g.Append("</div><div>\n");
+        _govde.Append("</div><div>\n");
         sag(this);
-        _g.Append("</div></div>\n");
+        _govde.Append("</div></div>\n");
     }
 
-    public void Not(string metin) => _g.Append("<p class=\"not\">").Append(BelgeBicim.Isle(metin)).Append("</p>\n");
+    public void Not(string metin) => _govde.Append("<p class=\"not\">").Append(BelgeBicim.Isle(metin)).Append("</p>\n");
 
-    public void Bolum(string baslik) => _g.Append("<h2>").Append(BelgeBicim.Isle(baslik)).Append("</h2>\n");
+    public void Bolum(string baslik) => _govde.Append("<h2>").Append(BelgeBicim.Isle(baslik)).Append("</h2>\n");
 
     /// <summary>Signature blocks side by side; a missing name leaves a blank line to fill in by hand.</summary>
     public void Imzalar(params Imza[] imzalar)
     {
-        _g.Append("<table class=\"imzalar\"><tr>");
+        _govde.Append("<table class=\"imzalar\"><tr>");
         foreach (var i in imzalar)
-            _g.Append("<td><div class=\"rol\">").Append(BelgeBicim.Duz(i.Rol)).Append("</div><div class=\"ad\">")
+            _govde.Append("<td><div class=\"rol\">").Append(BelgeBicim.Duz(i.Rol)).Append("</div><div class=\"ad\">")
               .Append(string.IsNullOrWhiteSpace(i.Ad) ? "&nbsp;" : BelgeBicim.Duz(i.Ad)).Append("</div>")
               .Append(string.IsNullOrWhiteSpace(i.BelgeNo) ? string.Empty : "<div class=\"no\">Belge no: " + BelgeBicim.Duz(i.BelgeNo) + "</div>")
               .Append("<div class=\"cizgi\">İmza</div></td>");
-        _g.Append("</tr></table>\n");
+        _govde.Append("</tr></table>\n");
     }
 
     /// <summary>The finished HTML document.</summary>
@@ -167,7 +167,7 @@ public sealed class BelgeYazici
         + ".not { font-size: 8.5pt; font-style: italic; margin-top: 10px }\n"
         + ".imzalar { margin-top: 24px }\n.imzalar td { text-align: center; vertical-align: top; padding: 0 12px }\n"
         + ".rol { font-weight: bold }\n.no { font-size: 8.5pt }\n.cizgi { border-top: 1px solid #000; margin-top: 36px; font-size: 8.5pt }\n"
-        + "</style>\n</head>\n<body>\n" + _g + "</body>\n</html>\n";
+        + "</style>\n</head>\n<body>\n" + _govde + "</body>\n</html>\n";
 }
 
 /// <summary>Shared document helpers.</summary>

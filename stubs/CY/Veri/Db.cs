@@ -25,7 +25,7 @@ public sealed class Db : IDisposable
     public void Dispose() => _baglanti.Dispose();
 
     /// <summary>Tırnak dışındaki "?" işaretlerini @p0, @p1 … adlı parametrelere çevirir.</summary>
-    static string Cevir(string sql)
+    static string ParametreleriAdlandir(string sql)
     {
         var sb = new StringBuilder();
         char? tirnak = null;
@@ -45,7 +45,7 @@ public sealed class Db : IDisposable
         null or DBNull => DBNull.Value,
         decimal d => (double)d,
         bool b => b ? 1L : 0L,
-        DateTime t => CY.Veri.Cevir.Metin(t),
+        DateTime t => Cevir.Metin(t),
         int i => (long)i,
         _ => v,
     };
@@ -61,7 +61,7 @@ public sealed class Db : IDisposable
     SqliteCommand Komut(string sql, object?[] prm)
     {
         var k = _baglanti.CreateCommand();
-        k.CommandText = Cevir(sql);
+        k.CommandText = ParametreleriAdlandir(sql);
         k.Transaction = _islem;
         for (int i = 0; i < prm.Length; i++) k.Parameters.AddWithValue("@p" + i.ToString(Inv), Bagla(prm[i]));
         return k;
@@ -71,11 +71,11 @@ public sealed class Db : IDisposable
     public int Sorgu(string sql, params object?[] prm) { using var k = Komut(sql, prm); return k.ExecuteNonQuery(); }
 
     public object? Deger(string sql, params object?[] prm) { using var k = Komut(sql, prm); return Oku(k.ExecuteScalar()); }
-    public long DegerTam(string sql, params object?[] prm) => CY.Veri.Cevir.Tam(Deger(sql, prm));
-    public decimal DegerOndalik(string sql, params object?[] prm) => CY.Veri.Cevir.Ondalik(Deger(sql, prm));
-    public string? DegerMetin(string sql, params object?[] prm) => Deger(sql, prm) is { } v ? CY.Veri.Cevir.Metin(v) : null;
+    public long DegerTam(string sql, params object?[] prm) => Cevir.Tam(Deger(sql, prm));
+    public decimal DegerOndalik(string sql, params object?[] prm) => Cevir.Ondalik(Deger(sql, prm));
+    public string? DegerMetin(string sql, params object?[] prm) => Deger(sql, prm) is { } v ? Cevir.Metin(v) : null;
 
-    public List<long> KolonTam(string sql, params object?[] prm) => Satirlar(sql, prm).Select(s => CY.Veri.Cevir.Tam(s.Values.FirstOrDefault())).ToList();
+    public List<long> KolonTam(string sql, params object?[] prm) => Satirlar(sql, prm).Select(s => Cevir.Tam(s.Values.FirstOrDefault())).ToList();
     public Kayit? Satir(string sql, params object?[] prm) => Satirlar(sql, prm).FirstOrDefault();
 
     public List<Kayit> Satirlar(string sql, params object?[] prm)
