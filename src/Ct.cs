@@ -1319,7 +1319,7 @@ public static class Ct {
     int puan = 100;
     List<string> nedenler = new List<string>();
     // Each item deducts count × weight; the reasons list shows the deduction.
-    void Dus(long z, int agirlik, string metin) { if (z <= 0) return; puan -= (int)(z * agirlik); nedenler.Add(metin + " (−" + (z * agirlik).ToString(Inv) + ")"); }
+    void Dus(long adet, int agirlik, string metin) { if (adet <= 0) return; puan -= (int)(adet * agirlik); nedenler.Add(metin + " (−" + (adet * agirlik).ToString(Inv) + ")"); }
     List<string> uyarilar = new List<string>();
     long n = db.DegerTam("SELECT COUNT(*) FROM `termin` WHERE `tesis_id` = ? AND `durum` = 'acik' AND `yasal_mi` = 1 AND `son_tarih` < ?", new object[] { id, bugun });
     Dus(n, 15, n.ToString(Inv) + " geciken yasal termin");

@@ -161,10 +161,10 @@ public static class RaporMerkeziSayfasi
         {
             // Re-navigating is skipped when the selection equals the current period, so setting
             // the picker to its own value does not trigger a reload loop.
-            if (donemSecim.SeciliDeger is { } y && y != donem) Komut(y);
+            if (donemSecim.SeciliDeger is { } y && y != donem) DonemeGec(y);
         };
 
-        void Komut(string? yeni)
+        void DonemeGec(string? yeni)
         {
             // All parameters are cleared so that only the new period survives the reload.
             b.Parametreler.Clear();
@@ -173,8 +173,8 @@ public static class RaporMerkeziSayfasi
         }
 
         var araCubuk = Kart(CtArayuz.Cubuk(CtArayuz.Etiket("Dönem"), donemSecim,
-            Buton("Önceki ay", "hayalet", "geri", () => Komut(Ct.DonemEkle(donem, -1))),
-            Buton("Sonraki ay", "hayalet", "ileri", () => Komut(Ct.DonemEkle(donem, +1)))));
+            Buton("Önceki ay", "hayalet", "geri", () => DonemeGec(Ct.DonemEkle(donem, -1))),
+            Buton("Sonraki ay", "hayalet", "ileri", () => DonemeGec(Ct.DonemEkle(donem, +1)))));
 
         var tablo = Tablo(new[]
         {

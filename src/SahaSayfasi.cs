@@ -149,7 +149,7 @@ namespace CevreTerminPro
                 // with the page.
                 long acikId = acik.Id;
 
-                Button BuKapat()
+                Button KapatButonu()
                 {
                     return Ui.Buton("Çıkış yaptım — ziyareti kapat", "ana", "cikis", () =>
                     {
@@ -193,7 +193,7 @@ namespace CevreTerminPro
                         Gezgin.Ac("ziyaret", acikId);
                     });
                 }
-                Button BuIptal()
+                Button IptalButonu()
                 {
                     return Ui.Buton("Ziyareti iptal et", "hayalet", "kapat", () =>
                     {
@@ -208,7 +208,7 @@ namespace CevreTerminPro
                     });
                 }
                 ust.Children.Add(Ui.Kart(
-                    Ui.Dikey(16, kontrolKutu, ek, Ui.Yatay(10, BuKapat(), BuIptal())),
+                    Ui.Dikey(16, kontrolKutu, ek, Ui.Yatay(10, KapatButonu(), IptalButonu())),
                     "Kontrol listesi ve çıkış"));
 
                 // Sahadayken dikkate alınacak açık işler
