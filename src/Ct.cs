@@ -1159,7 +1159,7 @@ public static class Ct {
       app.Db.Guncelle("olcum_sonuc", new Kayit { { "asim", asim }, { "asim_orani", oran } }, r.Id);
       if (asim == 1) {
         enKotu = Math.Max(enKotu, oran ?? 0);
-        string aralik = altVar && !ustVar ? "≥ " + Tr.SayiKisa(alt, 4) : ((altVar ? Tr.SayiKisa(alt, 4) + " – " : "≤ ") + (ustVar ? Tr.SayiKisa(ust, 4) : "")).Trim();
+        string aralik = altVar && ustVar ? Tr.SayiKisa(alt, 4) + " – " + Tr.SayiKisa(ust, 4) : altVar ? "≥ " + Tr.SayiKisa(alt, 4) : "≤ " + Tr.SayiKisa(ust, 4);
         ihlaller.Add(Metin(r["parametre"]) + " " + Tr.SayiKisa(sonuc, 4) + " " + Metin(r["birim"]) + " (sınır " + aralik + ", %" + Tr.SayiKisa(oran, 4) + ")");
       }
     }
