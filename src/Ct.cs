@@ -593,9 +593,9 @@ public static class Ct {
       ("EGT-YIL", "Çalışanlara yıllık çevre eğitimi", "egitim", "Çevre Yönetimi Hizmetleri Hakkında Yönetmelik", "yillik", new Kayit { { "yil_ay", 12 }, { "yil_gun", 31 } }, 30, ("cil_kapsam in (ek1,ek2)", 0, 0, 1, "Eğitim ziyareti \"Eğitim\" türüyle girilir; katılım listesi kanıt olarak yüklenir.")),
       ("ACL-TAT", "Acil durum ve kimyasal döküntü tatbikatı", "diger", "Firma iç prosedürü", "yillik", new Kayit { { "yil_ay", 6 }, { "yil_gun", 30 } }, 30, ("cil_kapsam = ek1", 0, 0, 0, "Yasal değil; danışmanlık hizmet kalitesi için iç kural."))
     }) {
-      Kayit row = new Kayit { { "kod", r.Item1 }, { "ad", r.Item2 }, { "kategori", r.Item3 }, { "mevzuat_dayanagi", r.Item4 }, { "periyot_tipi", r.Item5 }, { "uyari_gun", r.Item7 }, { "uygulama_kosulu", r.Item8.Item1 }, { "kanit_zorunlu", r.Item8.Item2 }, { "ecbs_islemi", r.Item8.Item3 }, { "yasal_mi", r.Item8.Item4 }, { "musteriye_gorunur", 1 }, { "mevzuat_teyit_tarihi", r.Item1 == "AMB-BEYAN" || r.Item1 == "SRG-IRD" ? eskiTeyitTarihi : teyitTarihi }, { "hazir_sablon", 1 }, { "aktif", 1 }, { "aciklama", r.Item8.Item5 } }
+      Kayit sablon = new Kayit { { "kod", r.Item1 }, { "ad", r.Item2 }, { "kategori", r.Item3 }, { "mevzuat_dayanagi", r.Item4 }, { "periyot_tipi", r.Item5 }, { "uyari_gun", r.Item7 }, { "uygulama_kosulu", r.Item8.Item1 }, { "kanit_zorunlu", r.Item8.Item2 }, { "ecbs_islemi", r.Item8.Item3 }, { "yasal_mi", r.Item8.Item4 }, { "musteriye_gorunur", 1 }, { "mevzuat_teyit_tarihi", r.Item1 == "AMB-BEYAN" || r.Item1 == "SRG-IRD" ? eskiTeyitTarihi : teyitTarihi }, { "hazir_sablon", 1 }, { "aktif", 1 }, { "aciklama", r.Item8.Item5 } }
         .Birlestir(r.Item6);
-      app.Kaydet("yukumluluk_sablon", row, null, null, SessizDenetimsiz);
+      app.Kaydet("yukumluluk_sablon", sablon, null, null, SessizDenetimsiz);
     }
   }
 
@@ -691,8 +691,8 @@ public static class Ct {
     if (izin.Contains("hava_emisyon")) { m.Add(("Baca ve filtre sistemleri çalışır durumda, bakım kayıtları tutuluyor", "emisyon")); m.Add(("Baca numune alma noktası ve platformu uygun", "emisyon")); }
     if (izin.Contains("atiksu_desarj")) { m.Add(("Atıksu arıtma tesisi çalışıyor, işletme defteri dolduruluyor", "atiksu")); m.Add(("Deşarj noktasında renk, koku ve köpük gözlemi yapıldı", "atiksu")); }
     if (izin.Contains("gurultu")) m.Add(("Gürültü kaynaklarında alınan önlemler yerinde", "gurultu"));
-    string sz = Metin(tesis?["sifir_atik_seviye"]);
-    if (sz.Length > 0 && sz != "yok") m.Add(("Sıfır atık biriktirme ekipmanları yerinde ve doğru kullanılıyor", "sifir_atik"));
+    string sifirAtikSeviye = Metin(tesis?["sifir_atik_seviye"]);
+    if (sifirAtikSeviye.Length > 0 && sifirAtikSeviye != "yok") m.Add(("Sıfır atık biriktirme ekipmanları yerinde ve doğru kullanılıyor", "sifir_atik"));
     return m;
   }
   public static AyZiyaretOzeti AyZiyaret(Uygulama app, long tesisId, string ym) {
@@ -739,9 +739,9 @@ public static class Ct {
       // Once approved, a visit keeps its approver. A technical user completing a visit that was
       // waiting becomes its approver.
       if ((eski != null && !Cevir.Bos(eski["onaylayan"])) || (eski != null && eski.Metin("durum") == "onay_bekliyor" && TeknikYetkili(app))) {
-        long oy = eski.Tam("onaylayan");
-        if (oy == 0) oy = Uid(app);
-        z["onaylayan"] = oy != 0 ? (object)oy : null;
+        long onaylayan = eski.Tam("onaylayan");
+        if (onaylayan == 0) onaylayan = Uid(app);
+        z["onaylayan"] = onaylayan != 0 ? (object)onaylayan : null;
       } else {
         long sure = Cevir.Tam(z["sure_dk"]);
         // Visits shorter than 15 minutes or longer than 12 hours, or with no location and no
@@ -877,9 +877,9 @@ public static class Ct {
       if (s == null || !s.Bool("aktif")) continue;
       switch (s.Metin("periyot_tipi")) {
         case "aylik": {
-            long son_gun_deger = s.Tam("son_gun");
+            long sablonSonGun = s.Tam("son_gun");
             // The due day is clamped to 1–31, with 15 when unset.
-            int sonGun = (int)Math.Max(1, Math.Min(31, son_gun_deger == 0 ? 15 : son_gun_deger));
+            int sonGun = (int)Math.Max(1, Math.Min(31, sablonSonGun == 0 ? 15 : sablonSonGun));
             // bugün son günü geçmediyse önceki aydan, geçtiyse bu aydan başla
             string donemBas = Saat.Bugun.Day <= sonGun ? DonemEkle(BuAy(), -1) : BuAy();
             // An earlier start period may be requested to backfill; a later one is ignored.
@@ -894,16 +894,16 @@ public static class Ct {
             }
             break; }
         case "yillik": {
-            long yil_ay = s.Tam("yil_ay");
-            int hedefAy = (int)Math.Max(1, Math.Min(12, yil_ay == 0 ? 12 : yil_ay));
+            long sablonYilAy = s.Tam("yil_ay");
+            int hedefAy = (int)Math.Max(1, Math.Min(12, sablonYilAy == 0 ? 12 : sablonYilAy));
             // başlangıçtan bugün + 12 aya kadar düşen yıllık terminler
             string yilBas = ilkDonem != null && DonemGecerli(ilkDonem) ? ilkDonem + "-01" : bas;
-            long yilGunVal = s.Tam("yil_gun");
+            long sablonYilGun = s.Tam("yil_gun");
             // Generation falls back to day 28 when unset, while SablonOnce stores 31; the clamp
             // below handles short months.
-            int gunVal = (int)(yilGunVal != 0 ? yilGunVal : 28);
+            int hedefGun = (int)(sablonYilGun != 0 ? sablonYilGun : 28);
             for (int yil = Saat.Bugun.Year - 1; yil <= Saat.Bugun.Year + 1; yil++) {
-              string tarih = yil.ToString("0000", Inv) + "-" + hedefAy.ToString("00", Inv) + "-" + Math.Min(gunVal, DateTime.DaysInMonth(yil, hedefAy)).ToString("00", Inv);
+              string tarih = yil.ToString("0000", Inv) + "-" + hedefAy.ToString("00", Inv) + "-" + Math.Min(hedefGun, DateTime.DaysInMonth(yil, hedefAy)).ToString("00", Inv);
               if (string.CompareOrdinal(tarih, yilBas) >= 0 && string.CompareOrdinal(tarih, son) <= 0) {
                 // For reports on the previous year, the period label is the prior year.
                 int donemYil = s.Bool("onceki_yil_donemi") ? yil - 1 : yil;
@@ -1112,8 +1112,8 @@ public static class Ct {
     if (Cevir.Bos(r["tesis_id"]) || Cevir.Bos(r["donem"])) return r;
     if (app.Db.DegerTam("SELECT `id` FROM `faaliyet_raporu` WHERE `tesis_id` = ? AND `donem` = ? AND `id` <> ?", new object[] { r.Tam("tesis_id"), r.Metin("donem"), eski?.Id ?? 0L }) != 0)
       throw new Hata("Bu tesis için " + DonemAdi(r.Metin("donem")) + " faaliyet raporu zaten var.");
-    string tno = app.Db.DegerMetin("SELECT `tesis_kodu` FROM `tesis` WHERE `id` = ?", new object[] { r.Tam("tesis_id") }) ?? "";
-    r["rapor_no"] = "FAR-" + (tno.Length > 0 ? tno : "TS" + r.Tam("tesis_id").ToString(Inv)) + "-" + r.Metin("donem").Replace("-", "");
+    string tesisKodu = app.Db.DegerMetin("SELECT `tesis_kodu` FROM `tesis` WHERE `id` = ?", new object[] { r.Tam("tesis_id") }) ?? "";
+    r["rapor_no"] = "FAR-" + (tesisKodu.Length > 0 ? tesisKodu : "TS" + r.Tam("tesis_id").ToString(Inv)) + "-" + r.Metin("donem").Replace("-", "");
     // The deadline is the 15th of the next month.
     r["son_yukleme_tarihi"] = SonYukleme(r.Metin("donem"));
     // Totals are refreshed on every save.
@@ -1164,8 +1164,8 @@ public static class Ct {
       }
     }
     string genel = kalemler.Count == 0 ? "degerlendirilmedi" : ihlaller.Count > 0 ? "asim_var" : "uygun";
-    long peri = o.Tam("periyot_ay");
-    string sonraki = peri > 0 && !Cevir.Bos(o["numune_tarihi"]) ? AyEkle(o.Metin("numune_tarihi"), (int)peri) : null;
+    long periyotAy = o.Tam("periyot_ay");
+    string sonraki = periyotAy > 0 && !Cevir.Bos(o["numune_tarihi"]) ? AyEkle(o.Metin("numune_tarihi"), (int)periyotAy) : null;
     app.Db.Guncelle("olcum_analiz", new Kayit { { "genel_sonuc", genel }, { "sonraki_olcum_tarihi", sonraki } }, o.Id);
 
     string tur = o.Metin("tur");
@@ -1189,7 +1189,7 @@ public static class Ct {
     Kayit sablon = OlcumSablon.TryGetValue(tur, out var sk) ? SablonKod(app, sk) : null;
     if (sablon == null) return;
     Kayit acik = AcikTermin(app, o.Tam("tesis_id"), sablon.Id);
-    long? periyotTermin = peri != 0 ? peri : (long?)null;
+    long? periyotTermin = periyotAy != 0 ? periyotAy : (long?)null;
     // A new measurement completes the open deadline; otherwise the next one is planned from the
     // sampling date plus the period.
     if (acik != null) { TerminTamamla(app, acik.Id, o.Metin("numune_tarihi"), null, "olcum_analiz:" + o.Id.ToString(Inv), periyotTermin); return; }
@@ -1291,15 +1291,15 @@ public static class Ct {
     if (alan.izin != null) { tesisAlan["izin_durumu"] = alan.izin; if (Metin(b["belge_no"]).Length > 0) tesisAlan["izin_belge_no"] = Metin(b["belge_no"]); }
     app.Db.Guncelle("tesis", tesisAlan, tesis.Id);
     // bu tarihe bağlı açık terminleri kapat, yeni tarihe göre yeniden planla
-    List<long> tb = new List<long>();
+    List<long> sablonIdleri = new List<long>();
     foreach (Kayit s in app.Listele("yukumluluk_sablon", new Kosul { { "periyot_tipi", "tarihe_bagli" }, { "bagli_alan", alan.bitis } })) {
-      tb.Add(s.Id);
+      sablonIdleri.Add(s.Id);
       foreach (Kayit t in app.Listele("termin", new Kosul { { "tesis_id", tesis.Id }, { "sablon_id", s.Id }, { "durum", "acik" } }))
         TerminTamamla(app, t.Id, Bugun(), null, "belge:" + b.Id.ToString(Inv));
     }
-    if (tb.Count > 0) {
+    if (sablonIdleri.Count > 0) {
       Kayit tesisYeni = app.Bul("tesis", tesis.Id);
-      PlanUret(app, tesis.Id, tb.Where(sid => { Kayit s2 = app.Bul("yukumluluk_sablon", sid); return s2 != null && KosulDegerlendir(app, s2.Metin("uygulama_kosulu"), tesisYeni).Uygun; }).ToList(), null);
+      PlanUret(app, tesis.Id, sablonIdleri.Where(sid => { Kayit s2 = app.Bul("yukumluluk_sablon", sid); return s2 != null && KosulDegerlendir(app, s2.Metin("uygulama_kosulu"), tesisYeni).Uygun; }).ToList(), null);
     }
   }
 

@@ -309,7 +309,7 @@ public static class CtArayuz
 
     /* ---------- Ortak etkileşim yardımcıları ---------- */
 
-    public static UIElement SecimRozeti(Uygulama app, string v, string alan, object? deger) => Ui.SecimRozeti(app, v, alan, deger);
+    public static UIElement SecimRozeti(Uygulama app, string varlik, string alan, object? deger) => Ui.SecimRozeti(app, varlik, alan, deger);
 
     public static TextBlock Etiket(string metin)
     {

@@ -24,7 +24,7 @@ public static class CtBelgeler
         // rather than failing.
         var t = app.Bul("tesis", kayit.Tam("tesis_id")) ?? new Kayit();
         // An id of zero means nobody is assigned, and the signature then appears with no name.
-        var uz = kayit.Tam("hazirlayan_id") != 0 ? app.Bul("personel", kayit.Tam("hazirlayan_id")) : null;
+        var hazirlayan = kayit.Tam("hazirlayan_id") != 0 ? app.Bul("personel", kayit.Tam("hazirlayan_id")) : null;
         var d = kayit.Metin("donem");
 
         var ziyaretler = new List<IReadOnlyList<string>>();
@@ -86,7 +86,7 @@ public static class CtBelgeler
             + (durum == "ecbs_yuklendi" ? " · Yüklendi: " + Tr.TarihBicim(kayit["ecbs_yukleme_tarihi"])
                 + (Ct.Metin(kayit["ecbs_onay_no"]).Length > 0 ? " · Onay no: " + K(kayit.Metin("ecbs_onay_no")) : string.Empty)
               : " · Durum: " + (Ct.AfrDurum.TryGetValue(durum, out var afd) ? afd : durum)));
-        b.Imzalar(new Imza("Çevre görevlisi", uz?.Metin("ad_soyad"), uz?.MetinVeyaNull("cevre_gorevlisi_belge_no")),
+        b.Imzalar(new Imza("Çevre görevlisi", hazirlayan?.Metin("ad_soyad"), hazirlayan?.MetinVeyaNull("cevre_gorevlisi_belge_no")),
                   new Imza("Tesis yetkilisi", t.MetinVeyaNull("tesis_yetkilisi")));
     }
 
@@ -154,9 +154,9 @@ public static class CtBelgeler
         b.Not("Bu tutanak ziyaret sırasında kaydedilen giriş/çıkış saati ve giriş konumuna dayanır. \"Uygun değil\" maddeler için düzeltici faaliyet takibi açılmıştır.");
         // The person met on site signs for the facility when given; otherwise the facility's
         // registered officer is used.
-        var gk = Ct.Metin(kayit["gorusulen_kisi"]);
+        var gorusulen = Ct.Metin(kayit["gorusulen_kisi"]);
         b.Imzalar(new Imza("Çevre görevlisi", g?.Metin("ad_soyad")),
-                  new Imza("Tesis yetkilisi", gk.Length > 0 ? gk : t.MetinVeyaNull("tesis_yetkilisi")));
+                  new Imza("Tesis yetkilisi", gorusulen.Length > 0 ? gorusulen : t.MetinVeyaNull("tesis_yetkilisi")));
     }
 
     /// <summary>Tesisin 12 aylık yasal takvimi (yatay).</summary>
@@ -225,13 +225,13 @@ public static class CtBelgeler
         if (satirlar.Count == 0) b.Paragraf("Önümüzdeki 12 ay için planlanmış termin yok.");
         else
         {
-            var basl = new List<string> { "Yükümlülük", "Dayanak" };
+            var basliklar = new List<string> { "Yükümlülük", "Dayanak" };
             // Month names are chosen from characters 5–6 of each period and cut to three letters
             // for the narrow landscape columns.
-            basl.AddRange(aylar.Select(a => Tr.AltMetin(Ct.Aylar[int.Parse(a.Substring(5, 2), Inv)], 0, 3)));
+            basliklar.AddRange(aylar.Select(a => Tr.AltMetin(Ct.Aylar[int.Parse(a.Substring(5, 2), Inv)], 0, 3)));
             // Columns 2 through 13 are the twelve month columns, which come after the two text
             // columns.
-            BelgeServisi.TabloYaz(b, basl, satirlar, Enumerable.Range(2, 12));
+            BelgeServisi.TabloYaz(b, basliklar, satirlar, Enumerable.Range(2, 12));
         }
         b.Not("Süreler mevzuata göre hazırlanmış varsayılan değerlerdir; son kontrol sorumluluğu kullanıcıdadır."
             + (mevzTarihleri.Count > 0 ? " Kullanılan şablonların en eski mevzuat teyit tarihi: " + Tr.TarihBicim(mevzTarihleri.Min(StringComparer.Ordinal)) + "." : string.Empty)

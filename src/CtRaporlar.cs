@@ -163,13 +163,13 @@ public static class CtRaporlar
         var donemler = Enumerable.Range(0, 12).Select(i => Ct.DonemEkle(son, -(11 - i))).ToList();
         var tesisler = Ct.AfrTesisler(app);
         var tids = tesisler.Select(t => t.Id).ToList();
-        var rap = new Dictionary<(long, string), Kayit>();
+        var raporlar = new Dictionary<(long, string), Kayit>();
         if (tids.Count > 0)
             foreach (var r in app.Db.Satirlar(
                 "SELECT `tesis_id`, `donem`, `durum`, `zamaninda_mi`, `ecbs_yukleme_tarihi` " +
                 "FROM `faaliyet_raporu` WHERE `donem` >= ? AND `donem` <= ? AND `tesis_id` IN (" + Ct.In(tids) + ")",
                 donemler[0], son))
-                rap[(r.Tam("tesis_id"), r.Metin("donem"))] = r;
+                raporlar[(r.Tam("tesis_id"), r.Metin("donem"))] = r;
         // Yüklenmesi beklenen (sözleşmesi başlamamış tesis-dönem hücresi yok).
         var bugun = Ct.Bugun();
         var zamaninda = donemler.ToDictionary(a => a, _ => 0);
@@ -182,7 +182,7 @@ public static class CtRaporlar
             var satir = new List<object?> { Ui.Baglanti(t.Metin("tesis_adi"), () => Gezgin.Sayfa("yasal-takvim", new { tesis = t.Id })) };
             foreach (var d in donemler)
             {
-                rap.TryGetValue((t.Id, d), out var r);
+                raporlar.TryGetValue((t.Id, d), out var r);
                 // A period whose last day falls before the earliest non-terminated contract start
                 // is drawn as a dot and is not counted in beklenen. With no contract at all, every
                 // period counts as expected.
@@ -233,7 +233,7 @@ public static class CtRaporlar
             if (tesisler.Count == 0 && k.Ondalik("azami_kapasite_puani") <= 0) continue;
             var kapasite = Ct.Kapasite(app, pid);
             var azami = k.Ondalik("azami_kapasite_puani");
-            var bu = app.Db.Satir(
+            var buAyZiyaret = app.Db.Satir(
                 "SELECT COUNT(*) AS `n`, COALESCE(SUM(`sure_dk`),0) AS `dk` FROM `ziyaret` " +
                 "WHERE `gorevli_id` = ? AND `durum` = 'tamamlandi' AND `giris_zamani` >= ?",
                 pid, ay + "-01 00:00:00");
@@ -242,11 +242,11 @@ public static class CtRaporlar
             foreach (var tk in tesisler)
             {
                 var tid = tk.Id;
-                var sz = Ct.AktifSozlesme(app, tid, geriAy + "-01", Ct.AySon(geriAy));
-                if (sz is null) continue;
+                var sozlesme = Ct.AktifSozlesme(app, tid, geriAy + "-01", Ct.AySon(geriAy));
+                if (sozlesme is null) continue;
                 // The 0.001 tolerance keeps tiny rounding differences in the hour total from
                 // counting a facility as short.
-                if (Ct.AyZiyaret(app, tid, geriAy).Saat + 0.001m < sz.Ondalik("aylik_asgari_saat")) eksikSaatli++;
+                if (Ct.AyZiyaret(app, tid, geriAy).Saat + 0.001m < sozlesme.Ondalik("aylik_asgari_saat")) eksikSaatli++;
             }
             // With no facilities this list may be empty. The count then rests on sorumlu_id, and
             // for uygunsuzluk only on what Ct.In yields.
@@ -254,7 +254,7 @@ public static class CtRaporlar
             var termin = app.Db.DegerTam(
                 "SELECT COUNT(*) FROM `termin` WHERE `durum` = 'acik' AND `son_tarih` <= ? " +
                 "AND (`sorumlu_id` = ? OR `tesis_id` IN (" + sqlIn + "))", Ct.GunEkle(Ct.Bugun(), 30), pid);
-            var uygn = app.Db.DegerTam(
+            var acikUygunsuzluk = app.Db.DegerTam(
                 "SELECT COUNT(*) FROM `uygunsuzluk` WHERE `durum` IN ('acik','musteride','dogrulama_bekliyor') AND `tesis_id` IN (" + sqlIn + ")");
             // Without a maximum capacity the load shows as 0% rather than dividing by zero.
             // Example: 17 points out of 20 gives 85, which is shown in yellow.
@@ -265,8 +265,8 @@ public static class CtRaporlar
                 Ui.Baglanti(k.Metin("ad_soyad"), () => Gezgin.Ac("personel", pid)), tesisler.Count.ToString(Inv),
                 Tr.SayiKisa(kapasite, 4) + " / " + Tr.SayiKisa(azami, 4),
                 Ui.Rozet("%" + Tr.SayiKisa(doluluk, 4), doluluk > 100 ? "kirmizi" : doluluk >= 85 ? "sari" : "yesil"),
-                (bu?.Tam("n") ?? 0).ToString(Inv), Ct.SaatMetin(Ct.SaatHesap(bu?.Ondalik("dk") ?? 0)),
-                Sayi(eksikSaatli, "kirmizi"), termin.ToString(Inv), uygn.ToString(Inv),
+                (buAyZiyaret?.Tam("n") ?? 0).ToString(Inv), Ct.SaatMetin(Ct.SaatHesap(buAyZiyaret?.Ondalik("dk") ?? 0)),
+                Sayi(eksikSaatli, "kirmizi"), termin.ToString(Inv), acikUygunsuzluk.ToString(Inv),
             });
         }
         var tablo = Ui.Tablo(

@@ -51,13 +51,13 @@ public static class RaporMerkeziSayfasi
             var tid = tesis.Id;
             var rapor = Rapor(tid);
             var ziyOzet = Ct.AyZiyaret(app, tid, donem);
-            var akt = Ct.AktifSozlesme(app, tid, donem + "-01", Ct.AySon(donem));
-            var hedef = akt is not null ? (int)akt.Tam("aylik_ziyaret_sayisi") : 0;
-            var saatHedef = akt?.Ondalik("aylik_asgari_saat") ?? 0m;
+            var sozlesme = Ct.AktifSozlesme(app, tid, donem + "-01", Ct.AySon(donem));
+            var hedef = sozlesme is not null ? (int)sozlesme.Tam("aylik_ziyaret_sayisi") : 0;
+            var saatHedef = sozlesme?.Ondalik("aylik_asgari_saat") ?? 0m;
             // The 0.001 margin keeps a decimal rounding difference from flagging hours as short,
             // e.g. 7.9995 against a target of 8 counts as met. Facilities without an active
             // contract are never flagged.
-            var saatEksik = akt is not null &&
+            var saatEksik = sozlesme is not null &&
                 (ziyOzet.Saat + 0.001m < saatHedef || ziyOzet.Sayi < hedef);
             var uygAcik = app.Say("uygunsuzluk", new Kosul { ["tesis_id"] = tid, ["durum"] = Ct.UygAcik });
             if (saatEksik) eksikZiyaret++;
@@ -95,7 +95,7 @@ public static class RaporMerkeziSayfasi
 
             // Unlike saatEksik, this checks hours alone, so the hours cell is only red when hours
             // are short, not when only the visit count is.
-            var saatAz = akt is not null && ziyOzet.Saat + 0.001m < saatHedef;
+            var saatAz = sozlesme is not null && ziyOzet.Saat + 0.001m < saatHedef;
             object ziyHucre = ziyOzet.Sayi >= hedef
                 ? ziyOzet.Sayi.ToString(Inv) + " / " + hedef.ToString(Inv)
                 : Rozet(ziyOzet.Sayi.ToString(Inv) + " / " + hedef.ToString(Inv), "kirmizi");

@@ -54,18 +54,18 @@ namespace CevreTerminPro
             // Yönetici/teknik rol görevli seçici — başka personel adına ziyaret kaydı için
             if (yetkili)
             {
-                var gs = Ui.Secim(null, personeller.Select(x => new SecimOgesi(x.Id.ToString(Inv), x.Metin("ad_soyad"))), gorevli != 0 ? gorevli.ToString(Inv) : null, "Tüm tesisler (görevli seçin)");
-                gs.Width = 280;
+                var gorevliSecim = Ui.Secim(null, personeller.Select(x => new SecimOgesi(x.Id.ToString(Inv), x.Metin("ad_soyad"))), gorevli != 0 ? gorevli.ToString(Inv) : null, "Tüm tesisler (görevli seçin)");
+                gorevliSecim.Width = 280;
                 // The first handler clears all page parameters, which also drops any "tesis"
                 // highlight. Choosing the placeholder (value 0) leaves "gorevli" unset, so the
                 // page falls back to the user's own record.
-                gs.Degisti += (a, e) => b.Parametreler.Clear();
-                gs.Degisti += (a, e) => {
-                    long yeni = Cevir.SayisalMi(gs.SeciliDeger) ? Cevir.Tam(gs.SeciliDeger) : 0;
+                gorevliSecim.Degisti += (a, e) => b.Parametreler.Clear();
+                gorevliSecim.Degisti += (a, e) => {
+                    long yeni = Cevir.SayisalMi(gorevliSecim.SeciliDeger) ? Cevir.Tam(gorevliSecim.SeciliDeger) : 0;
                     if (yeni != 0 && yetkili) b.Parametreler["gorevli"] = yeni.ToString(Inv);
                     b.Yenile();
                 };
-                ust.Children.Add(Ui.Kart(CtArayuz.Cubuk(CtArayuz.Etiket("Görevli"), gs)));
+                ust.Children.Add(Ui.Kart(CtArayuz.Cubuk(CtArayuz.Etiket("Görevli"), gorevliSecim)));
             }
 
             // Kullanıcı bir personel kaydına bağlı değilse ve yetkili değilse uyarı gösterilir.

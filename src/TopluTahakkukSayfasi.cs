@@ -28,7 +28,7 @@ public static class TopluTahakkukSayfasi
 
         // Permission is checked again when each button is clicked, not only when the page is
         // drawn.
-        bool yetkiVar()
+        bool YetkiVar()
         {
             if (yazabilir) return true;
             app.Bildir("hata", "Tahakkuk yetkiniz yok.");
@@ -102,7 +102,7 @@ public static class TopluTahakkukSayfasi
         // Otherwise the card is drawn without it.
         var olustur = bekleyen > 0 && yazabilir ? Ui.Buton("Seçililer için taslak tahakkuk oluştur", "ana", "onay", () =>
         {
-            if (!yetkiVar()) return;
+            if (!YetkiVar()) return;
             var secili = secimler.Where(c => c.IsChecked == true).Select(c => (long)c.Tag!).ToList();
             // An empty selection is rejected before any database call.
             if (secili.Count == 0) { app.Bildir("uyari", "En az bir sözleşme seçin."); return; }
@@ -127,7 +127,7 @@ public static class TopluTahakkukSayfasi
         {
             var kes = Ui.Buton("Taslakları kes", "ana", "fis", () =>
             {
-                if (!yetkiVar()) return;
+                if (!YetkiVar()) return;
                 var kesim = 0;
                 // All drafts for the period are finalized in one transaction. If any save fails,
                 // Dene returns false and the handler exits without a notice or a refresh.
@@ -190,7 +190,7 @@ public static class TopluTahakkukSayfasi
             // file written; records added since then, or without items, stay unmarked.
             efatButonlar.Children.Add(Ui.Buton("İndirilenleri \"dışa aktarıldı\" işaretle", "hayalet", "onay", () =>
             {
-                if (!yetkiVar()) return;
+                if (!YetkiVar()) return;
                 var sayi = 0;
                 var indirilen = (app.AyarOku("efatura_son_aktarim") ?? "").Split(',');
                 if (!CtArayuz.Dene(app, () =>
