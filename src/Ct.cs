@@ -730,7 +730,7 @@ public static class Ct {
       mesafe = (long)Math.Round(MesafeM((double)SayiCoz(z["giris_enlem"]), (double)SayiCoz(z["giris_boylam"]), (double)SayiCoz(tesis["enlem"]), (double)SayiCoz(tesis["boylam"])), MidpointRounding.AwayFromZero);
       z["tesise_uzaklik_m"] = mesafe;
       // Tolerance comes from settings, default 500 m.
-      z["konum_uygun"] = (mesafe ?? 0) <= tol ? 1 : 0;
+      z["konum_uygun"] = mesafe <= tol ? 1 : 0;
     }
     if (z.Metin("durum") == "tamamlandi") {
       if (Cevir.Bos(z["cikis_zamani"])) throw new Hata("Çıkış zamanı girilmeden ziyaret tamamlanamaz.");

@@ -212,7 +212,7 @@ public static class CtArayuz
     /// <summary>Tesislerin uyum puanının özeti.</summary>
     public static object PanoUyum(Uygulama app)
     {
-        var tesisler = Ct.TesisListesi(app).ToList();
+        var tesisler = Ct.TesisListesi(app);
         if (tesisler.Count == 0)
         {
             return Ui.Bos("Görüntülenecek tesis yok.", "yaprak");

@@ -213,20 +213,20 @@ namespace CevreTerminPro
 
                 // Sahadayken dikkate alınacak açık işler
                 var uygListe = app.Listele("uygunsuzluk", new Kosul { ["tesis_id"] = acik.Tam("tesis_id"), ["durum"] = Ct.UygAcik }, "hedef_tarih ASC", 8);
-                object uygGovde = uygListe.Count > 0
-                    ? (object)Ui.Tablo(new[] { new TabloSutunu("No"), new TabloSutunu("Öncelik"), new TabloSutunu("Tanım", false, "*", 0, true), new TabloSutunu("Hedef") },
+                UIElement uygGovde = uygListe.Count > 0
+                    ? Ui.Tablo(new[] { new TabloSutunu("No"), new TabloSutunu("Öncelik"), new TabloSutunu("Tanım", false, "*", 0, true), new TabloSutunu("Hedef") },
                         uygListe.Select(x => new object[] { x.Metin("uygunsuzluk_no"), Ui.SecimRozeti(app, "uygunsuzluk", "oncelik", x["oncelik"]), Tr.Kisalt(x.Metin("tanim"), 80), Tr.TarihBicim(x["hedef_tarih"]) }),
                         satir: i => { if (Gezgin.Duzenle("uygunsuzluk", uygListe[i].Id)) b.Yenile(); })
                     : Ui.Bos("Açık uygunsuzluk yok.", "onay");
                 // Only open deadlines up to 30 days ahead are listed, earliest first, capped at 8
                 // like the nonconformity list.
                 var terListe = app.Listele("termin", new Kosul { ["tesis_id"] = acik.Tam("tesis_id"), ["durum"] = "acik", ["son_tarih <="] = ":+30gun" }, "son_tarih ASC", 8);
-                object terGovde = terListe.Count > 0
-                    ? (object)Ui.Tablo(new[] { new TabloSutunu("Son tarih"), new TabloSutunu("Termin", false, "*", 0, true) },
+                UIElement terGovde = terListe.Count > 0
+                    ? Ui.Tablo(new[] { new TabloSutunu("Son tarih"), new TabloSutunu("Termin", false, "*", 0, true) },
                         terListe.Select(x => new object[] { Ui.Rozet(Tr.TarihBicim(x["son_tarih"]), Ct.ZamanRenk[Ct.TerminZaman(x)], true), Tr.Kisalt(x.Metin("baslik"), 80) }),
                         satir: i => { if (Gezgin.Duzenle("termin", terListe[i].Id)) b.Yenile(); })
                     : Ui.Bos("30 gün içinde termin yok.", "takvim");
-                ust.Children.Add(Ui.Izgara(new[] { Ui.Kart((UIElement)uygGovde, "Açık uygunsuzluklar"), Ui.Kart((UIElement)terGovde, "Yaklaşan terminler") }, 2, 16, 380));
+                ust.Children.Add(Ui.Izgara(new[] { Ui.Kart(uygGovde, "Açık uygunsuzluklar"), Ui.Kart(terGovde, "Yaklaşan terminler") }, 2, 16, 380));
                 return new SayfaIcerigi(ust, "Saha ziyareti");
             }
 
